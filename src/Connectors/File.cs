@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Mindjet;
 using System.Xml;
 using System.Linq;
 using O365Comm.Utilities;

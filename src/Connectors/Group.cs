@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Mindjet;
 using System.Xml;
 using O365Comm.REST;
 using O365Comm.Utilities;

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Mindjet;
 using O365Comm.REST;
 using O365Comm.Utilities;
 
@@ -50,7 +49,7 @@ namespace O365Comm.Connectors
 				{
 					if (!item.CanContainSubItems)
 					{
-						Authorization authorization = AuthorizationsManager.GetAuthorization(listUri);
+						REST.Authorization authorization = AuthorizationsManager.GetAuthorization(listUri);
 						// Each file is fetched by server relative URL, with single quotes doubled
 						// for the OData literal.
 						Uri apiUri = new Uri(listUri, "_api/web/getfilebyserverrelativeurl('" + item.ServerRelativeUrl?.Replace("'", "''") + "')/$value");

@@ -100,7 +100,7 @@ namespace O365Comm.Connectors
             {
                 try
                 {
-                    Authorization auth = AuthorizationsManager.GetAuthorization(site.Uri);
+                    REST.Authorization auth = AuthorizationsManager.GetAuthorization(site.Uri);
 
                     Uri api = General.AppendUriPath(site.Uri, "_api/web/CurrentUser");
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Win32;
 using O365Comm.Utilities;
-using Mindjet;
 
 namespace O365Comm.Connectors
 {

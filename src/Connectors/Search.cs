@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Mindjet.IO;
 using Newtonsoft.Json.Linq;
 using O365Comm.REST;
 using O365Comm.Utilities;

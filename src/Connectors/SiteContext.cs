@@ -1,9 +1,5 @@
 using System;
-using Mindjet.MindManager.Client.Sharepoint;
-using Mindjet.MindManager.PluginFramework;
-using Mindjet.MindManager.SynchronizingContent;
 using O365Comm.Columns;
-using O365Comm.Forms;
 
 namespace O365Comm.Connectors
 {

@@ -333,7 +333,7 @@ namespace O365Comm.Connectors
 
             try
             {
-                Authorization auth = AuthorizationsManager.GetAuthorization(Uri);
+                REST.Authorization auth = AuthorizationsManager.GetAuthorization(Uri);
 
                 _xmlNode = IO.Get(auth, new Uri(RestID));
 

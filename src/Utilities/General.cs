@@ -888,7 +888,7 @@ namespace O365Comm.Utilities
 
         #region .. URI Keys
 
-        internal static string CreateUriKey(Uri uri)
+        internal static string CreateUriKey(this Uri uri)
         {
             var uriPort = !string.IsNullOrEmpty(uri.Port.ToString()) ? $":{uri.Port}" : "";
             var uriKey = uri.Host.ToLowerInvariant() + uriPort + uri.AbsolutePath;
@@ -902,7 +902,7 @@ namespace O365Comm.Utilities
             return uriKey;
         }
 
-        internal static bool EqualsUriKey(Uri uri1, Uri uri2)
+        internal static bool EqualsUriKey(this Uri uri1, Uri uri2)
         {
             return
                 (uri1 != null && uri2 != null) &&
