@@ -1,0 +1,156 @@
+using O365Comm.Columns;
+using O365Comm.Connectors;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace O365Comm.Data {
+	/// <summary>
+	/// The editable data of a list item: its display name and description, read from the item
+	/// when built, changed by the caller and written back to the item by WriteAsync.
+	/// Subclasses add their own columns to RequiredColumnNames and buildDataColumns.
+	/// </summary>
+	public class BaseData {
+		/// <summary>
+		/// The name of a file or folder without its extension (the column that renames it).
+		/// </summary>
+		public const string cBaseName = "BaseName";
+		/// <summary>
+		/// Where a generic item keeps its description: "Body", as in the Task, Announcement and
+		/// Discussion content types, whose data classes (TaskData, AnnouncementData,
+		/// DiscussionData) do not read any other column. The list's own DescriptionColumnName is
+		/// used instead when its schema has that column.
+		/// </summary>
+		public const string cDescription = "Body";
+
+		protected Item mSPItem;
+
+		protected BaseData() { }
+
+		public BaseData(Item spItem) {
+			mSPItem = spItem;
+			build();
+		}
+
+		/// <summary>
+		/// The columns a generic item needs: Title and the description. Each call builds a new
+		/// list, which subclasses extend or trim.
+		/// </summary>
+		public virtual List<string> RequiredColumnNames {
+			get {
+				return new List<string> { "Title", cDescription };
+			}
+		}
+
+		/// <summary>
+		/// The item's display name; a FolderData writes a new one back as the folder's name.
+		/// </summary>
+		public string DisplayName { get; set; }
+
+		public string Description { get; set; }
+
+		/// <summary>
+		/// The description as the server holds it: the raw value of the description column.
+		/// </summary>
+		public virtual string RawDescription => rawValue(descriptionColumnName());
+
+		public bool DescriptionModified => Description != RawDescription;
+
+		/// <summary>
+		/// Writes the changed values back to the item (Item.WriteAsync). Nothing is sent when
+		/// nothing changed, or when there is no item: the result is then null. On success the
+		/// data follows the re-read item that the write returns.
+		/// </summary>
+		public async Task<Item> WriteAsync(CancellationToken cancellationToken) {
+			cancellationToken.ThrowIfCancellationRequested();
+			if(mSPItem == null) { return null; }
+
+			SortedList<BaseColumn, object> data = buildDataColumns();
+			if(data == null || data.Count == 0) { return null; }
+
+			Item item = await mSPItem.WriteAsync(data, cancellationToken).ConfigureAwait(false);
+			if(item != null) {
+				mSPItem = item;
+				build();
+			}
+			return item;
+		}
+
+		/// <summary>
+		/// Reads the values from the item; without an item there is nothing to read.
+		/// </summary>
+		protected virtual void build() {
+			if(mSPItem == null) { return; }
+			Description = RawDescription;
+			DisplayName = mSPItem.ToString();
+		}
+
+		/// <summary>
+		/// The changed values keyed by the item's schema columns: the description, when it was
+		/// modified and the list has the column.
+		/// </summary>
+		protected virtual SortedList<BaseColumn, object> buildDataColumns() {
+			SortedList<BaseColumn, object> data = new SortedList<BaseColumn, object>();
+
+			if(mSPItem != null && DescriptionModified) {
+				BaseColumn column = findColumn(descriptionColumnName());
+				if(column != null) {
+					data[column] = Description;
+				}
+			}
+			return data;
+		}
+
+		/// <summary>
+		/// Removes the description's entry, whatever column keys it: the one named cDescription
+		/// or the list's DescriptionColumnName.
+		/// </summary>
+		protected void removeDescription(SortedList<BaseColumn, object> data) {
+			removeColumns(data, cDescription, mSPItem?.ContainingList?.DescriptionColumnName);
+		}
+
+		/// <summary>
+		/// Removes the entries whose column has one of the names.
+		/// </summary>
+		private protected static void removeColumns(SortedList<BaseColumn, object> data, params string[] names) {
+			if(data == null) { return; }
+			List<BaseColumn> keys = data.Keys.Where(k => k != null && names.Contains(k.Name)).ToList();
+			foreach(BaseColumn key in keys) {
+				data.Remove(key);
+			}
+		}
+
+		/// <summary>
+		/// The item's schema column of that name (the list may also know it by another name).
+		/// </summary>
+		private protected BaseColumn findColumn(string columnName) {
+			if(mSPItem == null || string.IsNullOrEmpty(columnName)) { return null; }
+			if(mSPItem.Schema != null && mSPItem.Schema.TryGetValue(columnName, out BaseColumn column)) {
+				return column;
+			}
+			return mSPItem.ContainingList?.FindSchemaColumn(columnName, true);
+		}
+
+		/// <summary>
+		/// The raw value of the column (through its entity name when the schema has it); empty
+		/// when there is no item or no value.
+		/// </summary>
+		private protected string rawValue(string columnName) {
+			if(mSPItem == null) { return string.Empty; }
+			BaseColumn column = findColumn(columnName);
+			return column != null ? mSPItem.GetAttributeValue(column, true) : mSPItem.GetAttributeValue(columnName, true);
+		}
+
+		/// <summary>
+		/// The column that holds the description: the list's DescriptionColumnName, else
+		/// cDescription; of the two, the first that the list's schema has.
+		/// </summary>
+		private string descriptionColumnName() {
+			string listColumnName = mSPItem?.ContainingList?.DescriptionColumnName;
+			if(string.IsNullOrEmpty(listColumnName)) { return cDescription; }
+			if(findColumn(listColumnName) == null && findColumn(cDescription) != null) { return cDescription; }
+			return listColumnName;
+		}
+	}
+}

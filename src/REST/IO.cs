@@ -1,0 +1,837 @@
+namespace O365Comm.REST {
+  using System;
+  using System.Collections.Concurrent;
+  using System.Collections.Generic;
+  using System.IO;
+  using System.Net;
+  using System.Net.Http;
+  using System.Text;
+  using System.Threading;
+  using System.Threading.Tasks;
+  using System.Xml;
+  using Newtonsoft.Json;
+  using Newtonsoft.Json.Linq;
+  using O365Comm.Utilities;
+  using HttpRequestResultException = Elnerex.IO.Utilities.HttpRequestResultException;
+
+  /// <summary>
+  /// The requests of the SharePoint REST API (OData v3): Atom XML replies, verbose JSON bodies,
+  /// the form digest that authorizes a POST, and the OData error document of a failed request.
+  /// Every request goes through an IOHttpClient, whose handler authorizes it.
+  /// </summary>
+  public static class IO {
+    #region Constants
+
+    private const String cAtomNamespace = "http://www.w3.org/2005/Atom";
+    private const String cDataServicesNamespace = "http://schemas.microsoft.com/ado/2007/08/dataservices";
+    private const String cMetadataNamespace = "http://schemas.microsoft.com/ado/2007/08/dataservices/metadata";
+    private const String cGeoRssNamespace = "http://www.georss.org/georss";
+    private const String cGmlNamespace = "http://www.opengis.net/gml";
+
+    private const String cAtomXml = "application/atom+xml";
+    private const String cJsonVerbose = "application/json;odata=verbose";
+    private const String cOctetStream = "application/octet-stream";
+
+    private const String cRequestDigestHeader = "X-RequestDigest";
+    private const String cIfMatchHeader = "IF-MATCH";
+    private const String cHttpMethodHeader = "X-HTTP-Method";
+
+    private const String cContextInfoPath = "_api/contextinfo";
+    private const String cApiSegment = "/_api/";
+
+    /// <summary>
+    /// The m:code of the OData error a server sends for a form digest it does not know or that
+    /// has expired ("The security validation for this page is invalid").
+    /// </summary>
+    private const String cInvalidDigestCode = "-2130575252";
+
+    #endregion Constants
+
+    #region Fields
+
+    /// <summary>
+    /// Form digests per site, keyed by the site's CreateUriKey.
+    /// </summary>
+    private static readonly ConcurrentDictionary<String, FormDigestValue> sFormDigests = new ConcurrentDictionary<String, FormDigestValue>();
+
+    /// <summary>
+    /// One gate per site, so concurrent POSTs to one site fetch its digest once.
+    /// </summary>
+    private static readonly ConcurrentDictionary<String, SemaphoreSlim> sFormDigestLocks = new ConcurrentDictionary<String, SemaphoreSlim>();
+
+    /// <summary>
+    /// The plain client for requests that carry no authorization (the site probe, the token
+    /// endpoint). HttpClient is safe for concurrent requests, so one instance serves them all.
+    /// </summary>
+    private static readonly Lazy<HttpClient> sNonAuthorizedHttpClient = new Lazy<HttpClient>(() => new HttpClient(), LazyThreadSafetyMode.ExecutionAndPublication);
+
+    #endregion Fields
+
+    #region Methods - XML
+
+    /// <summary>
+    /// The first node the xpath selects, with the prefixes atom, d, m, georss and gml known.
+    /// </summary>
+    /// <returns>The node, or null when node is null or nothing matches.</returns>
+    public static XmlNode SelectSingleNode(XmlNode node, String xpath) {
+      if (node == null || String.IsNullOrEmpty(xpath)) {
+        return null;
+      }
+
+      return node.SelectSingleNode(xpath, CreateNamespaceManager(node));
+    }
+
+    /// <summary>
+    /// Parses xml (for example a field's SchemaXml) and selects the first node the xpath gives.
+    /// </summary>
+    /// <returns>The node, or null when xml is null, empty or not well-formed, or nothing matches.</returns>
+    public static XmlNode SelectSingleNode(String xml, String xpath) {
+      var document = ParseXml(xml);
+      return document != null ? SelectSingleNode(document, xpath) : null;
+    }
+
+    /// <summary>
+    /// The nodes the xpath selects, with the prefixes atom, d, m, georss and gml known.
+    /// </summary>
+    /// <returns>The node list, or null when node is null.</returns>
+    public static XmlNodeList SelectNodes(XmlNode node, String xpath) {
+      if (node == null || String.IsNullOrEmpty(xpath)) {
+        return null;
+      }
+
+      return node.SelectNodes(xpath, CreateNamespaceManager(node));
+    }
+
+    /// <summary>
+    /// The message of an OData error document (m:error/m:message).
+    /// </summary>
+    /// <returns>The message (the code when the message is empty), or null when node is not an OData error.</returns>
+    public static String GetErrorInfo(XmlNode node) {
+      var error = GetErrorElement(node);
+
+      if (error == null) {
+        return null;
+      }
+
+      var message = SelectSingleNode(error, "m:message")?.InnerText;
+
+      if (String.IsNullOrEmpty(message)) {
+        // Callers tell an error from a success by a non-empty result, so an error without a
+        // message still gives some text.
+        message = SelectSingleNode(error, "m:code")?.InnerText;
+      }
+
+      return String.IsNullOrEmpty(message) ? "Unknown SharePoint error." : message;
+    }
+
+    /// <summary>
+    /// Throws the SPException an OData error document describes; does nothing for any other
+    /// document.
+    /// </summary>
+    /// <param name="doc">A reply document.</param>
+    /// <param name="api">The request's uri, kept in the exception.</param>
+    public static void ThrowIfError(XmlNode doc, Uri api) {
+      var error = GetErrorElement(doc);
+
+      if (error != null) {
+        var code = SelectSingleNode(error, "m:code")?.InnerText ?? String.Empty;
+        throw new SPException(GetErrorInfo(error), code.Trim(), api);
+      }
+    }
+
+    private static XmlNamespaceManager CreateNamespaceManager(XmlNode node) {
+      var document = node as XmlDocument ?? node.OwnerDocument;
+      var namespaceManager = new XmlNamespaceManager(document != null ? document.NameTable : new NameTable());
+
+      namespaceManager.AddNamespace("atom", cAtomNamespace);
+      namespaceManager.AddNamespace("d", cDataServicesNamespace);
+      namespaceManager.AddNamespace("m", cMetadataNamespace);
+      namespaceManager.AddNamespace("georss", cGeoRssNamespace);
+      namespaceManager.AddNamespace("gml", cGmlNamespace);
+
+      return namespaceManager;
+    }
+
+    /// <summary>
+    /// The m:error element of an error document (or the element itself), else null.
+    /// </summary>
+    private static XmlElement GetErrorElement(XmlNode node) {
+      var element = node is XmlDocument ? ((XmlDocument)node).DocumentElement : node as XmlElement;
+
+      if (element != null && element.LocalName == "error" && element.NamespaceURI == cMetadataNamespace) {
+        return element;
+      }
+
+      return null;
+    }
+
+    private static XmlDocument ParseXml(String xml) {
+      if (String.IsNullOrEmpty(xml)) {
+        return null;
+      }
+
+      using (var reader = new StringReader(xml)) {
+        return LoadXml(XmlReader.Create(reader, CreateReaderSettings()));
+      }
+    }
+
+    private static XmlDocument ParseXml(byte[] body) {
+      if (body == null || body.Length == 0) {
+        return null;
+      }
+
+      // The reader takes the encoding from the byte order mark or the XML declaration.
+      using (var stream = new MemoryStream(body, false)) {
+        return LoadXml(XmlReader.Create(stream, CreateReaderSettings()));
+      }
+    }
+
+    /// <summary>
+    /// No DTD is processed and nothing is resolved: a reply can't make the client fetch anything.
+    /// </summary>
+    private static XmlReaderSettings CreateReaderSettings() {
+      return new XmlReaderSettings() {
+        DtdProcessing = DtdProcessing.Ignore,
+        XmlResolver = null
+      };
+    }
+
+    /// <returns>The document, or null when the text is not well-formed XML.</returns>
+    private static XmlDocument LoadXml(XmlReader reader) {
+      using (reader) {
+        try {
+          var document = new XmlDocument() { XmlResolver = null };
+          document.Load(reader);
+          return document;
+        } catch (XmlException) {
+          return null;
+        }
+      }
+    }
+
+    #endregion Methods - XML
+
+    #region Methods - Requests
+
+    /// <summary>
+    /// The shared client without authorization.
+    /// </summary>
+    public static HttpClient GetNonAuthorizedHttpClient() {
+      return sNonAuthorizedHttpClient.Value;
+    }
+
+    /// <summary>
+    /// Blocking GetAsync. It runs on the thread pool, so a caller on a UI thread does not
+    /// deadlock, and it throws the task's own exception rather than an AggregateException.
+    /// </summary>
+    public static XmlDocument Get(Authorization authorization, Uri api) {
+      return Task.Run(() => GetAsync(authorization, api, CancellationToken.None)).GetAwaiter().GetResult();
+    }
+
+    /// <summary>
+    /// GET an entity or a collection as Atom XML.
+    /// </summary>
+    /// <returns>The reply document (an empty document for an empty reply).</returns>
+    /// <exception cref="SPException">The server answered with an OData error.</exception>
+    /// <exception cref="HttpRequestResultException">The server answered with another error or
+    /// with a body that is not XML, or the request could not be made.</exception>
+    /// <exception cref="TimeoutException">The request timed out.</exception>
+    public static async Task<XmlDocument> GetAsync(Authorization authorization, Uri api, CancellationToken cancellationToken) {
+      Reply reply;
+
+      try {
+        reply = await SendAsync(authorization, () => CreateRequest(HttpMethod.Get, api, cAtomXml), cancellationToken).ConfigureAwait(false);
+      } catch (Exception e) when (IsRequestFailure(e)) {
+        Logger.LogException(api, e);
+        throw new HttpRequestResultException($"The request to {api} could not be made: {e.Message}", null, e);
+      }
+
+      var document = reply.Xml;
+
+      if (!reply.IsSuccessStatusCode) {
+        ThrowIfError(document, api);
+        throw reply.CreateException(api);
+      }
+
+      if (document == null) {
+        if (reply.Body.Length > 0) {
+          // A sign-in page answered with 200 is the usual cause.
+          throw new HttpRequestResultException($"The reply from {api} is not XML ({reply.MediaType}).", reply.StatusCode);
+        }
+
+        document = new XmlDocument();
+      }
+
+      return document;
+    }
+
+    /// <summary>
+    /// POST to a REST endpoint, authorized with the site's form digest. With a body it is sent
+    /// as verbose JSON; with ifMatch and a body the request is an update (MERGE); with ifMatch
+    /// and no body only the IF-MATCH header is added (checkout, checkin and undo).
+    /// </summary>
+    /// <returns>
+    /// The entry the server returned, an empty document for a success without a body, the
+    /// OData error document for an OData error, or null when the request could not be made.
+    /// </returns>
+    /// <exception cref="HttpRequestResultException">The server answered with an error that is
+    /// not an OData error document.</exception>
+    public static async Task<XmlDocument> PostAsync(Authorization authorization, Uri siteUri, Uri api, String body, String ifMatch, CancellationToken cancellationToken) {
+      var hasBody = !String.IsNullOrEmpty(body);
+
+      return await PostForDocumentAsync(authorization, siteUri, api, () => {
+        var request = CreateRequest(HttpMethod.Post, api, cAtomXml);
+        request.Content = hasBody ? CreateJsonContent(body) : CreateEmptyContent();
+
+        if (!String.IsNullOrEmpty(ifMatch)) {
+          request.Headers.TryAddWithoutValidation(cIfMatchHeader, ifMatch);
+
+          if (hasBody) {
+            request.Headers.TryAddWithoutValidation(cHttpMethodHeader, "MERGE");
+          }
+        }
+
+        return request;
+      }, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// POST a verbose JSON request that is answered in verbose JSON (search).
+    /// </summary>
+    /// <returns>
+    /// "StatusCode": the reply's HttpStatusCode name ("OK", ...); "json": the reply as a JObject,
+    /// or null when it is not a JSON object.
+    /// </returns>
+    /// <exception cref="HttpRequestResultException">The request could not be made.</exception>
+    public static async Task<Dictionary<String, Object>> PostJsonAsync(Authorization authorization, Uri siteUri, Uri api, String body, String ifMatch, CancellationToken cancellationToken) {
+      Reply reply;
+
+      try {
+        reply = await SendWithDigestAsync(authorization, siteUri, api, () => {
+          var request = CreateRequest(HttpMethod.Post, api, cJsonVerbose);
+          request.Content = !String.IsNullOrEmpty(body) ? CreateJsonContent(body) : CreateEmptyContent();
+
+          if (!String.IsNullOrEmpty(ifMatch)) {
+            request.Headers.TryAddWithoutValidation(cIfMatchHeader, ifMatch);
+          }
+
+          return request;
+        }, cancellationToken).ConfigureAwait(false);
+      } catch (Exception e) when (IsRequestFailure(e)) {
+        Logger.LogException(api, e);
+        throw new HttpRequestResultException($"The request to {api} could not be made: {e.Message}", null, e);
+      }
+
+      if (!reply.IsSuccessStatusCode) {
+        Logger.LogError(api, reply.Describe());
+      }
+
+      return new Dictionary<String, Object>() {
+        { "StatusCode", reply.StatusCode.ToString() },
+        { "json", reply.Json }
+      };
+    }
+
+    /// <summary>
+    /// POST new binary content (a file's Files/Add).
+    /// </summary>
+    /// <returns>As PostAsync: the new entry, the OData error document, or null.</returns>
+    public static Task<XmlDocument> CreateAsync(Authorization authorization, Uri siteUri, Uri api, Stream content, String ifMatch, CancellationToken cancellationToken) {
+      var body = new ReplayableStream(content);
+
+      return PostForDocumentAsync(authorization, siteUri, api, () => {
+        if (!body.CanReplay) {
+          return null;
+        }
+
+        var request = CreateRequest(HttpMethod.Post, api, cAtomXml);
+        request.Content = body.CreateContent();
+
+        if (!String.IsNullOrEmpty(ifMatch)) {
+          request.Headers.TryAddWithoutValidation(cIfMatchHeader, ifMatch);
+        }
+
+        return request;
+      }, cancellationToken);
+    }
+
+    /// <summary>
+    /// POST a new entity as verbose JSON (a folder in _api/web/folders).
+    /// </summary>
+    /// <returns>As PostAsync: the new entry, the OData error document, or null.</returns>
+    public static Task<XmlDocument> CreateAsync(Authorization authorization, Uri siteUri, Uri api, String body, String ifMatch, CancellationToken cancellationToken) {
+      return PostForDocumentAsync(authorization, siteUri, api, () => {
+        var request = CreateRequest(HttpMethod.Post, api, cAtomXml);
+        request.Content = !String.IsNullOrEmpty(body) ? CreateJsonContent(body) : CreateEmptyContent();
+
+        if (!String.IsNullOrEmpty(ifMatch)) {
+          request.Headers.TryAddWithoutValidation(cIfMatchHeader, ifMatch);
+        }
+
+        return request;
+      }, cancellationToken);
+    }
+
+    /// <summary>
+    /// Replace a file's content: POST with X-HTTP-Method PUT.
+    /// </summary>
+    /// <returns>True when the server accepted it; false for an HTTP error or when the request
+    /// could not be made (both logged).</returns>
+    public static async Task<Boolean> UploadAsync(Authorization authorization, Uri siteUri, Uri api, Stream content, String ifMatch, CancellationToken cancellationToken) {
+      var body = new ReplayableStream(content);
+
+      return await PostForSuccessAsync(authorization, siteUri, api, () => {
+        if (!body.CanReplay) {
+          return null;
+        }
+
+        var request = CreateRequest(HttpMethod.Post, api, cAtomXml);
+        request.Content = body.CreateContent();
+        request.Headers.TryAddWithoutValidation(cHttpMethodHeader, "PUT");
+
+        if (!String.IsNullOrEmpty(ifMatch)) {
+          request.Headers.TryAddWithoutValidation(cIfMatchHeader, ifMatch);
+        }
+
+        return request;
+      }, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Delete an entity: POST with X-HTTP-Method DELETE.
+    /// </summary>
+    /// <returns>True when the server deleted it; false for an HTTP error (404 included) or when
+    /// the request could not be made (both logged).</returns>
+    public static async Task<Boolean> DeleteAsync(Authorization authorization, Uri siteUri, Uri api, String body, String ifMatch, CancellationToken cancellationToken) {
+      return await PostForSuccessAsync(authorization, siteUri, api, () => {
+        var request = CreateRequest(HttpMethod.Post, api, cAtomXml);
+        request.Content = !String.IsNullOrEmpty(body) ? CreateJsonContent(body) : CreateEmptyContent();
+        request.Headers.TryAddWithoutValidation(cHttpMethodHeader, "DELETE");
+
+        if (!String.IsNullOrEmpty(ifMatch)) {
+          request.Headers.TryAddWithoutValidation(cIfMatchHeader, ifMatch);
+        }
+
+        return request;
+      }, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// GET a file's bytes (file/$value, or the file's own url).
+    /// </summary>
+    /// <returns>A MemoryStream at position 0, or null when the server answered with an error or
+    /// the request could not be made (both logged).</returns>
+    /// <exception cref="TimeoutException">The request timed out.</exception>
+    public static async Task<Stream> DownloadAsync(Authorization authorization, Uri api, String ifMatch, CancellationToken cancellationToken) {
+      Reply reply;
+
+      try {
+        reply = await SendAsync(authorization, () => {
+          var request = CreateRequest(HttpMethod.Get, api, cAtomXml);
+
+          if (!String.IsNullOrEmpty(ifMatch)) {
+            request.Headers.TryAddWithoutValidation(cIfMatchHeader, ifMatch);
+          }
+
+          return request;
+        }, cancellationToken).ConfigureAwait(false);
+      } catch (Exception e) when (IsRequestFailure(e)) {
+        Logger.LogException(api, e);
+        return null;
+      }
+
+      if (!reply.IsSuccessStatusCode) {
+        Logger.LogError(api, reply.Describe());
+        return null;
+      }
+
+      return new MemoryStream(reply.Body, 0, reply.Body.Length, false, true);
+    }
+
+    private static async Task<XmlDocument> PostForDocumentAsync(Authorization authorization, Uri siteUri, Uri api, Func<HttpRequestMessage> createRequest, CancellationToken cancellationToken) {
+      Reply reply;
+
+      try {
+        reply = await SendWithDigestAsync(authorization, siteUri, api, createRequest, cancellationToken).ConfigureAwait(false);
+      } catch (Exception e) when (IsRequestFailure(e)) {
+        Logger.LogException(api, e);
+        return null;
+      }
+
+      var document = reply.Xml;
+
+      if (reply.IsSuccessStatusCode) {
+        // 204 No Content, or a success whose body is not XML: nothing to read from it.
+        return document ?? new XmlDocument();
+      }
+
+      if (GetErrorElement(document) != null) {
+        return document;
+      }
+
+      throw reply.CreateException(api);
+    }
+
+    private static async Task<Boolean> PostForSuccessAsync(Authorization authorization, Uri siteUri, Uri api, Func<HttpRequestMessage> createRequest, CancellationToken cancellationToken) {
+      Reply reply;
+
+      try {
+        reply = await SendWithDigestAsync(authorization, siteUri, api, createRequest, cancellationToken).ConfigureAwait(false);
+      } catch (Exception e) when (IsRequestFailure(e)) {
+        Logger.LogException(api, e);
+        return false;
+      }
+
+      if (!reply.IsSuccessStatusCode) {
+        Logger.LogError(api, reply.Describe());
+      }
+
+      return reply.IsSuccessStatusCode;
+    }
+
+    /// <summary>
+    /// Sends a POST with the site's form digest. When the server refuses the digest (it expired
+    /// early, or the server forgot it), the digest is fetched anew and the request sent once more,
+    /// if its content can be sent again.
+    /// </summary>
+    private static async Task<Reply> SendWithDigestAsync(Authorization authorization, Uri siteUri, Uri api, Func<HttpRequestMessage> createRequest, CancellationToken cancellationToken) {
+      var digestSiteUri = siteUri ?? GetSiteUri(api);
+      var digest = await GetFormDigestAsync(authorization, digestSiteUri, null, cancellationToken).ConfigureAwait(false);
+
+      Func<HttpRequestMessage> createDigestRequest = () => {
+        var request = createRequest();
+
+        if (request != null && digest != null) {
+          request.Headers.TryAddWithoutValidation(cRequestDigestHeader, digest.Original);
+        }
+
+        return request;
+      };
+
+      var reply = await SendAsync(authorization, createDigestRequest, cancellationToken).ConfigureAwait(false);
+
+      if (reply.StatusCode == HttpStatusCode.Forbidden && reply.IsInvalidDigestError()) {
+        var renewed = await GetFormDigestAsync(authorization, digestSiteUri, digest, cancellationToken).ConfigureAwait(false);
+
+        if (renewed != null) {
+          digest = renewed;
+          reply = await SendAsync(authorization, createDigestRequest, cancellationToken).ConfigureAwait(false) ?? reply;
+        }
+      }
+
+      return reply;
+    }
+
+    /// <summary>
+    /// Sends one request through a new IOHttpClient, whose handler authorizes it, and reads the
+    /// whole reply. createRequest may give null (content that can't be sent again): the result
+    /// is then null.
+    /// </summary>
+    /// <exception cref="TimeoutException">The request timed out (not cancelled by the caller).</exception>
+    private static async Task<Reply> SendAsync(Authorization authorization, Func<HttpRequestMessage> createRequest, CancellationToken cancellationToken) {
+      using (var request = createRequest()) {
+        if (request == null) {
+          return null;
+        }
+
+        using (var client = new IOHttpClient(authorization ?? new Authorization())) {
+          try {
+            using (var response = await client.SendAsync(request, HttpCompletionOption.ResponseContentRead, cancellationToken).ConfigureAwait(false)) {
+              var body = response.Content != null ? await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false) : null;
+              return new Reply(response, body);
+            }
+          } catch (OperationCanceledException e) when (!cancellationToken.IsCancellationRequested) {
+            // HttpClient reports its own timeout as a cancellation.
+            throw new TimeoutException($"The request to {request.RequestUri} timed out.", e);
+          }
+        }
+      }
+    }
+
+    private static HttpRequestMessage CreateRequest(HttpMethod method, Uri api, String accept) {
+      var request = new HttpRequestMessage(method, api);
+      request.Headers.TryAddWithoutValidation("Accept", accept);
+      return request;
+    }
+
+    private static HttpContent CreateJsonContent(String body) {
+      var content = new ByteArrayContent(Encoding.UTF8.GetBytes(body));
+      content.Headers.TryAddWithoutValidation("Content-Type", cJsonVerbose);
+      return content;
+    }
+
+    /// <summary>
+    /// An empty body still sends Content-Length: 0, which some servers require on a POST.
+    /// </summary>
+    private static HttpContent CreateEmptyContent() {
+      return new ByteArrayContent(new byte[0]);
+    }
+
+    /// <summary>
+    /// Failures that mean the request could not be made or completed: everything except the
+    /// caller's cancellation and a timeout, which propagate.
+    /// </summary>
+    private static Boolean IsRequestFailure(Exception e) {
+      return !(e is OperationCanceledException) && !(e is TimeoutException);
+    }
+
+    /// <summary>
+    /// The site part of a REST uri: everything before "/_api/".
+    /// </summary>
+    private static Uri GetSiteUri(Uri api) {
+      var text = api.GetLeftPart(UriPartial.Path);
+      var index = text.IndexOf(cApiSegment, StringComparison.OrdinalIgnoreCase);
+      return new Uri(index >= 0 ? text.Substring(0, index + 1) : text);
+    }
+
+    #endregion Methods - Requests
+
+    #region Methods - Form digest
+
+    /// <summary>
+    /// The site's form digest: the cached one while it has not expired, else a new one from
+    /// POST site/_api/contextinfo.
+    /// </summary>
+    /// <returns>The digest, or null when none could be got (logged); the POST then goes without
+    /// one and the server's refusal comes back to the caller.</returns>
+    /// <param name="refused">A digest the server refused, or null: it is not handed out again.</param>
+    private static async Task<FormDigestValue> GetFormDigestAsync(Authorization authorization, Uri siteUri, FormDigestValue refused, CancellationToken cancellationToken) {
+      var key = siteUri.CreateUriKey();
+      FormDigestValue digest;
+
+      if (IsUsable(sFormDigests.TryGetValue(key, out digest) ? digest : null, refused)) {
+        return digest;
+      }
+
+      var gate = sFormDigestLocks.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
+      await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+
+      try {
+        // Another request may have got a new one while this one waited.
+        if (IsUsable(sFormDigests.TryGetValue(key, out digest) ? digest : null, refused)) {
+          return digest;
+        }
+
+        digest = await RequestFormDigestAsync(authorization, siteUri, cancellationToken).ConfigureAwait(false);
+
+        if (digest != null) {
+          sFormDigests[key] = digest;
+        } else {
+          sFormDigests.TryRemove(key, out _);
+        }
+
+        return digest;
+      } finally {
+        gate.Release();
+      }
+    }
+
+    private static Boolean IsUsable(FormDigestValue digest, FormDigestValue refused) {
+      return digest != null && !digest.HasExpired && !Object.ReferenceEquals(digest, refused);
+    }
+
+    private static async Task<FormDigestValue> RequestFormDigestAsync(Authorization authorization, Uri siteUri, CancellationToken cancellationToken) {
+      var api = General.AppendUriPath(siteUri, cContextInfoPath);
+
+      try {
+        var reply = await SendAsync(authorization, () => {
+          var request = CreateRequest(HttpMethod.Post, api, cAtomXml);
+          request.Content = CreateEmptyContent();
+          return request;
+        }, cancellationToken).ConfigureAwait(false);
+
+        if (!reply.IsSuccessStatusCode) {
+          Logger.LogError(api, "No form digest: " + reply.Describe());
+          return null;
+        }
+
+        var value = SelectSingleNode(reply.Xml, "//d:FormDigestValue")?.InnerText;
+        var seconds = SelectSingleNode(reply.Xml, "//d:FormDigestTimeoutSeconds")?.InnerText;
+
+        if (String.IsNullOrEmpty(value)) {
+          Logger.LogError(api, "No form digest in the reply.");
+          return null;
+        }
+
+        return new FormDigestValue(value, seconds);
+      } catch (Exception e) when (!(e is OperationCanceledException)) {
+        // A timeout is reported here too: the POST itself will then fail or time out.
+        Logger.LogException(api, e);
+        return null;
+      }
+    }
+
+    #endregion Methods - Form digest
+
+    #region Types
+
+    /// <summary>
+    /// A reply read to its end, so it outlives the client that got it.
+    /// </summary>
+    private sealed class Reply {
+      private XmlDocument m_xml;
+      private Boolean m_xmlParsed;
+      private JObject m_json;
+      private Boolean m_jsonParsed;
+
+      internal Reply(HttpResponseMessage response, byte[] body) {
+        StatusCode = response.StatusCode;
+        IsSuccessStatusCode = response.IsSuccessStatusCode;
+        ReasonPhrase = response.ReasonPhrase ?? String.Empty;
+        MediaType = response.Content?.Headers?.ContentType?.MediaType ?? String.Empty;
+        Body = body ?? new byte[0];
+      }
+
+      internal HttpStatusCode StatusCode { get; }
+
+      internal Boolean IsSuccessStatusCode { get; }
+
+      internal String ReasonPhrase { get; }
+
+      internal String MediaType { get; }
+
+      internal byte[] Body { get; }
+
+      /// <summary>
+      /// The body as XML, or null when it is empty or not XML.
+      /// </summary>
+      internal XmlDocument Xml {
+        get {
+          if (!m_xmlParsed) {
+            m_xml = ParseXml(Body);
+            m_xmlParsed = true;
+          }
+
+          return m_xml;
+        }
+      }
+
+      /// <summary>
+      /// The body as a JSON object, or null when it is not one. Dates stay strings, as sent.
+      /// </summary>
+      internal JObject Json {
+        get {
+          if (!m_jsonParsed) {
+            m_json = ParseJson(Body);
+            m_jsonParsed = true;
+          }
+
+          return m_json;
+        }
+      }
+
+      private static JObject ParseJson(byte[] body) {
+        if (body.Length == 0) {
+          return null;
+        }
+
+        try {
+          using (var reader = new JsonTextReader(new StreamReader(new MemoryStream(body, false), Encoding.UTF8, true))) {
+            reader.DateParseHandling = DateParseHandling.None;
+            return JToken.ReadFrom(reader) as JObject;
+          }
+        } catch (JsonException) {
+          return null;
+        }
+      }
+
+      /// <summary>
+      /// The code of the OData error in the body (Atom or verbose JSON), else null.
+      /// </summary>
+      internal String ErrorCode {
+        get {
+          var error = GetErrorElement(Xml);
+
+          if (error != null) {
+            return SelectSingleNode(error, "m:code")?.InnerText;
+          }
+
+          return ReadJsonError()?["code"]?.ToString();
+        }
+      }
+
+      /// <summary>
+      /// Status and, when the body is an OData error (Atom or verbose JSON), its message: for
+      /// the log.
+      /// </summary>
+      internal String Describe() {
+        var text = $"HTTP {(int)StatusCode} {ReasonPhrase}";
+        var error = GetErrorInfo(Xml) ?? ReadJsonError()?["message"]?["value"]?.ToString();
+        return !String.IsNullOrEmpty(error) ? text + ": " + error : text;
+      }
+
+      /// <summary>
+      /// Whether the server refused the request's form digest.
+      /// </summary>
+      internal Boolean IsInvalidDigestError() {
+        var code = ErrorCode;
+        return code != null && code.Trim().StartsWith(cInvalidDigestCode + ",", StringComparison.Ordinal);
+      }
+
+      /// <summary>
+      /// The "error" object of a verbose JSON error body, else null.
+      /// </summary>
+      private JObject ReadJsonError() {
+        return MediaType.IndexOf("json", StringComparison.OrdinalIgnoreCase) >= 0 ? Json?["error"] as JObject : null;
+      }
+
+      internal HttpRequestResultException CreateException(Uri api) {
+        return new HttpRequestResultException($"The request to {api} failed: {Describe()}", StatusCode);
+      }
+    }
+
+    /// <summary>
+    /// A caller's stream as request content that can be sent more than once (from the position
+    /// it had at the start) and that is left open: the caller owns it.
+    /// </summary>
+    private sealed class ReplayableStream {
+      private readonly Stream m_stream;
+      private readonly long m_start;
+      private Boolean m_sent;
+
+      internal ReplayableStream(Stream stream) {
+        m_stream = stream ?? Stream.Null;
+        m_start = m_stream.CanSeek ? m_stream.Position : 0;
+      }
+
+      internal Boolean CanReplay => !m_sent || m_stream.CanSeek;
+
+      internal HttpContent CreateContent() {
+        if (m_sent) {
+          m_stream.Position = m_start;
+        }
+
+        m_sent = true;
+        var content = new StreamBodyContent(m_stream, m_stream.CanSeek ? (long?)(m_stream.Length - m_start) : null);
+        content.Headers.TryAddWithoutValidation("Content-Type", cOctetStream);
+        return content;
+      }
+    }
+
+    private sealed class StreamBodyContent : HttpContent {
+      private readonly Stream m_stream;
+      private readonly long? m_length;
+
+      internal StreamBodyContent(Stream stream, long? length) {
+        m_stream = stream;
+        m_length = length;
+      }
+
+      protected override Task SerializeToStreamAsync(Stream stream, TransportContext context) {
+        return m_stream.CopyToAsync(stream);
+      }
+
+      protected override Boolean TryComputeLength(out long length) {
+        length = m_length ?? 0;
+        return m_length.HasValue;
+      }
+
+      protected override void Dispose(Boolean disposing) {
+        // The stream is not disposed here: it belongs to the caller.
+        base.Dispose(disposing);
+      }
+    }
+
+    #endregion Types
+  }
+}

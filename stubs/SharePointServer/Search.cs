@@ -1,0 +1,205 @@
+// Stand-in for a SharePoint server, used to run the O365Comm library here: the search service
+// (_api/search/postquery and _api/search/query). It evaluates a small part of KQL (free terms with
+// a trailing *, quoted phrases, OR, property restrictions title/filename/fileextension/path/
+// contenttype/author with ':', '=' and '<>') over the items and files of every list, and pages
+// the rows by StartRow/RowLimit.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
+
+namespace SharePointServer
+{
+    internal sealed class SearchEngine
+    {
+        private sealed class Doc
+        {
+            public string Title, Path, Description, Extension, FileName, ContentType, Author, Body;
+            public int Size;
+            public DateTime Modified;
+        }
+
+        private static readonly HashSet<string> TextExtensions = new HashSet<string> { "txt", "csv", "md", "xml", "json", "htm", "html" };
+        private readonly Model m;
+        private readonly Entities en;
+
+        public SearchEngine(Model model, Entities entities) { m = model; en = entities; }
+
+        private IEnumerable<Doc> Docs()
+        {
+            foreach (var l in m.Lists)
+                foreach (var it in l.Items.Where(i => !i.IsFolder).OrderBy(i => i.Id))
+                {
+                    string title = m.Text(l, it, "Title");
+                    var url = l.Fields.FirstOrDefault(f => f.Type == "URL");
+                    if (title.Length == 0 && url != null && it.Values.TryGetValue(url.Name, out var u)) title = (string)u["Description"];
+                    if (title.Length == 0 && l.IsLibrary) title = m.Text(l, it, "BaseName");
+                    var body = new StringBuilder();
+                    foreach (var f in l.Fields.Where(f => !f.Flag("Hidden") && (f.Type == "Text" || f.Type == "Note" || f.Type == "Choice" || f.Type == "MultiChoice" || f.Type == "URL")))
+                        body.Append(m.Text(l, it, f.Name)).Append(' ');
+                    if (l.IsLibrary && it.Content != null && TextExtensions.Contains(it.Extension.ToLowerInvariant()))
+                        body.Append(Encoding.UTF8.GetString(it.Content));
+                    var note = l.Fields.FirstOrDefault(f => f.Type == "Note" && !f.Flag("Hidden"));
+                    yield return new Doc
+                    {
+                        Title = title,
+                        Path = l.IsLibrary ? en.AbsoluteUrl(it.FileRef) : en.DisplayFormUrl(l, it),
+                        Description = note == null ? null : m.Text(l, it, note.Name),
+                        Extension = l.IsLibrary ? it.Extension : null,
+                        FileName = l.IsLibrary ? it.Leaf : string.Empty,
+                        ContentType = it.ContentType,
+                        Author = m.Principal(it.AuthorId)?.Title ?? string.Empty,
+                        Body = body.ToString(),
+                        Size = it.Content?.Length ?? 0,
+                        Modified = it.Modified
+                    };
+                }
+        }
+
+        private static List<string> Tokens(string q)
+        {
+            return Regex.Matches(q ?? string.Empty, "(?:[^\\s\"]*\"[^\"]*\")+[^\\s\"]*|\\S+").Cast<Match>().Select(x => x.Value).ToList();
+        }
+
+        private static bool WordMatch(string text, string term)
+        {
+            term = term.Trim('"');
+            if (term.Length == 0) return true;
+            bool prefix = term.EndsWith("*");
+            term = term.TrimEnd('*');
+            if (term.Contains(' ')) return text.IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0;
+            foreach (var w in Regex.Split(text ?? string.Empty, "[^\\p{L}\\p{N}]+"))
+            {
+                if (prefix ? w.StartsWith(term, StringComparison.OrdinalIgnoreCase)
+                           : w.Equals(term, StringComparison.OrdinalIgnoreCase) || w.Equals(term + "s", StringComparison.OrdinalIgnoreCase)
+                             || w.Equals(term + "es", StringComparison.OrdinalIgnoreCase))
+                    return true;
+            }
+            return false;
+        }
+
+        private static string Property(Doc d, string name)
+        {
+            switch (name.ToLowerInvariant())
+            {
+                case "title": return d.Title;
+                case "filename": return d.FileName;
+                case "fileextension": case "filetype": return d.Extension ?? string.Empty;
+                case "path": return d.Path;
+                case "contenttype": return d.ContentType;
+                case "author": return d.Author;
+                default: return null;
+            }
+        }
+
+        private static bool TokenMatch(Doc d, string token)
+        {
+            var r = Regex.Match(token, "^(\\w+)(:|<>|=)(.*)$");
+            if (r.Success && Property(d, r.Groups[1].Value) != null)
+            {
+                string value = Property(d, r.Groups[1].Value);
+                string x = r.Groups[3].Value.Trim('"');
+                switch (r.Groups[2].Value)
+                {
+                    case "=": return value.Equals(x, StringComparison.OrdinalIgnoreCase);
+                    case "<>": return !value.Equals(x, StringComparison.OrdinalIgnoreCase);
+                }
+                if (x.StartsWith("*") && x.EndsWith("*") && x.Length > 1)
+                    return value.IndexOf(x.Trim('*'), StringComparison.OrdinalIgnoreCase) >= 0;
+                if (x.EndsWith("*")) return value.StartsWith(x.TrimEnd('*'), StringComparison.OrdinalIgnoreCase);
+                return value.Equals(x, StringComparison.OrdinalIgnoreCase) || WordMatch(value, x);
+            }
+            bool negate = token.StartsWith("-") && token.Length > 1;
+            if (negate) token = token.Substring(1);
+            bool hit = WordMatch(d.Title + " " + d.FileName + " " + d.Body, token);
+            return negate ? !hit : hit;
+        }
+
+        private static bool Matches(Doc d, List<string> tokens)
+        {
+            var groups = new List<List<string>> { new List<string>() };
+            foreach (var t in tokens)
+            {
+                if (t == "OR") groups.Add(new List<string>());
+                else if (t != "AND") groups[groups.Count - 1].Add(t);
+            }
+            return groups.Any(g => g.Count > 0 && g.All(t => TokenMatch(d, t)));
+        }
+
+        /// <summary>Runs one query and answers the verbose JSON body (the "postquery" or "query" wrapper).</summary>
+        public JObject Run(string wrapper, string queryText, string template, int startRow, int rowLimit, IEnumerable<string> refiners)
+        {
+            string q = string.IsNullOrWhiteSpace(template) ? queryText ?? string.Empty
+                : template.Replace("{searchterms}", queryText ?? string.Empty).Replace("{SearchTerms}", queryText ?? string.Empty);
+            var tokens = Tokens(q.Trim());
+            var prefixes = new List<string>();
+            foreach (var f in refiners)
+            {
+                var r = Regex.Match(f, "^\\s*Path\\s*:\\s*(?:equals)?\\(?\\s*\"([^\"]*)\"", RegexOptions.IgnoreCase);
+                if (r.Success) prefixes.Add(r.Groups[1].Value);
+            }
+            var all = tokens.Count == 0 ? new List<Doc>() : Docs().Where(d => Matches(d, tokens)).ToList();
+            if (prefixes.Count > 0)
+                all = all.Where(d => prefixes.Any(p => p.EndsWith("*")
+                    ? d.Path.StartsWith(p.TrimEnd('*'), StringComparison.OrdinalIgnoreCase)
+                    : d.Path.Equals(p, StringComparison.OrdinalIgnoreCase))).ToList();
+            var page = all.Skip(Math.Max(0, startRow)).Take(rowLimit <= 0 ? 10 : rowLimit).ToList();
+            var rows = new JArray();
+            int rank = page.Count;
+            foreach (var d in page)
+            {
+                var cells = new JArray
+                {
+                    Cell("Rank", "Edm.Double", (rank--).ToString(CultureInfo.InvariantCulture)),
+                    Cell("DocId", "Edm.Int64", (all.IndexOf(d) + 1).ToString(CultureInfo.InvariantCulture)),
+                    Cell("Title", "Edm.String", d.Title),
+                    Cell("Author", "Edm.String", d.Author),
+                    Cell("Size", "Edm.Int64", d.Size.ToString(CultureInfo.InvariantCulture)),
+                    Cell("Path", "Edm.String", d.Path),
+                    Cell("Description", d.Description == null ? "Null" : "Edm.String", d.Description),
+                    Cell("Write", "Edm.DateTime", Model.Iso(d.Modified)),
+                    Cell("FileExtension", d.Extension == null ? "Null" : "Edm.String", d.Extension),
+                    Cell("ContentType", "Edm.String", d.ContentType),
+                    Cell("IsDocument", "Edm.Boolean", d.Extension != null ? "true" : "false"),
+                };
+                rows.Add(new JObject(Meta("SP.SimpleDataRow"), new JProperty("Cells", new JObject(new JProperty("results", cells)))));
+            }
+            var relevant = new JObject(
+                Meta("Microsoft.Office.Server.Search.REST.RelevantResults"),
+                new JProperty("GroupTemplateId", null), new JProperty("ItemTemplateId", null),
+                new JProperty("ResultTitle", null), new JProperty("ResultTitleUrl", null),
+                new JProperty("RowCount", page.Count),
+                new JProperty("Table", new JObject(Meta("SP.SimpleDataTable"), new JProperty("Rows", new JObject(new JProperty("results", rows))))),
+                new JProperty("TotalRows", all.Count),
+                new JProperty("TotalRowsIncludingDuplicates", all.Count));
+            var result = new JObject(
+                Meta("Microsoft.Office.Server.Search.REST.SearchResult"),
+                new JProperty("ElapsedTime", 1),
+                new JProperty("PrimaryQueryResult", new JObject(
+                    Meta("Microsoft.Office.Server.Search.REST.QueryResult"),
+                    new JProperty("QueryId", Guid.NewGuid().ToString()),
+                    new JProperty("QueryRuleId", Guid.Empty.ToString()),
+                    new JProperty("RefinementResults", null),
+                    new JProperty("RelevantResults", relevant),
+                    new JProperty("SpecialTermResults", null))),
+                new JProperty("Properties", new JObject(new JProperty("results", new JArray()))),
+                new JProperty("SecondaryQueryResults", new JObject(new JProperty("results", new JArray()))),
+                new JProperty("SpellingSuggestion", string.Empty),
+                new JProperty("TriggeredRules", new JObject(new JProperty("results", new JArray()))));
+            return new JObject(new JProperty("d", new JObject(new JProperty(wrapper, result))));
+        }
+
+        private static JProperty Meta(string type)
+        {
+            return new JProperty("__metadata", new JObject(new JProperty("type", type)));
+        }
+
+        private static JObject Cell(string key, string type, string value)
+        {
+            return new JObject(Meta("SP.KeyValue"), new JProperty("Key", key), new JProperty("Value", value), new JProperty("ValueType", type));
+        }
+    }
+}
