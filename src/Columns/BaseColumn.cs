@@ -306,17 +306,17 @@ namespace O365Comm.Columns
 
             if (theValue is DateTime)
             {
-                return Utilities.SharePoint.ToDateTimeFormat((DateTime)theValue, true);
+                return ToServerDateText((DateTime)theValue, false);
             }
 
             if (theValue is DateTimeOffset)
             {
-                return Utilities.SharePoint.ToDateTimeFormat(((DateTimeOffset)theValue).UtcDateTime, true);
+                return ToServerDateText(((DateTimeOffset)theValue).UtcDateTime, false);
             }
 
             if (theValue is SharePointISODateTime)
             {
-                return Utilities.SharePoint.ToDateTimeFormat(((SharePointISODateTime)theValue).DateTime, true);
+                return ToServerDateText(((SharePointISODateTime)theValue).DateTime, false);
             }
 
             if (theValue is bool)
@@ -332,6 +332,15 @@ namespace O365Comm.Columns
             }
 
             return theValue.ToString();
+        }
+
+        /// <summary>
+        /// A date as SharePoint reads it: UTC ISO text (2026-12-01T10:00:00Z), or for a date only
+        /// field the local date at midnight (2026-12-01T00:00:00).
+        /// </summary>
+        protected static string ToServerDateText(DateTime dateTime, bool dateOnly)
+        {
+            return dateOnly ? Utilities.SharePoint.ToDateOnlyFormat(dateTime) : Utilities.SharePoint.ToDateTimeFormat(dateTime, true);
         }
 
         private string readAttribute(string attributeName)

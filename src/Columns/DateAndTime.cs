@@ -63,9 +63,9 @@ namespace O365Comm.Columns
         #endregion build
 
         /// <summary>
-        /// A DateTime (or DateTimeOffset, SharePointISODateTime) as SharePoint.ToDateTimeFormat
-        /// in UTC (2026-12-01T10:00:00Z), or SharePoint.ToDateOnlyFormat for a date only field;
-        /// see the string overload for text.
+        /// A DateTime (or DateTimeOffset, SharePointISODateTime) in UTC (2026-12-01T10:00:00Z),
+        /// or at midnight for a date only field (2026-12-01T00:00:00); see the string overload for
+        /// text.
         /// </summary>
         public override string GetServerValue(object theValue, Site parentContainer)
         {
@@ -133,12 +133,7 @@ namespace O365Comm.Columns
 
         private string toServerValue(DateTime dateTime)
         {
-            if (_dateOnly)
-            {
-                return Utilities.SharePoint.ToDateOnlyFormat(dateTime);
-            }
-
-            return Utilities.SharePoint.ToDateTimeFormat(dateTime, true);
+            return ToServerDateText(dateTime, _dateOnly);
         }
 
         private string toDisplayText(DateTime dateTime)

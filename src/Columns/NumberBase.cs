@@ -138,7 +138,7 @@ namespace O365Comm.Columns
 
         /// <summary>
         /// A double as invariant text rounded to the decimals (a negative count keeps all), with
-        /// no thousands separators and no exponent, e.g. 1234.5678 with 2 gives "1234.57".
+        /// no thousands separators, e.g. 1234.5678 with 2 gives "1234.57".
         /// </summary>
         public static string DoubleToSPNumber(double d, int decimals)
         {

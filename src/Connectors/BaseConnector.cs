@@ -176,10 +176,14 @@ namespace O365Comm.Connectors
 
         #region Properties
 
-        /// <summary>The connector holding this one (the site of a list, the list of an item ...).</summary>
+        /// <summary>
+        /// The connector holding this one (the site of a list, the list of an item, the folder of
+        /// a nested item ...). The library sets it when it nests an item into its folder.
+        /// </summary>
         public BaseConnector Container
         {
             get { return mContainer; }
+            internal set { mContainer = value; }
         }
 
         /// <summary>The activity reporter handed in by the library's caller.</summary>
@@ -296,6 +300,12 @@ namespace O365Comm.Connectors
             {
                 Logger.ExitingMethod(false, "_node is not exists.");
                 return;
+            }
+
+            // A whole reply (View.Read) is built from its entry.
+            if (_xmlNode is XmlDocument)
+            {
+                _xmlNode = ((XmlDocument)_xmlNode).DocumentElement;
             }
 
             string id = findValue(cEntryPropertiesPath + cID);

@@ -178,7 +178,7 @@ namespace O365Comm.Connectors
                 {
                     // A URI that cannot be built is reported and logged, and null is returned
                     // instead of throwing.
-                    thumbnailUri = new Uri(mUri, $"/{ParentFileReference}/_t/{documentName}");
+                    thumbnailUri = new Uri(mUri, $"{ParentFileReference}/_t/{documentName}");
                 }
                 catch (Exception ex)
                 {

@@ -823,7 +823,8 @@ namespace O365Comm.Connectors
 
         /// <summary>
         /// Puts the items whose parent folder is a folder item of the same result into that
-        /// folder's SubItems, and returns the others.
+        /// folder's SubItems, with the folder as their container (Item.RootPath, DisplayUri and
+        /// ContainingList walk up through it), and returns the others.
         /// </summary>
         private static List<Item> nestItems(List<Item> items)
         {
@@ -844,6 +845,7 @@ namespace O365Comm.Connectors
                 string parentReference = parentFileReference(item.FileReference);
                 if (parentReference != null && folders.TryGetValue(parentReference, out parent) && !ReferenceEquals(parent, item))
                 {
+                    item.Container = parent;
                     parent.SubItems.Add(item);
                 }
                 else

@@ -197,9 +197,9 @@ namespace O365Comm.Connectors
                         {
                             return await O365Comm.REST.IO.PostJsonAsync(auth, Uri, api, queryREST, null, backgroundWorkerCancellationSource.Token);
                         });
-                        searchQueryResult.Wait();
-
-                        var postqueryJson = searchQueryResult.Result;
+                        // GetResult rethrows the task's own exception, so a cancelled post
+                        // reaches the OperationCanceledException handler below.
+                        var postqueryJson = searchQueryResult.GetAwaiter().GetResult();
                         results = parseRESTQueryResult(postqueryJson, worker);
 
                         // Parsing stops early when cancellation is pending, so this throw discards

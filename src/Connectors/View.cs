@@ -324,7 +324,8 @@ namespace O365Comm.Connectors
         }
 
         /// <summary>
-        /// Fetches the view XML into _xmlNode; ReadCompleted fires on success and failure alike.
+        /// Fetches the view XML into _xmlNode and builds from it; ReadCompleted fires on success and
+        /// failure alike.
         /// </summary>
         public bool Read()
         {
@@ -336,6 +337,7 @@ namespace O365Comm.Connectors
                 REST.Authorization auth = AuthorizationsManager.GetAuthorization(Uri);
 
                 _xmlNode = IO.Get(auth, new Uri(RestID));
+                build();
 
                 Successful();
             }

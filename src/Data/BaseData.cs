@@ -26,6 +26,9 @@ namespace O365Comm.Data {
 
 		protected Item mSPItem;
 
+		/// <summary>The display name as read from the item by build.</summary>
+		private string mReadDisplayName;
+
 		protected BaseData() { }
 
 		public BaseData(Item spItem) {
@@ -67,6 +70,9 @@ namespace O365Comm.Data {
 			if(mSPItem == null) { return null; }
 
 			SortedList<BaseColumn, object> data = buildDataColumns();
+			// A FolderData lists the name whether or not it changed, and the item entry holds no
+			// BaseName to compare it with: an unchanged name is not sent.
+			if(DisplayName == mReadDisplayName) { removeColumns(data, cBaseName); }
 			if(data == null || data.Count == 0) { return null; }
 
 			Item item = await mSPItem.WriteAsync(data, cancellationToken).ConfigureAwait(false);
@@ -84,6 +90,7 @@ namespace O365Comm.Data {
 			if(mSPItem == null) { return; }
 			Description = RawDescription;
 			DisplayName = mSPItem.ToString();
+			mReadDisplayName = DisplayName;
 		}
 
 		/// <summary>

@@ -407,8 +407,9 @@ namespace O365Comm.REST {
         using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(sRegistryStoragePath)) {
           if (key != null) {
             // Only subkeys with the TokenProvider prefix count; other subkeys under the same root
-            // are ignored.
-            keys = key.GetSubKeyNames().Where(name => name.StartsWith(cProviderKeyPrefix)).ToList();
+            // are ignored. Registry key names are case-insensitive (Mono's registry lists them in
+            // lower case), so the prefix is matched ignoring case.
+            keys = key.GetSubKeyNames().Where(name => name.StartsWith(cProviderKeyPrefix, StringComparison.OrdinalIgnoreCase)).ToList();
           }
         }
       }
@@ -445,7 +446,7 @@ namespace O365Comm.REST {
             // Takes the lowest free index: with TokenProvider0 and TokenProvider2 present, the
             // loop returns TokenProvider1.
             newKey = $"{String.Concat(cProviderKeyPrefix)}{i++ }";
-          } while (keys.Any(name => name.Equals(newKey)));
+          } while (keys.Any(name => name.Equals(newKey, StringComparison.OrdinalIgnoreCase)));
 
           // Create the provider...
           var keyPath = GetFullTokenProviderRegistryPath(newKey);

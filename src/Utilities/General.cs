@@ -225,8 +225,7 @@ namespace O365Comm.Utilities
         //------------------------------------------------------------
         public static Uri EnsureContainerUri(Uri uri)
         {
-            // Lower-cased only to search for markers; the cut in the .aspx branch takes the
-            // original-case path.
+            // Lower-cased so the markers below are found whatever the case of the path.
             string absolutePath = uri.AbsolutePath.ToLower();
             if (absolutePath.EndsWith("aspx"))
             {
@@ -239,7 +238,7 @@ namespace O365Comm.Utilities
                 {
                     // Drops the file name and keeps the slash. For example, /a/b/page.aspx becomes
                     // /a/b/.
-                    absolutePath = uri.AbsolutePath.Substring(0, index + 1);
+                    absolutePath = absolutePath.Substring(0, index + 1);
                 }
             }
 
