@@ -797,7 +797,8 @@ namespace SharePointServer
                     f = l.Fields.FirstOrDefault(x => x.Name == baseName && (x.IsPersonOrLookup || x.Name == "Author" || x.Name == "Editor"));
                 if (f == null)
                     throw new SpError(400, SpError.BadRequest, "The property '" + p.Name + "' does not exist on type '" + l.ItemType + "'. Make sure to only use property names that are defined by the type.");
-                if ((ReadOnly.Contains(f.Name) && f.Name != "FSObjType" && (f.Name != "BaseName" || !l.IsLibrary)) || f.Type == "Counter" || f.Type == "Computed" || f.Type == "Calculated")
+                bool rename = f.Name == "BaseName" && l.IsLibrary;
+                if (!rename && ((ReadOnly.Contains(f.Name) && f.Name != "FSObjType") || f.Type == "Counter" || f.Type == "Computed" || f.Type == "Calculated"))
                     throw new SpError(400, SpError.BadRequest, "The property '" + p.Name + "' is read-only and cannot be set.");
                 JToken v;
                 try { v = Model.Coerce(f, p.Value); }

@@ -51,7 +51,7 @@ namespace O365Comm.Tests
             Assert.Equal("Planned maintenance only.", item.GetAttributeValue("Comments", true));
         }
 
-        [Fact(Skip = "Stand-in fault: StandInServer.Apply refuses BaseName as a Computed field although it exempts BaseName in a library (StandInServer.cs:800)")]
+        [Fact]
         public async Task RenamesAFolderThroughItsData()
         {
             var list = mFixture.OpenList("Shared Documents");

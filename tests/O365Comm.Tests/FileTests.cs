@@ -41,6 +41,11 @@ namespace O365Comm.Tests
             }
         }
 
+        private static async Task<File> ReadFileAsync(List list, string id)
+        {
+            return (File)await list.ReadItemAsync(CancellationToken.None, id, string.Empty, string.Empty);
+        }
+
         private async Task<File> CreateAsync(List list, string name, string text)
         {
             File file = await File.CreateAsync(LocalFile(text), name, list, null, CancellationToken.None);
@@ -75,7 +80,7 @@ namespace O365Comm.Tests
 
             Assert.Equal((int)SPException.ErrorCodes.NameAlreadyExists, inRoot.SPCode);
             Assert.Equal((int)SPException.ErrorCodes.NameAlreadyExists, inFolder.SPCode);
-            Assert.Equal("Welcome to the demo site documents.", await ReadAllAsync((File)await list.ReadItemAsync(CancellationToken.None, "6", string.Empty, string.Empty)));
+            Assert.Equal("Welcome to the demo site documents.", await ReadAllAsync(await ReadFileAsync(list, "6")));
         }
 
         [Fact]
@@ -96,26 +101,25 @@ namespace O365Comm.Tests
         {
             List list = mFixture.OpenList(cLibrary);
             File file = await CreateAsync(list, "checkout.txt", "text");
-            Func<Task<File>> reread = async () => (File)await list.ReadItemAsync(CancellationToken.None, file.ID, string.Empty, string.Empty);
 
             Assert.True(await file.CheckoutAsync());
-            Assert.Equal("7", (await reread()).CheckOutInfo.Id);
+            Assert.Equal("7", (await ReadFileAsync(list, file.ID)).CheckOutInfo.Id);
 
             Assert.True(await file.CheckinAsync("it's done & checked", "1"));
-            Assert.True(string.IsNullOrEmpty((await reread()).CheckOutInfo.Id));
+            Assert.True(string.IsNullOrEmpty((await ReadFileAsync(list, file.ID)).CheckOutInfo.Id));
             var fileEntry = await IO.GetAsync(null, new Uri(file.RestID + "/File"), CancellationToken.None);
             Assert.Equal("it's done & checked", IO.SelectSingleNode(fileEntry, "//d:CheckInComment")?.InnerText);
 
             Assert.True(await file.CheckoutAsync());
             Assert.True(await file.CancelCheckoutAsync());
-            Assert.True(string.IsNullOrEmpty((await reread()).CheckOutInfo.Id));
+            Assert.True(string.IsNullOrEmpty((await ReadFileAsync(list, file.ID)).CheckOutInfo.Id));
         }
 
         [Fact]
         public async Task CheckoutOfAFileCheckedOutByAnotherUserThrows()
         {
             List list = mFixture.OpenList(cLibrary);
-            File budget = (File)await list.ReadItemAsync(CancellationToken.None, "7", string.Empty, string.Empty);
+            File budget = await ReadFileAsync(list, "7");
 
             var error = await Assert.ThrowsAsync<SPException>(() => budget.CheckoutAsync());
 
@@ -142,8 +146,7 @@ namespace O365Comm.Tests
             {
                 AuthorizationsManager.RemoveAuthorization(mFixture.SiteUri, false);
             }
-            File reread = (File)await list.ReadItemAsync(CancellationToken.None, file.ID, string.Empty, string.Empty);
-            Assert.Equal("8", reread.CheckOutInfo.Id);
+            Assert.Equal("8", (await ReadFileAsync(list, file.ID)).CheckOutInfo.Id);
         }
 
         [Fact]
