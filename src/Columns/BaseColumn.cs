@@ -1,30 +1,31 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using System.Xml;
 
+using Newtonsoft.Json.Linq;
+
 using O365Comm.Connectors;
 using O365Comm.REST;
-using O365Comm.Utilities;
 
 namespace O365Comm.Columns
 {
     /// <summary>
     /// A SharePoint field (list column): its internal name, entity name and type, and how its
-    /// values go to and come from the server. Columns are ordered and compared by Name (ordinal),
-    /// so they can key a SortedList.
+    /// values go to and come from the server. Columns are ordered by Name (ordinal), so they can
+    /// key a SortedList.
     /// </summary>
-    public class BaseColumn : IComparable, IComparable<BaseColumn>
+    public class BaseColumn : IComparable<BaseColumn>
     {
-        internal const string cDataServicesNamespace = "http://schemas.microsoft.com/ado/2007/08/dataservices";
+        private const string cDataServicesNamespace = "http://schemas.microsoft.com/ado/2007/08/dataservices";
 
-        internal const string cMetadataNamespace = "http://schemas.microsoft.com/ado/2007/08/dataservices/metadata";
+        private const string cMetadataNamespace = "http://schemas.microsoft.com/ado/2007/08/dataservices/metadata";
 
         private const string cInternalName = "InternalName";
         private const string cEntityPropertyName = "EntityPropertyName";
-        private const string cTitle = "Title";
-        private const string cEnforceUniqueValues = "EnforceUniqueValues";
 
         /// <summary>
         /// The node the column was built from: a field entry from the server, a Field node
@@ -33,11 +34,9 @@ namespace O365Comm.Columns
         protected XmlNode _node;
 
         /// <summary>
-        /// The field's TypeAsString, e.g. "Text", "LookupMulti"; null when the node names none.
+        /// The field's TypeAsString, e.g. "Text", "LookupMulti".
         /// </summary>
         protected string _type;
-
-        private readonly string _title;
 
         /// <summary>
         /// The field's internal name.
@@ -76,16 +75,12 @@ namespace O365Comm.Columns
         {
             _node = column;
 
-            Name = readProperty(cInternalName) ?? readAttribute("Name") ?? readAttribute(cInternalName);
+            Name = readProperty(cInternalName) ?? column.Attributes["Name"]?.Value;
 
-            string entityName = readProperty(cEntityPropertyName) ?? readAttribute("EntityName");
+            string entityName = readProperty(cEntityPropertyName);
             EntityName = string.IsNullOrEmpty(entityName) ? Name : entityName;
 
-            _type = readProperty(Factory.cTypeAsString) ?? readAttribute("Type");
-
-            _title = readProperty(cTitle) ?? readAttribute(cTitle) ?? readAttribute("DisplayName");
-
-            EnforceUniqueValues = IsTrue(readProperty(cEnforceUniqueValues));
+            _type = readProperty(Factory.cTypeAsString) ?? column.Attributes["Type"]?.Value;
         }
 
         #endregion Constructors
@@ -99,19 +94,9 @@ namespace O365Comm.Columns
         /// </summary>
         public virtual string GetServerValue(object theValue, Site parentContainer)
         {
-            if (theValue == null)
-            {
-                return null;
-            }
-
             if (theValue is string)
             {
                 return GetServerValue((string)theValue, parentContainer);
-            }
-
-            if (theValue is ColumnData)
-            {
-                return GetServerValue(((ColumnData)theValue).Value, parentContainer);
             }
 
             return ToInvariantString(theValue);
@@ -126,21 +111,10 @@ namespace O365Comm.Columns
         }
 
         /// <summary>
-        /// Strings and ColumnData go to the string overload; other values are first turned into
-        /// their invariant text.
+        /// The value's invariant text, formatted by the string overload.
         /// </summary>
         public virtual string GetFormattedValue(object theValue)
         {
-            if (theValue is ColumnData)
-            {
-                return GetFormattedValue(((ColumnData)theValue).Value);
-            }
-
-            if ((theValue == null) || (theValue is string))
-            {
-                return GetFormattedValue((string)theValue);
-            }
-
             return GetFormattedValue(ToInvariantString(theValue));
         }
 
@@ -167,9 +141,9 @@ namespace O365Comm.Columns
 
         /// <summary>
         /// A Field element (no namespace of its own; it declares the d and m prefixes) holding the
-        /// field's d: properties: InternalName, EntityPropertyName, TypeAsString, Title,
-        /// EnforceUniqueValues and every other property of the node the column was built from.
-        /// Columns.Factory.CreateColumn rebuilds the same column from it.
+        /// field's d: properties: InternalName, EntityPropertyName, TypeAsString and every other
+        /// property of the node the column was built from. Columns.Factory.CreateColumn rebuilds
+        /// the same column from it.
         /// </summary>
         public string ToXml()
         {
@@ -187,26 +161,22 @@ namespace O365Comm.Columns
                 w.WriteAttributeString("xmlns", "d", null, cDataServicesNamespace);
                 w.WriteAttributeString("xmlns", "m", null, cMetadataNamespace);
 
-                writeProperty(w, cInternalName, null, Name);
-                writeProperty(w, cEntityPropertyName, null, EntityName);
-                writeProperty(w, Factory.cTypeAsString, null, _type);
-                writeProperty(w, cTitle, null, _title);
-                writeProperty(w, cEnforceUniqueValues, "Edm.Boolean", EnforceUniqueValues ? "true" : "false");
+                writeProperty(w, cInternalName, Name);
+                writeProperty(w, cEntityPropertyName, EntityName);
+                writeProperty(w, Factory.cTypeAsString, _type);
 
-                foreach (XmlNode property in sourceProperties())
+                if (_node != null)
                 {
-                    switch (property.LocalName)
-                    {
-                        case cInternalName:
-                        case cEntityPropertyName:
-                        case Factory.cTypeAsString:
-                        case cTitle:
-                        case cEnforceUniqueValues:
-                            break;
+                    // The properties sit in the m:properties of a field entry, or straight in a Field node.
+                    XmlNode properties = IO.SelectSingleNode(_node, "./atom:content/m:properties") ?? _node;
 
-                        default:
+                    foreach (XmlNode property in properties.ChildNodes)
+                    {
+                        if ((property.NamespaceURI == cDataServicesNamespace) && (property.LocalName != cInternalName)
+                            && (property.LocalName != cEntityPropertyName) && (property.LocalName != Factory.cTypeAsString))
+                        {
                             property.WriteTo(w);
-                            break;
+                        }
                     }
                 }
 
@@ -218,105 +188,79 @@ namespace O365Comm.Columns
 
         #endregion XML
 
-        #region Comparison
-
         public int CompareTo(BaseColumn other)
         {
-            if (other == null)
-            {
-                return 1;
-            }
-
             return string.CompareOrdinal(Name, other.Name);
         }
-
-        public int CompareTo(object obj)
-        {
-            if (obj == null)
-            {
-                return 1;
-            }
-
-            BaseColumn other = obj as BaseColumn;
-
-            if (other == null)
-            {
-                throw new ArgumentException("Object is not a BaseColumn", nameof(obj));
-            }
-
-            return CompareTo(other);
-        }
-
-        public override bool Equals(object obj)
-        {
-            BaseColumn other = obj as BaseColumn;
-
-            return (other != null) && string.Equals(Name, other.Name, StringComparison.Ordinal);
-        }
-
-        public override int GetHashCode()
-        {
-            return (Name == null) ? 0 : StringComparer.Ordinal.GetHashCode(Name);
-        }
-
-        #endregion Comparison
 
         #region Helpers
 
         /// <summary>
-        /// The text of the d: property of the node, or null when it is absent or m:null.
+        /// The text of the d: property of the node, or null when it is absent.
         /// </summary>
         protected string readProperty(string propertyName)
         {
-            XmlNode node = IO.SelectSingleNode(_node, ".//d:" + propertyName);
-
-            if ((node == null) || isNull(node))
-            {
-                return null;
-            }
-
-            return node.InnerText;
+            return IO.SelectSingleNode(_node, ".//d:" + propertyName)?.InnerText;
         }
 
         /// <summary>
-        /// "true" (any case) and "1" are true; anything else, null included, is false.
+        /// The server value of a lookup or person column: the ids of the value, each passed
+        /// through resolve, as {"results":[1,2]} for a multi value, else the first id (null when
+        /// there is none). The value is text ("1;2", "1,2" or SharePoint's "1;#Title;#2;#Title"),
+        /// a number, a Member, or a list of them.
         /// </summary>
-        protected static bool IsTrue(string s)
+        protected static string ToIdValue(object theValue, bool multiple, Func<string, string> resolve)
         {
-            if (s == null)
+            List<string> ids = new List<string>();
+
+            IEnumerable values = (theValue is string) ? null : theValue as IEnumerable;
+
+            foreach (object value in values ?? new object[] { theValue })
             {
-                return false;
+                string text = ((value is Member) ? ((Member)value).ID : ToInvariantString(value)) ?? string.Empty;
+
+                // In "id;#value;#id;#value" the ids are the even tokens, whatever the values hold.
+                IEnumerable<string> tokens = text.Contains(";#")
+                    ? text.Split(new string[] { ";#" }, StringSplitOptions.None).Where((token, i) => i % 2 == 0)
+                    : text.Split(';', ',');
+
+                ids.AddRange(tokens.Select(token => token.Trim()).Where(token => token.Length > 0).Select(resolve));
             }
 
-            s = s.Trim();
+            if (!multiple)
+            {
+                return ids.FirstOrDefault();
+            }
 
-            return s.Equals("true", StringComparison.OrdinalIgnoreCase) || (s == "1");
+            // Numeric ids go as numbers, other tokens as strings (the server refuses them).
+            JArray results = new JArray();
+
+            foreach (string id in ids)
+            {
+                int number;
+
+                if (int.TryParse(id, NumberStyles.Integer, CultureInfo.InvariantCulture, out number))
+                {
+                    results.Add(number);
+                }
+                else
+                {
+                    results.Add(id);
+                }
+            }
+
+            return new JObject(new JProperty("results", results)).ToString(Newtonsoft.Json.Formatting.None);
         }
 
         /// <summary>
         /// A value as invariant text: DateTime as UTC ISO, booleans "true"/"false", formattable
-        /// values with the invariant culture.
+        /// values with the invariant culture; null stays null.
         /// </summary>
-        protected static string ToInvariantString(object theValue)
+        private static string ToInvariantString(object theValue)
         {
-            if (theValue == null)
-            {
-                return null;
-            }
-
             if (theValue is DateTime)
             {
-                return ToServerDateText((DateTime)theValue, false);
-            }
-
-            if (theValue is DateTimeOffset)
-            {
-                return ToServerDateText(((DateTimeOffset)theValue).UtcDateTime, false);
-            }
-
-            if (theValue is SharePointISODateTime)
-            {
-                return ToServerDateText(((SharePointISODateTime)theValue).DateTime, false);
+                return Utilities.SharePoint.ToDateTimeFormat((DateTime)theValue, true);
             }
 
             if (theValue is bool)
@@ -324,96 +268,15 @@ namespace O365Comm.Columns
                 return ((bool)theValue) ? "true" : "false";
             }
 
-            IFormattable formattable = theValue as IFormattable;
-
-            if (formattable != null)
-            {
-                return formattable.ToString(null, CultureInfo.InvariantCulture);
-            }
-
-            return theValue.ToString();
+            return (theValue as IFormattable)?.ToString(null, CultureInfo.InvariantCulture) ?? theValue?.ToString();
         }
 
-        /// <summary>
-        /// A date as SharePoint reads it: UTC ISO text (2026-12-01T10:00:00Z), or for a date only
-        /// field the local date at midnight (2026-12-01T00:00:00).
-        /// </summary>
-        protected static string ToServerDateText(DateTime dateTime, bool dateOnly)
+        private static void writeProperty(XmlWriter w, string name, string value)
         {
-            return dateOnly ? Utilities.SharePoint.ToDateOnlyFormat(dateTime) : Utilities.SharePoint.ToDateTimeFormat(dateTime, true);
-        }
-
-        private string readAttribute(string attributeName)
-        {
-            return _node?.Attributes?[attributeName]?.Value;
-        }
-
-        private static bool isNull(XmlNode node)
-        {
-            XmlElement element = node as XmlElement;
-
-            return (element != null) && IsTrue(element.GetAttribute("null", cMetadataNamespace));
-        }
-
-        private static void writeProperty(XmlWriter w, string name, string edmType, string value)
-        {
-            if (value == null)
+            if (value != null)
             {
-                return;
+                w.WriteElementString("d", name, cDataServicesNamespace, value);
             }
-
-            w.WriteStartElement("d", name, cDataServicesNamespace);
-
-            if (edmType != null)
-            {
-                w.WriteAttributeString("m", "type", cMetadataNamespace, edmType);
-            }
-
-            w.WriteString(value);
-            w.WriteEndElement();
-        }
-
-        /// <summary>
-        /// The d: property elements of the node the column was built from: the children of a
-        /// Field (or m:properties) node, or the m:properties of a field entry.
-        /// </summary>
-        private IEnumerable<XmlNode> sourceProperties()
-        {
-            List<XmlNode> properties = new List<XmlNode>();
-
-            XmlNode container = _node;
-
-            if ((container != null) && !hasDataChild(container))
-            {
-                container = IO.SelectSingleNode(_node, "./atom:content/m:properties")
-                            ?? IO.SelectSingleNode(_node, ".//m:properties");
-            }
-
-            if (container != null)
-            {
-                foreach (XmlNode child in container.ChildNodes)
-                {
-                    if ((child.NodeType == XmlNodeType.Element) && (child.NamespaceURI == cDataServicesNamespace))
-                    {
-                        properties.Add(child);
-                    }
-                }
-            }
-
-            return properties;
-        }
-
-        private static bool hasDataChild(XmlNode node)
-        {
-            foreach (XmlNode child in node.ChildNodes)
-            {
-                if ((child.NodeType == XmlNodeType.Element) && (child.NamespaceURI == cDataServicesNamespace))
-                {
-                    return true;
-                }
-            }
-
-            return false;
         }
 
         #endregion Helpers

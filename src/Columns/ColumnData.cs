@@ -4,34 +4,24 @@ using System.Xml;
 namespace O365Comm.Columns
 {
     /// <summary>
-    /// One value of a list item as read from the server: its text and, for a complex value
-    /// (e.g. a hyperlink's Description and Url), the child nodes it was joined from.
+    /// One value of a list item as read from the server: its text (complex values, e.g. a
+    /// hyperlink's Description and Url, join their parts with ", ").
     /// </summary>
     public class ColumnData
     {
-        /// <summary>
-        /// The value's text; complex values join their parts with ", ".
-        /// </summary>
         public string Value { get; private set; }
 
         /// <summary>
-        /// The nodes of a complex value; null for a simple one.
+        /// The nodes of a complex value are not kept: only the text is read.
         /// </summary>
-        public List<XmlNode> Nodes { get; private set; }
-
-        #region Constructors
-
         public ColumnData(string value, List<XmlNode> nodes)
         {
-            SetData(value, nodes);
+            Value = value;
         }
-
-        #endregion Constructors
 
         public void SetData(string value, List<XmlNode> nodes)
         {
             Value = value;
-            Nodes = nodes;
         }
 
         /// <summary>

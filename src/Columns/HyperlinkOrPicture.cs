@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Xml;
 
 using Newtonsoft.Json.Linq;
@@ -16,43 +15,19 @@ namespace O365Comm.Columns
     /// </summary>
     public class HyperlinkOrPicture : BaseColumn
     {
-        public const string cDefaultType = "URL";
-
         public const string cDisplayFormat = "DisplayFormat";
-
-        public const int cHyperlink = 0;
-
-        public const int cPicture = 1;
 
         public const string cMetadataType = "SP.FieldUrlValue";
 
         private const string cSeparator = ", ";
 
-        private bool _isPicture;
-
-        #region Constructors
+        private readonly bool _isPicture;
 
         public HyperlinkOrPicture(XmlNode column)
             : base(column)
         {
-            build();
+            _isPicture = (readProperty(cDisplayFormat) == "1");
         }
-
-        #endregion Constructors
-
-        #region build
-
-        private void build()
-        {
-            int displayFormat;
-
-            if (int.TryParse(readProperty(cDisplayFormat), NumberStyles.Integer, CultureInfo.InvariantCulture, out displayFormat))
-            {
-                _isPicture = (displayFormat == cPicture);
-            }
-        }
-
-        #endregion build
 
         /// <summary>
         /// A Uri is sent as its link; see the string overload for text.
@@ -71,7 +46,7 @@ namespace O365Comm.Columns
         /// "url, description" or "url" becomes
         /// {"__metadata":{"type":"SP.FieldUrlValue"},"Url":"..","Description":".."}; without a
         /// description the url is the description, as SharePoint does. Empty text clears the
-        /// value (null); a JSON object is sent as it is.
+        /// value (null).
         /// </summary>
         public override string GetServerValue(string s, Site parentContainer)
         {
@@ -80,17 +55,10 @@ namespace O365Comm.Columns
                 return null;
             }
 
-            string trimmed = s.Trim();
-
-            if (trimmed.StartsWith("{") && trimmed.EndsWith("}"))
-            {
-                return trimmed;
-            }
-
             string url;
             string description;
 
-            split(trimmed, out url, out description);
+            split(s.Trim(), out url, out description);
 
             JObject value = new JObject(
                 new JProperty("__metadata", new JObject(new JProperty("type", cMetadataType))),

@@ -8,8 +8,6 @@ namespace O365Comm.Columns
     /// </summary>
     public class MultipleText : BaseColumn
     {
-        public const string cDefaultType = "Note";
-
         public override bool IsText
         {
             get
@@ -18,13 +16,9 @@ namespace O365Comm.Columns
             }
         }
 
-        #region Constructors
-
         public MultipleText(XmlNode column)
             : base(column)
         {
         }
-
-        #endregion Constructors
     }
 }

@@ -12,10 +12,6 @@ namespace O365Comm.Columns
     /// </summary>
     public class NumberBase : BaseColumn
     {
-        public const string cMinimumValue = "MinimumValue";
-
-        public const string cMaximumValue = "MaximumValue";
-
         /// <summary>
         /// The culture of the numbers SharePoint reads and writes: invariant.
         /// </summary>
@@ -51,45 +47,26 @@ namespace O365Comm.Columns
         public NumberBase(XmlNode column)
             : base(column)
         {
-            build();
+            MinRawValue = readProperty("MinimumValue");
+            MinValueActive = isActiveLimit(MinRawValue);
+
+            MaxRawValue = readProperty("MaximumValue");
+            MaxValueActive = isActiveLimit(MaxRawValue);
         }
 
         #endregion Constructors
 
-        #region build
-
-        private void build()
-        {
-            MinRawValue = readProperty(cMinimumValue);
-            MinValueActive = isActiveLimit(MinRawValue);
-
-            MaxRawValue = readProperty(cMaximumValue);
-            MaxValueActive = isActiveLimit(MaxRawValue);
-        }
-
         /// <summary>
-        /// A limit is set when it is a finite number inside the double range: SharePoint sends
+        /// A limit is set when it is a number inside the double range: SharePoint sends
         /// ±1.79769313486232E+308 for "no limit", which parses as infinity, as ±double.MaxValue or
         /// not at all, depending on the runtime.
         /// </summary>
         private static bool isActiveLimit(string rawValue)
         {
-            if (string.IsNullOrWhiteSpace(rawValue))
-            {
-                return false;
-            }
-
             double value;
 
-            if (!double.TryParse(rawValue.Trim(), NumberStyles.Float, _sCultureInfo, out value))
-            {
-                return false;
-            }
-
-            return !double.IsNaN(value) && !double.IsInfinity(value) && (Math.Abs(value) < double.MaxValue);
+            return double.TryParse(rawValue, NumberStyles.Float, _sCultureInfo, out value) && (Math.Abs(value) < double.MaxValue);
         }
-
-        #endregion build
 
         /// <summary>
         /// Number text is normalized to SharePoint's invariant form ("3.50" gives "3.5"), so it
@@ -105,7 +82,7 @@ namespace O365Comm.Columns
 
             double value;
 
-            if (double.TryParse(s.Trim(), NumberStyles.Float, _sCultureInfo, out value))
+            if (double.TryParse(s, NumberStyles.Float, _sCultureInfo, out value))
             {
                 return value.ToString("R", _sCultureInfo);
             }
@@ -121,19 +98,14 @@ namespace O365Comm.Columns
         /// </summary>
         public static double SPNumberToDouble(string s, int decimals)
         {
-            double result = 0;
+            double result;
 
-            if (!string.IsNullOrWhiteSpace(s) &&
-                double.TryParse(s.Trim(), NumberStyles.Float, _sCultureInfo, out result))
+            if (!double.TryParse(s, NumberStyles.Float, _sCultureInfo, out result))
             {
-                result = round(result, decimals);
-            }
-            else
-            {
-                result = 0;
+                return 0;
             }
 
-            return result;
+            return round(result, decimals);
         }
 
         /// <summary>
@@ -142,31 +114,19 @@ namespace O365Comm.Columns
         /// </summary>
         public static string DoubleToSPNumber(double d, int decimals)
         {
-            if (double.IsNaN(d) || double.IsInfinity(d))
-            {
-                return d.ToString(_sCultureInfo);
-            }
-
             if (decimals < 0)
             {
                 return d.ToString("R", _sCultureInfo);
             }
 
-            d = round(d, decimals);
-
             string format = (decimals == 0) ? "0" : "0." + new string('#', Math.Min(decimals, 15));
 
-            return d.ToString(format, _sCultureInfo);
+            return round(d, decimals).ToString(format, _sCultureInfo);
         }
 
         private static double round(double d, int decimals)
         {
-            if ((decimals < 0) || double.IsNaN(d) || double.IsInfinity(d))
-            {
-                return d;
-            }
-
-            return Math.Round(d, Math.Min(decimals, 15), MidpointRounding.AwayFromZero);
+            return (decimals < 0) ? d : Math.Round(d, Math.Min(decimals, 15), MidpointRounding.AwayFromZero);
         }
 
         #endregion statics

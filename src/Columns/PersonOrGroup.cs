@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -16,46 +15,18 @@ namespace O365Comm.Columns
     /// </summary>
     public class PersonOrGroup : BaseColumn
     {
-        public const string cDefaultType = "User";
-
-        public const string cAllowMultipleValues = "AllowMultipleValues";
-
         public const string cSelectionMode = "SelectionMode";
 
-        public const int cPeopleOnly = 0;
+        private readonly bool _allowMultipleValues;
 
-        public const int cPeopleAndGroups = 1;
-
-        private bool _allowMultipleValues;
-
-        private bool _allowGroups;
-
-        #region Constructors
+        private readonly bool _allowGroups;
 
         public PersonOrGroup(XmlNode column)
             : base(column)
         {
-            build();
+            _allowMultipleValues = (_type == Factory.cUserMulti);
+            _allowGroups = (readProperty(cSelectionMode) == "1");
         }
-
-        #endregion Constructors
-
-        #region build
-
-        private void build()
-        {
-            _allowMultipleValues = IsTrue(readProperty(cAllowMultipleValues))
-                                   || string.Equals(_type, Factory.cUserMulti, StringComparison.OrdinalIgnoreCase);
-
-            int selectionMode;
-
-            if (int.TryParse(readProperty(cSelectionMode), NumberStyles.Integer, CultureInfo.InvariantCulture, out selectionMode))
-            {
-                _allowGroups = (selectionMode == cPeopleAndGroups);
-            }
-        }
-
-        #endregion build
 
         /// <summary>
         /// EntityName + "Id".
@@ -66,88 +37,17 @@ namespace O365Comm.Columns
         }
 
         /// <summary>
-        /// A Member (its ID), a UserInfo (its Id), a number, text (see the string overload) or a
-        /// list of them. A single value sends the first member id as text ("7"), or null when
-        /// there is none; a multi value sends {"results":[3,7]}.
+        /// A Member, a member id, text (ids such as "7", "3;7" or "7;#Jane Doe", or account names,
+        /// login names or e-mail addresses of the site's members, and of its groups when the field
+        /// allows groups) or a list of them (see ToIdValue). A name that resolves to nothing is
+        /// sent as is for the server to refuse.
         /// </summary>
         public override string GetServerValue(object theValue, Site parentContainer)
         {
-            if ((theValue is string) || (theValue is ColumnData))
-            {
-                return base.GetServerValue(theValue, parentContainer);
-            }
-
-            List<string> ids = new List<string>();
-
-            IEnumerable values = theValue as IEnumerable;
-
-            if (values != null)
-            {
-                foreach (object value in values)
-                {
-                    ids.AddRange(toIds(value, parentContainer));
-                }
-            }
-            else
-            {
-                ids.AddRange(toIds(theValue, parentContainer));
-            }
-
-            return toServerValue(ids);
-        }
-
-        /// <summary>
-        /// Ids ("7", "3;7", "3,7", "7;#Jane Doe") or, resolved among the site's members (and its
-        /// groups when the field allows groups), account names, login names or e-mail addresses;
-        /// a name that resolves to nothing is sent as is for the server to refuse.
-        /// </summary>
-        public override string GetServerValue(string s, Site parentContainer)
-        {
-            List<string> ids = new List<string>();
-
-            foreach (string token in Lookup.ParseIds(s))
-            {
-                ids.Add(resolve(token, parentContainer));
-            }
-
-            return toServerValue(ids);
+            return ToIdValue(theValue, _allowMultipleValues, token => resolve(token, parentContainer));
         }
 
         #region Helpers
-
-        private string toServerValue(List<string> ids)
-        {
-            if (_allowMultipleValues)
-            {
-                return Lookup.ToResults(ids);
-            }
-
-            return (ids.Count > 0) ? ids[0] : null;
-        }
-
-        private IEnumerable<string> toIds(object value, Site site)
-        {
-            if (value == null)
-            {
-                return Enumerable.Empty<string>();
-            }
-
-            Member member = value as Member;
-
-            if (member != null)
-            {
-                return new string[] { member.ID };
-            }
-
-            UserInfo userInfo = value as UserInfo;
-
-            if (userInfo != null)
-            {
-                return new string[] { userInfo.Id };
-            }
-
-            return Lookup.ParseIds(ToInvariantString(value)).Select(token => resolve(token, site));
-        }
 
         /// <summary>
         /// The member id of a token: a number as it is, else the id of the site member (or group)
@@ -174,10 +74,10 @@ namespace O365Comm.Columns
 
         private static Member findMember(IEnumerable<Member> members, string name)
         {
-            return members?.FirstOrDefault(m => (m != null) &&
-                (string.Equals(m.AccountName, name, StringComparison.OrdinalIgnoreCase) ||
-                 string.Equals(m.LoginName, name, StringComparison.OrdinalIgnoreCase) ||
-                 string.Equals(m.Email, name, StringComparison.OrdinalIgnoreCase)));
+            return members.FirstOrDefault(m =>
+                string.Equals(m.AccountName, name, StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(m.LoginName, name, StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(m.Email, name, StringComparison.OrdinalIgnoreCase));
         }
 
         #endregion Helpers

@@ -66,12 +66,12 @@ namespace O365Comm.Connectors
         /// </summary>
         protected const string cEntryPropertiesPath = "./atom:content/m:properties/d:";
 
+        protected const string cTitle = "Title";
+
         private const string cEntryIdPath = "./atom:id";
-        private const string cEntryEditLinkPath = "./atom:link[@rel='edit']/@href";
-        private const string cXmlBase = "xml:base";
-        private const string cJsonMetadata = "__metadata";
-        private const string cJsonUri = "uri";
-        private const string cTitle = "Title";
+
+        /// <summary>The entries of a feed, without the inline entries of expanded properties.</summary>
+        private const string cFeedEntriesPath = "/atom:feed/atom:entry";
 
         #endregion
 
@@ -81,7 +81,6 @@ namespace O365Comm.Connectors
         protected string mID = string.Empty;
         protected Uri mUri;
         protected IActivityReporter mActivityReporter;
-        protected LoginTypes mLoginType;
         protected bool mSuccess = true;
         protected bool mCancelled;
         protected string mServerRelativeUrl = string.Empty;
@@ -93,7 +92,6 @@ namespace O365Comm.Connectors
         /// <summary>The JSON object this connector was built from (null when none).</summary>
         protected JObject _jsonNode;
 
-        private string mRestID;
         private string mMessage = string.Empty;
 
         /// <summary>
@@ -107,24 +105,22 @@ namespace O365Comm.Connectors
         #region Constructors
 
         /// <summary>
-        /// A connector inside a container: it shares the container's site Uri, and the
-        /// container's activity reporter when none is given.
+        /// A connector inside a container: it shares the container's site Uri.
         /// </summary>
         protected BaseConnector(IActivityReporter activityReporter, BaseConnector container)
         {
             mContainer = container;
-            mActivityReporter = activityReporter ?? container?.ActivityReporter;
+            mActivityReporter = activityReporter;
             mUri = container?.Uri;
         }
 
         /// <summary>
-        /// A connector read from an Atom entry. An XmlDocument stands for its document element.
+        /// A connector read from an Atom entry.
         /// </summary>
         protected BaseConnector(IActivityReporter activityReporter, BaseConnector container, XmlNode node)
             : this(activityReporter, container)
         {
-            XmlDocument document = node as XmlDocument;
-            _xmlNode = document != null ? document.DocumentElement : node;
+            _xmlNode = node;
             build();
         }
 
@@ -144,7 +140,7 @@ namespace O365Comm.Connectors
         protected BaseConnector(IActivityReporter activityReporter, BaseConnector container, string id)
             : this(activityReporter, container)
         {
-            mID = id ?? string.Empty;
+            mID = id;
         }
 
         /// <summary>
@@ -154,22 +150,21 @@ namespace O365Comm.Connectors
         protected BaseConnector(IActivityReporter activityReporter, Uri uri)
         {
             mActivityReporter = activityReporter;
-            if (uri != null)
-            {
-                Uri = uri;
-            }
+            Uri = uri;
         }
 
+        /// <summary>
+        /// The login type is not kept: requests are authorized through AuthorizationsManager.
+        /// </summary>
         protected BaseConnector(IActivityReporter activityReporter, LoginTypes loginType, Uri uri)
             : this(activityReporter, uri)
         {
-            mLoginType = loginType;
         }
 
         protected BaseConnector(IActivityReporter activityReporter, LoginTypes loginType, Uri uri, string id)
-            : this(activityReporter, loginType, uri)
+            : this(activityReporter, uri)
         {
-            mID = id ?? string.Empty;
+            mID = id;
         }
 
         #endregion
@@ -200,11 +195,7 @@ namespace O365Comm.Connectors
         }
 
         /// <summary>The absolute REST URL of the entity (the entry's atom:id).</summary>
-        public string RestID
-        {
-            get { return mRestID; }
-            set { mRestID = value; }
-        }
+        public string RestID { get; set; }
 
         /// <summary>
         /// The last activity or error message; it is also handed to the activity reporter.
@@ -241,28 +232,10 @@ namespace O365Comm.Connectors
             set { mUri = value; }
         }
 
-        /// <summary>
-        /// The page showing the entity: its server relative URL on the site's host; null when
-        /// either is unknown.
-        /// </summary>
+        /// <summary>The page showing the entity; null unless the connector knows it.</summary>
         public virtual Uri DisplayUri
         {
-            get
-            {
-                Uri result = null;
-                if (Uri != null && !string.IsNullOrEmpty(ServerRelativeUrl))
-                {
-                    try
-                    {
-                        result = new Uri(Uri, ServerRelativeUrl);
-                    }
-                    catch (Exception e)
-                    {
-                        Logger.LogException(Uri, e);
-                    }
-                }
-                return result;
-            }
+            get { return null; }
         }
 
         /// <summary>The page editing the entity; the display page unless a connector knows better.</summary>
@@ -288,100 +261,35 @@ namespace O365Comm.Connectors
         #region build
 
         /// <summary>
-        /// Reads the common properties from the entry's own properties: ID (d:Id or d:ID),
-        /// RestID (atom:id), display name (d:Title) and server relative URL. Values the entry
-        /// does not carry are left as they are.
+        /// Reads the common properties from the entry's own properties: ID (d:Id), RestID
+        /// (atom:id), display name (d:Title) and server relative URL.
         /// </summary>
         protected virtual void build()
         {
-            Logger.EnteringMethod();
-
-            if (_xmlNode == null)
-            {
-                Logger.ExitingMethod(false, "_node is not exists.");
-                return;
-            }
-
-            // A whole reply (View.Read) is built from its entry.
+            // A whole reply (Read) is built from its entry.
             if (_xmlNode is XmlDocument)
             {
                 _xmlNode = ((XmlDocument)_xmlNode).DocumentElement;
             }
-
-            string id = findValue(cEntryPropertiesPath + cID);
-            if (string.IsNullOrEmpty(id))
+            if (_xmlNode == null)
             {
-                id = findValue(cEntryPropertiesPath + cItemID);
-            }
-            if (!string.IsNullOrEmpty(id))
-            {
-                mID = id;
-            }
-
-            string restId = readRestId(_xmlNode);
-            if (!string.IsNullOrEmpty(restId))
-            {
-                mRestID = restId;
-            }
-
-            string title = findValue(cEntryPropertiesPath + cTitle);
-            if (!string.IsNullOrEmpty(title))
-            {
-                mDisplayName = title;
-            }
-
-            string serverRelativeUrl = findValue(cEntryPropertiesPath + cServerRelativeUrl);
-            if (!string.IsNullOrEmpty(serverRelativeUrl))
-            {
-                mServerRelativeUrl = serverRelativeUrl;
-            }
-
-            Logger.ExitingMethod();
-        }
-
-        /// <summary>
-        /// The JSON form of build: Id (or ID), __metadata.uri, Title and ServerRelativeUrl.
-        /// </summary>
-        protected virtual void buildFromJson()
-        {
-            Logger.EnteringMethod();
-
-            if (_jsonNode == null)
-            {
-                Logger.ExitingMethod(false, "_node is not exists.");
                 return;
             }
 
-            string id = findValue(cID);
-            if (string.IsNullOrEmpty(id))
-            {
-                id = findValue(cItemID);
-            }
-            if (!string.IsNullOrEmpty(id))
-            {
-                mID = id;
-            }
+            mID = findValue(cEntryPropertiesPath + cID);
+            RestID = findValue(cEntryIdPath);
+            mDisplayName = findValue(cEntryPropertiesPath + cTitle);
+            mServerRelativeUrl = findValue(cEntryPropertiesPath + cServerRelativeUrl);
+        }
 
-            JObject metadata = _jsonNode[cJsonMetadata] as JObject;
-            string restId = jsonText(metadata?[cJsonUri]);
-            if (!string.IsNullOrEmpty(restId))
-            {
-                mRestID = restId;
-            }
-
-            string title = findValue(cTitle);
-            if (!string.IsNullOrEmpty(title))
-            {
-                mDisplayName = title;
-            }
-
-            string serverRelativeUrl = findValue(cServerRelativeUrl);
-            if (!string.IsNullOrEmpty(serverRelativeUrl))
-            {
-                mServerRelativeUrl = serverRelativeUrl;
-            }
-
-            Logger.ExitingMethod();
+        /// <summary>
+        /// The JSON form of build: Id, Title and ServerRelativeUrl (an item makes its own RestID).
+        /// </summary>
+        protected virtual void buildFromJson()
+        {
+            mID = findValue(cID);
+            mDisplayName = findValue(cTitle);
+            mServerRelativeUrl = findValue(cServerRelativeUrl);
         }
 
         #endregion
@@ -399,78 +307,65 @@ namespace O365Comm.Connectors
             {
                 return findXmlValue(_xmlNode, path);
             }
-            if (_jsonNode != null && !string.IsNullOrEmpty(path))
-            {
-                return jsonText(_jsonNode[path]);
-            }
-            return string.Empty;
+            JValue value = _jsonNode?[path] as JValue;
+            return Convert.ToString(value?.Value, System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty;
         }
 
         /// <summary>
         /// The inner text of the first node the XPath selects (atom, d and m prefixes), or an
-        /// empty string. An XmlDocument stands for its document element.
+        /// empty string.
         /// </summary>
         public static string findXmlValue(XmlNode node, string xPath)
         {
-            XmlDocument document = node as XmlDocument;
-            if (document != null)
-            {
-                node = document.DocumentElement;
-            }
-            if (node == null || string.IsNullOrEmpty(xPath))
-            {
-                return string.Empty;
-            }
-            XmlNode found = IO.SelectSingleNode(node, xPath);
-            return found?.InnerText ?? string.Empty;
+            return IO.SelectSingleNode(node, xPath)?.InnerText ?? string.Empty;
         }
 
         /// <summary>
-        /// Builds a Uri from another one and a path. A path starting with "/" is server relative
-        /// and replaces the path of the uri. Any other path is relative to the uri taken as a
-        /// folder; when the uri names a page (its last segment has an extension, such as
-        /// ".../AllItems.aspx"), relative to the folder holding that page. Gives null when the uri
-        /// is null or the result is not a valid Uri.
+        /// The entries of a feed reply.
         /// </summary>
-        protected static Uri RebuildPath(Uri uri, string path)
+        protected static IEnumerable<XmlNode> feedEntries(XmlDocument feed)
         {
-            if (uri == null)
-            {
-                return null;
-            }
-            if (string.IsNullOrEmpty(path))
-            {
-                return uri;
-            }
+            return IO.SelectNodes(feed, cFeedEntriesPath).Cast<XmlNode>();
+        }
 
-            Uri result = null;
+        /// <summary>
+        /// Reads the connector's own entry from api and builds from it, then lets readMore (when
+        /// given) read the rest. False, with the error in Message, when any of it fails.
+        /// </summary>
+        protected bool readEntry(Uri api, Action<REST.Authorization> readMore)
+        {
+            Logger.EnteringMethod();
+            Message = "read " + GetType().Name;
+
             try
             {
-                if (path.StartsWith("/"))
-                {
-                    result = new Uri(uri, path);
-                }
-                else
-                {
-                    Uri folderUri = uri;
-                    string absolutePath = uri.AbsolutePath;
-                    if (!absolutePath.EndsWith("/"))
-                    {
-                        string lastSegment = absolutePath.Substring(absolutePath.LastIndexOf('/') + 1);
-                        if (lastSegment.IndexOf('.') < 0)
-                        {
-                            // a folder written without its trailing slash
-                            folderUri = new Uri(uri.GetLeftPart(UriPartial.Path) + "/");
-                        }
-                    }
-                    result = new Uri(folderUri, path);
-                }
+                REST.Authorization auth = AuthorizationsManager.GetAuthorization(Uri);
+                _xmlNode = IO.Get(auth, api);
+                build();
+                readMore?.Invoke(auth);
+                Successful();
             }
             catch (Exception e)
             {
-                Logger.LogException(uri, e);
+                handleException(e);
             }
-            return result;
+
+            Logger.ExitingMethod(mSuccess);
+            return mSuccess;
+        }
+
+        /// <summary>
+        /// Builds a Uri from another one and a path: a path starting with "/" replaces the path
+        /// of the uri, any other path is relative to the uri's folder (so a form next to a view
+        /// page). Null when the uri is null.
+        /// </summary>
+        protected static Uri RebuildPath(Uri uri, string path)
+        {
+            if (uri == null || string.IsNullOrEmpty(path))
+            {
+                return uri;
+            }
+            return new Uri(uri, path);
         }
 
         /// <summary>
@@ -479,11 +374,8 @@ namespace O365Comm.Connectors
         protected void handleException(Exception e)
         {
             mSuccess = false;
-            if (e != null)
-            {
-                Message = e.Message;
-                Logger.LogException(Uri, e);
-            }
+            Message = e.Message;
+            Logger.LogException(Uri, e);
         }
 
         /// <summary>
@@ -500,11 +392,6 @@ namespace O365Comm.Connectors
         /// </summary>
         protected void callInSynchronizationContext(SendOrPostCallback callback, object state)
         {
-            if (callback == null)
-            {
-                return;
-            }
-
             if (mSynchronizationContext != null)
             {
                 mSynchronizationContext.Post(callback, state);
@@ -516,99 +403,12 @@ namespace O365Comm.Connectors
         }
 
         /// <summary>
-        /// The id under which a person or group value is compared: the ID of the site member,
-        /// else of the site group, whose ID is the REST id; the REST id itself otherwise. Members
-        /// and groups read through the REST API carry their REST ids, so person and lookup values
-        /// stay comparable with the values the columns write to the server.
+        /// The id under which a person or group value is compared. Members and groups read
+        /// through the REST API carry their REST ids, so this is the REST id itself.
         /// </summary>
         protected string backwardsCompatibleId(string restId, IEnumerable<Member> members, IEnumerable<Group> groups)
         {
-            string id = restId?.Trim() ?? string.Empty;
-            if (id.Length == 0)
-            {
-                return id;
-            }
-
-            Member member = members?.FirstOrDefault(m => m != null && m.ID == id);
-            if (member != null)
-            {
-                return member.ID;
-            }
-
-            Group group = groups?.FirstOrDefault(g => g != null && g.ID == id);
-            if (group != null)
-            {
-                return group.ID;
-            }
-
-            return id;
-        }
-
-        #endregion
-
-        #region Helpers
-
-        /// <summary>
-        /// The REST URL of an entry: its atom:id when that is an absolute URL, else its edit link
-        /// resolved against the xml:base in scope.
-        /// </summary>
-        private static string readRestId(XmlNode entry)
-        {
-            string id = findXmlValue(entry, cEntryIdPath);
-            if (Uri.IsWellFormedUriString(id, UriKind.Absolute))
-            {
-                return id;
-            }
-
-            string editLink = findXmlValue(entry, cEntryEditLinkPath);
-            if (!string.IsNullOrEmpty(editLink))
-            {
-                try
-                {
-                    if (Uri.IsWellFormedUriString(editLink, UriKind.Absolute))
-                    {
-                        return editLink;
-                    }
-                    string xmlBase = findXmlBase(entry);
-                    if (!string.IsNullOrEmpty(xmlBase))
-                    {
-                        return new Uri(new Uri(xmlBase), editLink).ToString();
-                    }
-                }
-                catch (Exception e)
-                {
-                    Logger.LogException(e);
-                }
-            }
-
-            return id;
-        }
-
-        private static string findXmlBase(XmlNode node)
-        {
-            for (XmlNode current = node; current != null; current = current.ParentNode)
-            {
-                XmlElement element = current as XmlElement;
-                if (element != null && element.HasAttribute(cXmlBase))
-                {
-                    return element.GetAttribute(cXmlBase);
-                }
-            }
-            return null;
-        }
-
-        private static string jsonText(JToken token)
-        {
-            if (token == null || token.Type == JTokenType.Null || token.Type == JTokenType.Undefined)
-            {
-                return string.Empty;
-            }
-            JValue value = token as JValue;
-            if (value != null)
-            {
-                return Convert.ToString(value.Value, System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty;
-            }
-            return token.ToString();
+            return restId.Trim();
         }
 
         #endregion

@@ -54,8 +54,6 @@ namespace O365Comm.Connectors
         private const string cListExpand = "?$expand=RootFolder,ContentTypes";
         private const string cItemExpand = "?$expand=FieldValuesAsText,ContentType,AttachmentFiles";
 
-        /// <summary>The entries of a feed, without the inline entries of expanded properties.</summary>
-        private const string cFeedEntriesPath = "/atom:feed/atom:entry";
         private const string cRootFolderPath =
             "./atom:link[@title='RootFolder']/m:inline/atom:entry/atom:content/m:properties/d:ServerRelativeUrl";
         private const string cContentTypesPath = "./atom:link[@title='ContentTypes']/m:inline/atom:feed/atom:entry";
@@ -63,13 +61,7 @@ namespace O365Comm.Connectors
         private const string cBaseTemplate = "BaseTemplate";
         private const string cListItemEntityTypeFullName = "ListItemEntityTypeFullName";
         private const string cStringId = "StringId";
-        private const string cInternalName = "InternalName";
-        private const string cTitle = "Title";
-        private const string cEntityPropertyName = "EntityPropertyName";
         private const string cUniqueId = "UniqueId";
-
-        /// <summary>Tasks keep their description in the Body column.</summary>
-        private const string cTaskDescription = "Body";
 
         private const string cCamlQueryType = "SP.CamlQuery";
         private const string cScopeRecursiveAll = "RecursiveAll";
@@ -88,14 +80,13 @@ namespace O365Comm.Connectors
         private ListTypes mListType = ListTypes.Unknown;
         private string mRootPath = string.Empty;
         private string mMetaDataType = string.Empty;
-        private int mLCID = Columns.Factory.cUnknownLCID;
-        private Dictionary<string, BaseColumn> mSchema = new Dictionary<string, BaseColumn>();
-        private IReadOnlyDictionary<string, BaseColumn> mReadOnlySchema =
+        private ReadOnlyDictionary<string, BaseColumn> mSchema =
             new ReadOnlyDictionary<string, BaseColumn>(new Dictionary<string, BaseColumn>());
-        private Dictionary<string, string> mColumnTitles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private List<FieldSwitch> mFieldSwitches = new List<FieldSwitch>();
         private List<View> mViews = new List<View>();
-        private Dictionary<string, string> mContentTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>The names of the list's content types, keyed by their StringId.</summary>
+        private Dictionary<string, string> mContentTypes = new Dictionary<string, string>();
 
         #endregion
 
@@ -111,24 +102,10 @@ namespace O365Comm.Connectors
             : base(activityReporter, container, id)
         {
             System.Guid guid;
-            if (!string.IsNullOrEmpty(id) && !System.Guid.TryParse(id.Trim(), out guid))
-            {
-                mDisplayName = id;
-            }
-
-            RestID = buildListApi(container?.Uri, id);
-            if (RestID == null)
-            {
-                Logger.LogError("List '" + id + "' has no site or no id.");
-            }
-        }
-
-        /// <summary>
-        /// A list read from its Atom entry (SP.List). Read() fetches the rest of its data.
-        /// </summary>
-        public List(IActivityReporter activityReporter, BaseConnector container, XmlNode node)
-            : base(activityReporter, container, node)
-        {
+            string path = System.Guid.TryParse(id, out guid)
+                ? cListsApi + "(guid'" + guid.ToString("D") + "')"
+                : cListsApi + "/getbytitle('" + id.Replace("'", "''") + "')";
+            RestID = General.AppendUriPath(Uri, path).AbsoluteUri;
         }
 
         #endregion
@@ -150,7 +127,7 @@ namespace O365Comm.Connectors
         /// <summary>The fields of the list keyed by internal name; empty until the list is read.</summary>
         public IReadOnlyDictionary<string, BaseColumn> Schema
         {
-            get { return mReadOnlySchema; }
+            get { return mSchema; }
         }
 
         /// <summary>The __metadata type of the list's items (ListItemEntityTypeFullName).</summary>
@@ -168,14 +145,12 @@ namespace O365Comm.Connectors
                 {
                     case ListTypes.IssueTracking:
                         return IssuesData.cDescription;
-                    case ListTypes.Announcements:
-                        return AnnouncementData.cDescription;
-                    case ListTypes.DiscussionBoard:
-                        return DiscussionData.cBody;
-                    case ListTypes.Tasks:
-                        return cTaskDescription;
                     case ListTypes.Hyperlinks:
                         return HyperlinksData.cDescription;
+                    case ListTypes.Announcements:
+                    case ListTypes.DiscussionBoard:
+                    case ListTypes.Tasks:
+                        return BaseData.cDescription;
                     default:
                         return ImagingData.cDescription;
                 }
@@ -194,17 +169,10 @@ namespace O365Comm.Connectors
             get { return mViews; }
         }
 
-        /// <summary>
-        /// The page of the list's default view; the root folder when there is no default view.
-        /// </summary>
+        /// <summary>The page of the list's default view; null until the list is read.</summary>
         public override Uri DisplayUri
         {
-            get
-            {
-                View defaultView = mViews.FirstOrDefault(v => v != null && v.IsDefault && !string.IsNullOrEmpty(v.ServerRelativeUrl));
-                Uri result = defaultView?.DisplayUri;
-                return result ?? base.DisplayUri;
-            }
+            get { return mViews.FirstOrDefault(v => v.IsDefault)?.DisplayUri; }
         }
 
         #endregion
@@ -213,63 +181,33 @@ namespace O365Comm.Connectors
 
         /// <summary>
         /// Reads the list's entry: the common values, the template, the item type, the root
-        /// folder and the content types (when expanded).
+        /// folder and the content types.
         /// </summary>
         protected override void build()
         {
-            Logger.EnteringMethod();
-
             base.build();
 
             if (_xmlNode == null)
             {
-                Logger.ExitingMethod(false, "_node is not exists.");
                 return;
             }
 
-            string baseTemplate = findValue(cEntryPropertiesPath + cBaseTemplate);
-            if (!string.IsNullOrEmpty(baseTemplate))
-            {
-                mListType = parseListType(baseTemplate);
-            }
+            int template;
+            int.TryParse(findValue(cEntryPropertiesPath + cBaseTemplate), NumberStyles.Integer, CultureInfo.InvariantCulture, out template);
+            mListType = Enum.IsDefined(typeof(ListTypes), template) ? (ListTypes)template : ListTypes.Unknown;
 
-            string metaDataType = findValue(cEntryPropertiesPath + cListItemEntityTypeFullName);
-            if (!string.IsNullOrEmpty(metaDataType))
-            {
-                mMetaDataType = metaDataType;
-            }
+            mMetaDataType = findValue(cEntryPropertiesPath + cListItemEntityTypeFullName);
 
-            int lcid;
-            if (int.TryParse(findValue(cEntryPropertiesPath + Columns.Factory.cLCID), NumberStyles.Integer,
-                CultureInfo.InvariantCulture, out lcid))
-            {
-                mLCID = lcid;
-            }
+            mRootPath = findValue(cRootFolderPath);
+            mServerRelativeUrl = mRootPath;
 
-            string rootPath = findValue(cRootFolderPath);
-            if (!string.IsNullOrEmpty(rootPath))
+            var contentTypes = new Dictionary<string, string>();
+            foreach (XmlNode contentType in IO.SelectNodes(_xmlNode, cContentTypesPath))
             {
-                mRootPath = rootPath;
-                mServerRelativeUrl = rootPath;
+                contentTypes[findXmlValue(contentType, cEntryPropertiesPath + cStringId)] =
+                    findXmlValue(contentType, cEntryPropertiesPath + cName);
             }
-
-            XmlNodeList contentTypeNodes = IO.SelectNodes(_xmlNode, cContentTypesPath);
-            if (contentTypeNodes != null && contentTypeNodes.Count > 0)
-            {
-                var contentTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (XmlNode contentTypeNode in contentTypeNodes)
-                {
-                    string stringId = findXmlValue(contentTypeNode, cEntryPropertiesPath + cStringId);
-                    string name = findXmlValue(contentTypeNode, cEntryPropertiesPath + cName);
-                    if (!string.IsNullOrEmpty(stringId) && !string.IsNullOrEmpty(name))
-                    {
-                        contentTypes[stringId] = name;
-                    }
-                }
-                mContentTypes = contentTypes;
-            }
-
-            Logger.ExitingMethod();
+            mContentTypes = contentTypes;
         }
 
         #endregion
@@ -283,120 +221,51 @@ namespace O365Comm.Connectors
         /// <returns>True when everything was read.</returns>
         public bool Read()
         {
-            Logger.EnteringMethod();
-            Message = "read List";
-            mSuccess = true;
-
-            try
+            return readEntry(new Uri(RestID + cListExpand), auth =>
             {
-                if (string.IsNullOrEmpty(RestID))
-                {
-                    throw new InvalidOperationException("The list has no REST address.");
-                }
-
-                var auth = AuthorizationsManager.GetAuthorization(Uri);
-
-                Uri listApi = new Uri(RestID + cListExpand);
-                XmlDocument listDocument = IO.Get(auth, listApi);
-                if (listDocument?.DocumentElement == null)
-                {
-                    throw new InvalidOperationException("The list gave no answer: " + listApi);
-                }
-                _xmlNode = listDocument.DocumentElement;
-                build();
-
                 readSchema(IO.Get(auth, General.AppendUriPath(RestID, cFieldsApi)));
-
-                readViews(IO.Get(auth, General.AppendUriPath(RestID, cViewsApi)));
-
-                Successful();
-            }
-            catch (Exception e)
-            {
-                handleException(e);
-            }
-
-            Logger.ExitingMethod(mSuccess);
-            return mSuccess;
+                mViews = feedEntries(IO.Get(auth, General.AppendUriPath(RestID, cViewsApi)))
+                    .Select(entry => new View(ActivityReporter, this, entry))
+                    .ToList();
+            });
         }
 
         /// <summary>
         /// The name of the list content type with the given id (a content type StringId such as
-        /// an item's ContentTypeId). An id derived from a list content type gives that content
-        /// type's name. Empty when unknown.
+        /// an item's ContentTypeId), or of the nearest list content type it derives from (the
+        /// longest StringId that starts it). Empty when unknown.
         /// </summary>
         public string GetContentType(string ids)
         {
-            if (string.IsNullOrEmpty(ids))
-            {
-                return string.Empty;
-            }
-
-            string id = ids.Trim();
-            string name;
-            if (mContentTypes.TryGetValue(id, out name))
-            {
-                return name;
-            }
-
-            // The nearest ancestor among the list's content types: the longest id that starts
-            // the given one.
-            string result = string.Empty;
-            int bestLength = 0;
-            foreach (KeyValuePair<string, string> contentType in mContentTypes)
-            {
-                if (contentType.Key.Length > bestLength && id.StartsWith(contentType.Key, StringComparison.OrdinalIgnoreCase))
-                {
-                    bestLength = contentType.Key.Length;
-                    result = contentType.Value;
-                }
-            }
-            return result;
+            return mContentTypes
+                .Where(contentType => ids.StartsWith(contentType.Key, StringComparison.OrdinalIgnoreCase))
+                .OrderByDescending(contentType => contentType.Key.Length)
+                .Select(contentType => contentType.Value)
+                .FirstOrDefault() ?? string.Empty;
         }
 
         /// <summary>
         /// Whether the schema has the column (see FindSchemaColumn).
         /// </summary>
-        public bool SchemaContainsColumn(string columnName, bool alsoByOtherNames)
+        public bool SchemaContainsColumn(string columnName, bool alsoByTitle)
         {
-            return FindSchemaColumn(columnName, alsoByOtherNames) != null;
+            return FindSchemaColumn(columnName, alsoByTitle) != null;
         }
 
         /// <summary>
-        /// The schema column with the given internal name; with alsoByOtherNames, else the column
-        /// with that entity (REST property) name, else the column with that title
-        /// (case-insensitive). Null when none.
+        /// The schema column with the given internal name; with alsoByTitle, else the first
+        /// column with that title (case-insensitive). Null when none.
         /// </summary>
-        public BaseColumn FindSchemaColumn(string columnName, bool alsoByOtherNames)
+        public BaseColumn FindSchemaColumn(string columnName, bool alsoByTitle)
         {
-            if (string.IsNullOrEmpty(columnName))
-            {
-                return null;
-            }
-
-            Dictionary<string, BaseColumn> schema = mSchema;
             BaseColumn column;
-            if (schema.TryGetValue(columnName, out column))
+            if (!mSchema.TryGetValue(columnName, out column) && alsoByTitle)
             {
-                return column;
+                FieldSwitch field = mFieldSwitches.FirstOrDefault(
+                    f => string.Equals(f.DisplayName, columnName, StringComparison.OrdinalIgnoreCase));
+                column = field != null ? mSchema[field.SPName] : null;
             }
-
-            if (alsoByOtherNames)
-            {
-                column = schema.Values.FirstOrDefault(c => c != null && c.EntityName == columnName);
-                if (column != null)
-                {
-                    return column;
-                }
-
-                string internalName;
-                if (mColumnTitles.TryGetValue(columnName, out internalName) && schema.TryGetValue(internalName, out column))
-                {
-                    return column;
-                }
-            }
-
-            return null;
+            return column;
         }
 
         /// <summary>
@@ -413,51 +282,31 @@ namespace O365Comm.Connectors
         /// <returns>The item (a File or Folder where the entry says so).</returns>
         public async Task<Item> ReadItemAsync(CancellationToken cancellationToken, string id, string viewId, string viewFields)
         {
-            cancellationToken.ThrowIfCancellationRequested();
             if (string.IsNullOrEmpty(id))
             {
                 throw new ArgumentException("Argument can't be empty!", nameof(id));
             }
 
-            Item item = null;
-            Uri api = null;
+            Uri api = General.AppendUriPath(RestID, cItemsApi + "(" + id + ")" + cItemExpand);
             try
             {
-                if (string.IsNullOrEmpty(RestID))
-                {
-                    throw new InvalidOperationException("The list has no REST address.");
-                }
-
-                var auth = AuthorizationsManager.GetAuthorization(Uri);
-                api = General.AppendUriPath(RestID, cItemsApi + "(" + Uri.EscapeDataString(id.Trim()) + ")" + cItemExpand);
-
-                XmlDocument document = await IO.GetAsync(auth, api, cancellationToken).ConfigureAwait(false);
-                XmlNode entry = document?.DocumentElement;
-                if (entry != null)
-                {
-                    item = Factory.CreateItem(this, entry);
-                }
-
+                XmlDocument document = await IO.GetAsync(AuthorizationsManager.GetAuthorization(Uri), api, cancellationToken)
+                    .ConfigureAwait(false);
+                Item item = Factory.CreateItem(this, document.DocumentElement);
                 if (item != null)
                 {
-                    item.RequiredFields = requiredFields(viewId, viewFields);
+                    View view = findView(viewId);
+                    item.RequiredFields = string.IsNullOrEmpty(viewFields) && view != null
+                        ? string.Join(",", view.FieldNames)
+                        : viewFields;
                 }
-                else
-                {
-                    Logger.LogError(api, "Read item operation failed.");
-                }
+                return item;
             }
-            catch (OperationCanceledException)
+            catch (Exception e) when (!(e is OperationCanceledException))
             {
+                Logger.LogException(api, e);
                 throw;
             }
-            catch (Exception e)
-            {
-                Logger.LogException(api ?? Uri, e);
-                throw;
-            }
-
-            return item;
         }
 
         /// <summary>
@@ -474,63 +323,23 @@ namespace O365Comm.Connectors
         /// </param>
         public async Task<List<Item>> ReadItemsAsync(CancellationToken cancellationToken, RequestParams requestParams)
         {
-            cancellationToken.ThrowIfCancellationRequested();
-            RequestParams parameters = requestParams ?? new RequestParams();
-
-            Uri api = null;
+            Uri api = General.AppendUriPath(RestID, cGetItemsApi + cItemExpand);
             try
             {
-                if (string.IsNullOrEmpty(RestID))
-                {
-                    throw new InvalidOperationException("The list has no REST address.");
-                }
-
-                var auth = AuthorizationsManager.GetAuthorization(Uri);
-
-                View view = null;
-                if (parameters.HasViewId)
-                {
-                    view = await findViewAsync(auth, parameters.ViewId, cancellationToken).ConfigureAwait(false);
-                    if (view == null)
-                    {
-                        Logger.LogError(Uri, "View '" + parameters.ViewId + "' not found; the items are read without it.");
-                    }
-                }
-
-                string body = buildCamlQueryBody(parameters, view);
-                api = General.AppendUriPath(RestID, cGetItemsApi + cItemExpand);
-
-                XmlDocument document = await IO.PostAsync(auth, Uri, api, body, null, cancellationToken).ConfigureAwait(false);
+                string body = buildCamlQueryBody(requestParams, findView(requestParams.ViewId));
+                XmlDocument document = await IO.PostAsync(AuthorizationsManager.GetAuthorization(Uri), Uri, api, body, null, cancellationToken)
+                    .ConfigureAwait(false);
                 if (document == null)
                 {
                     throw new InvalidOperationException("Read items operation failed.");
                 }
                 IO.ThrowIfError(document, api);
 
-                var items = new List<Item>();
-                XmlNodeList entries = IO.SelectNodes(document, cFeedEntriesPath);
-                if (entries != null)
-                {
-                    foreach (XmlNode entry in entries)
-                    {
-                        cancellationToken.ThrowIfCancellationRequested();
-                        Item item = Factory.CreateItem(this, entry);
-                        if (item != null)
-                        {
-                            items.Add(item);
-                        }
-                    }
-                }
-
-                return nestItems(items);
+                return nestItems(feedEntries(document).Select(entry => Factory.CreateItem(this, entry)).ToList());
             }
-            catch (OperationCanceledException)
+            catch (Exception e) when (!(e is OperationCanceledException))
             {
-                throw;
-            }
-            catch (Exception e)
-            {
-                Logger.LogException(api ?? Uri, e);
+                Logger.LogException(api, e);
                 throw;
             }
         }
@@ -541,17 +350,8 @@ namespace O365Comm.Connectors
         /// </summary>
         public static Item FindItemByFileReference(IEnumerable<Item> items, string fileReference)
         {
-            if (items == null || string.IsNullOrEmpty(fileReference))
-            {
-                return null;
-            }
-
             foreach (Item item in items)
             {
-                if (item == null)
-                {
-                    continue;
-                }
                 if (string.Equals(item.FileReference, fileReference, StringComparison.OrdinalIgnoreCase))
                 {
                     return item;
@@ -562,7 +362,6 @@ namespace O365Comm.Connectors
                     return found;
                 }
             }
-
             return null;
         }
 
@@ -571,136 +370,39 @@ namespace O365Comm.Connectors
         #region Helpers
 
         /// <summary>
-        /// Builds the schema, the titles and the field switches from the fields feed.
+        /// Builds the schema (keyed by internal name) and one field switch per field from the
+        /// fields feed.
         /// </summary>
         private void readSchema(XmlDocument fieldsDocument)
         {
             var schema = new Dictionary<string, BaseColumn>();
-            var titles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             var fieldSwitches = new List<FieldSwitch>();
 
-            XmlNodeList entries = fieldsDocument != null ? IO.SelectNodes(fieldsDocument, cFeedEntriesPath) : null;
-            if (entries != null)
+            foreach (XmlNode entry in feedEntries(fieldsDocument))
             {
-                foreach (XmlNode entry in entries)
-                {
-                    BaseColumn column = null;
-                    try
-                    {
-                        column = Columns.Factory.CreateColumn(entry);
-                    }
-                    catch (Exception e)
-                    {
-                        // One field the columns cannot read does not stop the list.
-                        Logger.LogException(Uri, e);
-                    }
-                    if (column == null)
-                    {
-                        continue;
-                    }
+                BaseColumn column = Columns.Factory.CreateColumn(entry);
+                string title = findXmlValue(entry, cEntryPropertiesPath + cTitle);
+                string typeAsString = findXmlValue(entry, cEntryPropertiesPath + Columns.Factory.cTypeAsString);
 
-                    string internalName = findXmlValue(entry, cEntryPropertiesPath + cInternalName);
-                    string name = !string.IsNullOrEmpty(column.Name) ? column.Name : internalName;
-                    if (string.IsNullOrEmpty(name) || schema.ContainsKey(name))
-                    {
-                        continue;
-                    }
-                    schema.Add(name, column);
-
-                    string title = findXmlValue(entry, cEntryPropertiesPath + cTitle);
-                    if (!string.IsNullOrEmpty(title) && !titles.ContainsKey(title))
-                    {
-                        titles.Add(title, name);
-                    }
-
-                    string typeAsString = findXmlValue(entry, cEntryPropertiesPath + Columns.Factory.cTypeAsString);
-                    string entityName = findXmlValue(entry, cEntryPropertiesPath + cEntityPropertyName);
-                    if (string.IsNullOrEmpty(entityName))
-                    {
-                        entityName = !string.IsNullOrEmpty(column.EntityName) ? column.EntityName : name;
-                    }
-
-                    fieldSwitches.Add(new FieldSwitch(title, name, title, typeAsString, entityName, mLCID));
-                }
+                schema.Add(column.Name, column);
+                fieldSwitches.Add(new FieldSwitch(title, column.Name, title, typeAsString, column.EntityName, Columns.Factory.cUnknownLCID));
             }
 
-            mSchema = schema;
-            mReadOnlySchema = new ReadOnlyDictionary<string, BaseColumn>(schema);
-            mColumnTitles = titles;
+            mSchema = new ReadOnlyDictionary<string, BaseColumn>(schema);
             mFieldSwitches = fieldSwitches;
         }
 
         /// <summary>
-        /// Builds the views from the views feed.
+        /// The view of this list with the given id (GUID) or title; null when there is none.
         /// </summary>
-        private void readViews(XmlDocument viewsDocument)
+        private View findView(string viewId)
         {
-            var views = new List<View>();
-
-            XmlNodeList entries = viewsDocument != null ? IO.SelectNodes(viewsDocument, cFeedEntriesPath) : null;
-            if (entries != null)
+            if (string.IsNullOrEmpty(viewId))
             {
-                foreach (XmlNode entry in entries)
-                {
-                    views.Add(new View(ActivityReporter, this, entry));
-                }
+                return null;
             }
-
-            mViews = views;
-        }
-
-        /// <summary>
-        /// A view of this list by id (GUID) or title: one already read, else read from the server.
-        /// </summary>
-        private async Task<View> findViewAsync(REST.Authorization auth, string viewId, CancellationToken cancellationToken)
-        {
-            string wanted = viewId.Trim();
-            System.Guid guid;
-            bool isGuid = System.Guid.TryParse(wanted, out guid);
-
-            View view = isGuid
-                ? mViews.FirstOrDefault(v => v != null && sameGuid(v.ID, guid))
-                : mViews.FirstOrDefault(v => v != null && string.Equals(v.DisplayName, wanted, StringComparison.OrdinalIgnoreCase));
-            if (view != null)
-            {
-                return view;
-            }
-
-            string path = isGuid
-                ? cViewsApi + "(guid'" + guid.ToString("D") + "')"
-                : cViewsApi + "/getbytitle('" + escapeODataLiteral(wanted) + "')";
-            XmlDocument document = await IO.GetAsync(auth, General.AppendUriPath(RestID, path), cancellationToken)
-                .ConfigureAwait(false);
-            if (document?.DocumentElement != null)
-            {
-                view = new View(ActivityReporter, this, document.DocumentElement);
-            }
-            return view;
-        }
-
-        /// <summary>
-        /// The fields kept as an item's RequiredFields: the caller's, else those of the view.
-        /// </summary>
-        private string requiredFields(string viewId, string viewFields)
-        {
-            if (!string.IsNullOrEmpty(viewFields))
-            {
-                return viewFields;
-            }
-            if (!string.IsNullOrEmpty(viewId))
-            {
-                string wanted = viewId.Trim();
-                System.Guid guid;
-                bool isGuid = System.Guid.TryParse(wanted, out guid);
-                View view = isGuid
-                    ? mViews.FirstOrDefault(v => v != null && sameGuid(v.ID, guid))
-                    : mViews.FirstOrDefault(v => v != null && string.Equals(v.DisplayName, wanted, StringComparison.OrdinalIgnoreCase));
-                if (view != null)
-                {
-                    return string.Join(",", view.FieldNames);
-                }
-            }
-            return string.Empty;
+            return mViews.FirstOrDefault(v => string.Equals(v.ID, viewId, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(v.DisplayName, viewId, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -742,13 +444,7 @@ namespace O365Comm.Connectors
             fields = fields.Where(f => !string.IsNullOrEmpty(f)).Distinct(StringComparer.Ordinal).ToList();
             if (fields.Count > 0 && (query?.IncludeMandatoryColumns ?? true))
             {
-                foreach (string mandatoryField in cMandatoryViewFields)
-                {
-                    if (!fields.Contains(mandatoryField))
-                    {
-                        fields.Add(mandatoryField);
-                    }
-                }
+                fields.AddRange(cMandatoryViewFields.Except(fields).ToList());
             }
 
             string scope = null;
@@ -776,7 +472,7 @@ namespace O365Comm.Connectors
                     }
 
                     writer.WriteStartElement("Query");
-                    writer.WriteRaw(innerQuery ?? string.Empty);
+                    writer.WriteRaw(innerQuery);
                     writer.WriteFullEndElement();
 
                     if (fields.Count > 0)
@@ -815,10 +511,9 @@ namespace O365Comm.Connectors
             }
 
             string folderName = parameters.FolderName.Trim();
-            string result = folderName.StartsWith("/")
+            return folderName.StartsWith("/")
                 ? folderName.TrimEnd('/')
-                : (RootPath ?? string.Empty).TrimEnd('/') + "/" + folderName.Trim('/');
-            return result.Length > 0 ? result : null;
+                : RootPath.TrimEnd('/') + "/" + folderName.Trim('/');
         }
 
         /// <summary>
@@ -828,22 +523,16 @@ namespace O365Comm.Connectors
         /// </summary>
         private static List<Item> nestItems(List<Item> items)
         {
-            var folders = new Dictionary<string, Item>(StringComparer.OrdinalIgnoreCase);
-            foreach (Item item in items)
-            {
-                string fileReference = item.FileReference;
-                if (item.CanContainSubItems && !string.IsNullOrEmpty(fileReference) && !folders.ContainsKey(fileReference))
-                {
-                    folders.Add(fileReference, item);
-                }
-            }
+            Dictionary<string, Item> folders = items
+                .Where(item => item.CanContainSubItems)
+                .ToDictionary(item => item.FileReference, StringComparer.OrdinalIgnoreCase);
 
             var result = new List<Item>();
             foreach (Item item in items)
             {
-                Item parent = null;
-                string parentReference = parentFileReference(item.FileReference);
-                if (parentReference != null && folders.TryGetValue(parentReference, out parent) && !ReferenceEquals(parent, item))
+                Item parent;
+                int position = item.FileReference.LastIndexOf('/');
+                if (position > 0 && folders.TryGetValue(item.FileReference.Substring(0, position), out parent))
                 {
                     item.Container = parent;
                     parent.SubItems.Add(item);
@@ -854,63 +543,6 @@ namespace O365Comm.Connectors
                 }
             }
             return result;
-        }
-
-        /// <summary>
-        /// The FileRef without its last segment; null when it has none.
-        /// </summary>
-        private static string parentFileReference(string fileReference)
-        {
-            if (string.IsNullOrEmpty(fileReference))
-            {
-                return null;
-            }
-            int position = fileReference.TrimEnd('/').LastIndexOf('/');
-            return position > 0 ? fileReference.Substring(0, position) : null;
-        }
-
-        private static ListTypes parseListType(string baseTemplate)
-        {
-            int template;
-            if (int.TryParse(baseTemplate, NumberStyles.Integer, CultureInfo.InvariantCulture, out template)
-                && Enum.IsDefined(typeof(ListTypes), template))
-            {
-                return (ListTypes)template;
-            }
-            return ListTypes.Unknown;
-        }
-
-        private static bool sameGuid(string text, System.Guid guid)
-        {
-            System.Guid other;
-            return !string.IsNullOrEmpty(text) && System.Guid.TryParse(text.Trim(), out other) && other == guid;
-        }
-
-        /// <summary>
-        /// The REST URL of a list of the site: lists(guid'G') for a GUID, else
-        /// lists/getbytitle('T'). Null without a site or an id.
-        /// </summary>
-        private static string buildListApi(Uri siteUri, string id)
-        {
-            if (siteUri == null || string.IsNullOrEmpty(id))
-            {
-                return null;
-            }
-
-            System.Guid guid;
-            string path = System.Guid.TryParse(id.Trim(), out guid)
-                ? cListsApi + "(guid'" + guid.ToString("D") + "')"
-                : cListsApi + "/getbytitle('" + escapeODataLiteral(id) + "')";
-            return General.AppendUriPath(siteUri, path).AbsoluteUri;
-        }
-
-        /// <summary>
-        /// A text for a quoted OData literal in a URL path: single quotes doubled, and the
-        /// characters a Uri would take as an escape, a query or a fragment escaped.
-        /// </summary>
-        private static string escapeODataLiteral(string text)
-        {
-            return text.Replace("'", "''").Replace("%", "%25").Replace("#", "%23").Replace("?", "%3F");
         }
 
         #endregion

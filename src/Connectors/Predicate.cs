@@ -47,28 +47,14 @@ namespace O365Comm.Connectors
         private const string cIncludeTimeValue = "IncludeTimeValue";
         private const string cTrue = "TRUE";
 
-        private const string cText = "Text";
-        private const string cNumber = "Number";
-        private const string cInteger = "Integer";
-        private const string cLookup = "Lookup";
-        private const string cDateTime = "DateTime";
-        private const string cBoolean = "Boolean";
-        private const string cGuid = "Guid";
-
-        /// <summary>How a date value is kept in a predicate: local (or unspecified) time.</summary>
-        private const string cLocalDateTimeFormat = "yyyy'-'MM'-'dd'T'HH':'mm':'ss";
-
-        /// <summary>How a date value is kept in a predicate: UTC time.</summary>
-        private const string cUtcDateTimeFormat = "yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'";
-
         #endregion
 
         #region Fields
 
-        private readonly string mName = string.Empty;
-        private readonly string mType = cText;
-        private readonly Comparisons mComparison = Comparisons.Unknown;
-        private readonly string mValue = string.Empty;
+        private readonly string mName;
+        private readonly string mType;
+        private readonly Comparisons mComparison;
+        private readonly string mValue;
         private readonly bool mLookupId;
 
         #endregion
@@ -77,64 +63,41 @@ namespace O365Comm.Connectors
 
         /// <summary>
         /// A predicate on a schema column. The SharePoint type comes from the kind of column:
-        /// Lookup, User, DateTime, Boolean, Number, Guid, else Text.
+        /// User, Lookup, DateTime, Boolean, Number, Guid, else Text.
         /// </summary>
         public Predicate(BaseColumn column, Comparisons comparison, string value)
+            : this(column.Name, typeOf(column), comparison, value, false)
         {
-            if (column == null)
-            {
-                throw new ArgumentNullException(nameof(column));
-            }
-
-            mName = column.Name ?? string.Empty;
-            mType = typeOf(column);
-            mComparison = comparison;
-            mValue = value ?? string.Empty;
         }
 
         /// <summary>
         /// A predicate read back from what ToXml writes: &lt;Predicate Name="" Type=""
         /// Comparison="" Value="" [LookupId="True"] /&gt;. A node that is not an element stands
-        /// for the next element after it.
+        /// for the next element after it. A missing Type is Text, an unknown Comparison Unknown.
         /// </summary>
         public Predicate(XmlNode node)
         {
             XmlNode element = node;
-            while (element != null && element.NodeType != XmlNodeType.Element)
+            while (element.NodeType != XmlNodeType.Element)
             {
                 element = element.NextSibling;
-            }
-            if (element == null)
-            {
-                throw new ArgumentException("A Predicate element is needed.", nameof(node));
             }
 
             mName = attributeValue(element, cName) ?? string.Empty;
             mType = attributeValue(element, cType);
             if (string.IsNullOrEmpty(mType))
             {
-                mType = cText;
+                mType = Columns.Factory.cText;
             }
             mValue = attributeValue(element, cValue) ?? string.Empty;
 
             Comparisons comparison;
-            string comparisonText = attributeValue(element, cComparison);
-            if (!string.IsNullOrEmpty(comparisonText) && Enum.TryParse(comparisonText, true, out comparison)
-                && Enum.IsDefined(typeof(Comparisons), comparison))
-            {
-                mComparison = comparison;
-            }
-            else
-            {
-                Logger.LogError("Predicate on '" + mName + "' has an unknown comparison: " + comparisonText);
-                mComparison = Comparisons.Unknown;
-            }
+            mComparison = Enum.TryParse(attributeValue(element, cComparison), true, out comparison)
+                && Enum.IsDefined(typeof(Comparisons), comparison)
+                ? comparison
+                : Comparisons.Unknown;
 
-            bool lookupId;
-            if (bool.TryParse(attributeValue(element, cLookupId), out lookupId))
-            {
-                mLookupId = lookupId;
-            }
+            bool.TryParse(attributeValue(element, cLookupId), out mLookupId);
         }
 
         /// <summary>
@@ -148,7 +111,7 @@ namespace O365Comm.Connectors
         public Predicate(string name, string type, Comparisons comparison, string value, bool lookupId)
         {
             mName = name ?? string.Empty;
-            mType = string.IsNullOrEmpty(type) ? cText : type;
+            mType = string.IsNullOrEmpty(type) ? Columns.Factory.cText : type;
             mComparison = comparison;
             mValue = value ?? string.Empty;
             mLookupId = lookupId;
@@ -182,26 +145,12 @@ namespace O365Comm.Connectors
 
         public bool IsDateTime
         {
-            get { return string.Equals(mType, Columns.Factory.cDateTime, StringComparison.OrdinalIgnoreCase); }
+            get { return isType(Columns.Factory.cDateTime); }
         }
 
         public bool IsPersonOrGroup
         {
-            get
-            {
-                return string.Equals(mType, Columns.Factory.cUser, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(mType, Columns.Factory.cUserMulti, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(mType, Columns.Factory.cPerson, StringComparison.OrdinalIgnoreCase);
-            }
-        }
-
-        private bool IsLookup
-        {
-            get
-            {
-                return string.Equals(mType, Columns.Factory.cLookup, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(mType, Columns.Factory.cLookupMulti, StringComparison.OrdinalIgnoreCase);
-            }
+            get { return isType(Columns.Factory.cUser) || isType(Columns.Factory.cUserMulti) || isType(Columns.Factory.cPerson); }
         }
 
         /// <summary>
@@ -211,7 +160,7 @@ namespace O365Comm.Connectors
         {
             get
             {
-                if (!(IsPersonOrGroup || IsLookup))
+                if (!(IsPersonOrGroup || isType(Columns.Factory.cLookup) || isType(Columns.Factory.cLookupMulti)))
                 {
                     return false;
                 }
@@ -232,22 +181,17 @@ namespace O365Comm.Connectors
         /// </summary>
         public List<Predicate> ProcessDatePredicate(bool dayEqualToDayRange)
         {
-            var predicates = new List<Predicate>();
-
             DateTime day;
             if (dayEqualToDayRange && IsDateTime && mComparison == Comparisons.Equals
                 && tryParseDate(mValue, out day) && day.TimeOfDay == TimeSpan.Zero)
             {
-                DateTime nextDay = day.AddDays(1);
-                predicates.Add(new Predicate(mName, mType, Comparisons.GreaterThanOrEqual, formatDate(day), mLookupId));
-                predicates.Add(new Predicate(mName, mType, Comparisons.LessThan, formatDate(nextDay), mLookupId));
+                return new List<Predicate>
+                {
+                    new Predicate(mName, mType, Comparisons.GreaterThanOrEqual, formatDate(day), mLookupId),
+                    new Predicate(mName, mType, Comparisons.LessThan, formatDate(day.AddDays(1)), mLookupId)
+                };
             }
-            else
-            {
-                predicates.Add(this);
-            }
-
-            return predicates;
+            return new List<Predicate> { this };
         }
 
         /// <summary>
@@ -264,23 +208,24 @@ namespace O365Comm.Connectors
                 return string.Empty;
             }
 
+            bool hasValue = mComparison != Comparisons.IsNull && mComparison != Comparisons.IsNotNull;
+            bool usesLookupId = hasValue && UsesLookupId;
+
             using (var stringWriter = new StringWriter(CultureInfo.InvariantCulture))
             {
                 using (var writer = new XmlTextWriter(stringWriter))
                 {
-                    bool usesLookupId = UsesLookupId;
-
                     writer.WriteStartElement(operation);
 
                     writer.WriteStartElement(cFieldRef);
                     writer.WriteAttributeString(cName, mName);
-                    if (usesLookupId && mComparison != Comparisons.IsNull && mComparison != Comparisons.IsNotNull)
+                    if (usesLookupId)
                     {
                         writer.WriteAttributeString(cLookupId, cTrue);
                     }
                     writer.WriteEndElement();
 
-                    if (mComparison != Comparisons.IsNull && mComparison != Comparisons.IsNotNull)
+                    if (hasValue)
                     {
                         string valueType = mType;
                         string value = mValue;
@@ -289,14 +234,14 @@ namespace O365Comm.Connectors
 
                         if (usesLookupId)
                         {
-                            valueType = cInteger;
+                            valueType = Columns.Factory.cInteger;
                         }
                         else if (IsDateTime && tryParseDate(mValue, out date))
                         {
                             value = SharePoint.ToDateTimeFormat(date, useUtcTimeForDateRanges);
                             includeTimeValue = true;
                         }
-                        else if (string.Equals(mType, cBoolean, StringComparison.OrdinalIgnoreCase))
+                        else if (isType(Columns.Factory.cBoolean))
                         {
                             value = booleanValue(mValue);
                         }
@@ -380,14 +325,14 @@ namespace O365Comm.Connectors
             }
         }
 
-        public override string ToString()
-        {
-            return mName + " " + mComparison + " " + mValue;
-        }
-
         #endregion
 
         #region Helpers
+
+        private bool isType(string type)
+        {
+            return string.Equals(mType, type, StringComparison.OrdinalIgnoreCase);
+        }
 
         /// <summary>
         /// The SharePoint type for a column, from the kind of column.
@@ -400,25 +345,25 @@ namespace O365Comm.Connectors
             }
             if (column is Lookup)
             {
-                return cLookup;
+                return Columns.Factory.cLookup;
             }
             if (column is DateAndTime)
             {
-                return cDateTime;
+                return Columns.Factory.cDateTime;
             }
             if (column is YesNo)
             {
-                return cBoolean;
+                return Columns.Factory.cBoolean;
             }
-            if (column is Number || column is NumberBase)
+            if (column is NumberBase)
             {
-                return cNumber;
+                return Columns.Factory.cNumber;
             }
             if (column is Columns.Guid)
             {
-                return cGuid;
+                return Columns.Factory.cGuid;
             }
-            return cText;
+            return Columns.Factory.cText;
         }
 
         private static string camlOperation(Comparisons comparison)
@@ -451,29 +396,19 @@ namespace O365Comm.Connectors
         }
 
         /// <summary>
-        /// Reads a date value: ISO forms first (a trailing Z or offset keeps it UTC), then the
-        /// current culture's forms.
+        /// Reads an ISO date value (a trailing Z or offset keeps it UTC).
         /// </summary>
         private static bool tryParseDate(string text, out DateTime date)
         {
-            date = DateTime.MinValue;
-            if (string.IsNullOrEmpty(text))
-            {
-                return false;
-            }
-            string trimmed = text.Trim();
-            if (DateTime.TryParse(trimmed, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out date))
-            {
-                return true;
-            }
-            return DateTime.TryParse(trimmed, CultureInfo.CurrentCulture, DateTimeStyles.RoundtripKind, out date);
+            return DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out date);
         }
 
+        /// <summary>
+        /// How a date value is kept in a predicate: yyyy-MM-ddTHH:mm:ss, with a Z for UTC.
+        /// </summary>
         private static string formatDate(DateTime date)
         {
-            return date.Kind == DateTimeKind.Utc
-                ? date.ToString(cUtcDateTimeFormat, CultureInfo.InvariantCulture)
-                : date.ToString(cLocalDateTimeFormat, CultureInfo.InvariantCulture);
+            return date.ToString("s", CultureInfo.InvariantCulture) + (date.Kind == DateTimeKind.Utc ? "Z" : string.Empty);
         }
 
         /// <summary>
@@ -481,24 +416,24 @@ namespace O365Comm.Connectors
         /// </summary>
         private static string booleanValue(string text)
         {
-            string trimmed = (text ?? string.Empty).Trim();
-            if (string.Equals(trimmed, "true", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(trimmed, "yes", StringComparison.OrdinalIgnoreCase))
+            string trimmed = text.Trim();
+            switch (trimmed.ToLowerInvariant())
             {
-                return "1";
+                case "true":
+                case "yes":
+                    return "1";
+                case "false":
+                case "no":
+                    return "0";
+                default:
+                    return trimmed;
             }
-            if (string.Equals(trimmed, "false", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(trimmed, "no", StringComparison.OrdinalIgnoreCase))
-            {
-                return "0";
-            }
-            return trimmed;
         }
 
         private string sqlLiteral()
         {
             double number;
-            if (string.Equals(mType, cNumber, StringComparison.OrdinalIgnoreCase)
+            if (isType(Columns.Factory.cNumber)
                 && double.TryParse(mValue, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
             {
                 return number.ToString(CultureInfo.InvariantCulture);
@@ -508,12 +443,12 @@ namespace O365Comm.Connectors
 
         private static string escapeSql(string text)
         {
-            return (text ?? string.Empty).Replace("'", "''");
+            return text.Replace("'", "''");
         }
 
         private static string attributeValue(XmlNode element, string name)
         {
-            return element.Attributes?[name]?.Value;
+            return element.Attributes[name]?.Value;
         }
 
         #endregion

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using O365Comm.REST;
 using O365Comm.Utilities;
@@ -18,14 +19,10 @@ namespace O365Comm.Connectors
         private const string cSiteUsersApi = "_api/web/siteusers";
         private const string cSiteGroupsApi = "_api/web/sitegroups";
 
-        /// <summary>The entries of a feed, without the inline entries of expanded properties.</summary>
-        private const string cFeedEntriesPath = "/atom:feed/atom:entry";
-
         #endregion
 
         #region Fields
 
-        private readonly object mLock = new object();
         private List<Member> mMembers;
         private List<Group> mGroups;
 
@@ -41,14 +38,6 @@ namespace O365Comm.Connectors
         {
         }
 
-        /// <summary>
-        /// A site known by its URL, signed in to in the given way.
-        /// </summary>
-        public Site(IActivityReporter activityReporter, LoginTypes loginType, Uri uri)
-            : base(activityReporter, loginType, ensureSiteUri(uri))
-        {
-        }
-
         #endregion
 
         #region Properties
@@ -61,33 +50,26 @@ namespace O365Comm.Connectors
         {
             get
             {
-                lock (mLock)
+                if (mMembers == null)
                 {
-                    if (mMembers == null)
-                    {
-                        mMembers = readPrincipals(cSiteUsersApi, node => new Member(ActivityReporter, this, node));
-                    }
-                    return mMembers ?? new List<Member>();
+                    mMembers = readPrincipals(cSiteUsersApi, node => new Member(ActivityReporter, this, node));
                 }
+                return mMembers ?? new List<Member>();
             }
         }
 
         /// <summary>
-        /// The SharePoint groups of the site (_api/web/sitegroups), read on first use. An empty
-        /// list when they cannot be read; the read is then tried again on the next use.
+        /// The SharePoint groups of the site (_api/web/sitegroups), read on first use as Members are.
         /// </summary>
         public List<Group> Groups
         {
             get
             {
-                lock (mLock)
+                if (mGroups == null)
                 {
-                    if (mGroups == null)
-                    {
-                        mGroups = readPrincipals(cSiteGroupsApi, node => new Group(ActivityReporter, this, node));
-                    }
-                    return mGroups ?? new List<Group>();
+                    mGroups = readPrincipals(cSiteGroupsApi, node => new Group(ActivityReporter, this, node));
                 }
+                return mGroups ?? new List<Group>();
             }
         }
 
@@ -101,70 +83,17 @@ namespace O365Comm.Connectors
         /// <returns>True when the site was read.</returns>
         public bool Read()
         {
-            Logger.EnteringMethod();
-            Message = "read Site";
-            mSuccess = true;
-
-            try
-            {
-                var auth = AuthorizationsManager.GetAuthorization(Uri);
-
-                Uri api = General.AppendUriPath(Uri, cWebApi);
-
-                XmlDocument document = IO.Get(auth, api);
-                if (document?.DocumentElement == null)
-                {
-                    throw new InvalidOperationException("The site gave no answer: " + api);
-                }
-
-                _xmlNode = document.DocumentElement;
-
-                build();
-
-                Successful();
-            }
-            catch (Exception e)
-            {
-                handleException(e);
-            }
-
-            Logger.ExitingMethod(mSuccess);
-            return mSuccess;
+            return readEntry(General.AppendUriPath(Uri, cWebApi), null);
         }
 
         /// <summary>
-        /// Tells whether the site answers a request for its data (_api/web) with the current
+        /// Tells whether the site answers a read of its data (see Read) with the current
         /// authorization. Never throws: a failure is logged and reported through Message.
         /// </summary>
         /// <param name="state">Not used; the callers pass null.</param>
-        /// <returns>True when the site answered.</returns>
         public bool TestConnection(object state)
         {
-            Logger.EnteringMethod();
-            bool result = false;
-
-            try
-            {
-                var auth = AuthorizationsManager.GetAuthorization(Uri);
-                Uri api = General.AppendUriPath(Uri, cWebApi);
-
-                XmlDocument document = IO.Get(auth, api);
-
-                result = document?.DocumentElement != null;
-                if (!result)
-                {
-                    Logger.LogError(api, "The site gave no answer.");
-                }
-                mSuccess = result;
-            }
-            catch (Exception e)
-            {
-                handleException(e);
-                result = false;
-            }
-
-            Logger.ExitingMethod(result);
-            return result;
+            return Read();
         }
 
         #endregion
@@ -175,39 +104,17 @@ namespace O365Comm.Connectors
         /// Reads a feed of users or groups; null when it cannot be read.
         /// </summary>
         private List<T> readPrincipals<T>(string path, Func<XmlNode, T> create)
-            where T : Member
         {
-            List<T> result = null;
-            Uri api = null;
-
             try
             {
-                var auth = AuthorizationsManager.GetAuthorization(Uri);
-                api = General.AppendUriPath(Uri, path);
-
-                XmlDocument document = IO.Get(auth, api);
-
-                result = new List<T>();
-                XmlNodeList entries = document != null ? IO.SelectNodes(document, cFeedEntriesPath) : null;
-                if (entries != null)
-                {
-                    foreach (XmlNode entry in entries)
-                    {
-                        T principal = create(entry);
-                        if (principal != null)
-                        {
-                            result.Add(principal);
-                        }
-                    }
-                }
+                XmlDocument document = IO.Get(AuthorizationsManager.GetAuthorization(Uri), General.AppendUriPath(Uri, path));
+                return feedEntries(document).Select(create).ToList();
             }
             catch (Exception e)
             {
-                Logger.LogException(api ?? Uri, e);
-                result = null;
+                Logger.LogException(Uri, e);
+                return null;
             }
-
-            return result;
         }
 
         /// <summary>
@@ -216,17 +123,8 @@ namespace O365Comm.Connectors
         /// </summary>
         private static Uri ensureSiteUri(Uri uri)
         {
-            if (uri == null || !uri.IsAbsoluteUri)
-            {
-                return uri;
-            }
-
             string text = uri.GetLeftPart(UriPartial.Path);
-            if (!text.EndsWith("/"))
-            {
-                text += "/";
-            }
-            return new Uri(text);
+            return new Uri(text.EndsWith("/") ? text : text + "/");
         }
 
         #endregion

@@ -18,9 +18,8 @@ namespace O365Comm.Data {
 		public const string cBaseName = "BaseName";
 		/// <summary>
 		/// Where a generic item keeps its description: "Body", as in the Task, Announcement and
-		/// Discussion content types, whose data classes (TaskData, AnnouncementData,
-		/// DiscussionData) do not read any other column. The list's own DescriptionColumnName is
-		/// used instead when its schema has that column.
+		/// Discussion content types. The list's own DescriptionColumnName is used instead when
+		/// its schema has that column.
 		/// </summary>
 		public const string cDescription = "Body";
 
@@ -66,14 +65,13 @@ namespace O365Comm.Data {
 		/// data follows the re-read item that the write returns.
 		/// </summary>
 		public async Task<Item> WriteAsync(CancellationToken cancellationToken) {
-			cancellationToken.ThrowIfCancellationRequested();
 			if(mSPItem == null) { return null; }
 
 			SortedList<BaseColumn, object> data = buildDataColumns();
 			// A FolderData lists the name whether or not it changed, and the item entry holds no
 			// BaseName to compare it with: an unchanged name is not sent.
 			if(DisplayName == mReadDisplayName) { removeColumns(data, cBaseName); }
-			if(data == null || data.Count == 0) { return null; }
+			if(data.Count == 0) { return null; }
 
 			Item item = await mSPItem.WriteAsync(data, cancellationToken).ConfigureAwait(false);
 			if(item != null) {
@@ -84,10 +82,9 @@ namespace O365Comm.Data {
 		}
 
 		/// <summary>
-		/// Reads the values from the item; without an item there is nothing to read.
+		/// Reads the values from the item.
 		/// </summary>
 		protected virtual void build() {
-			if(mSPItem == null) { return; }
 			Description = RawDescription;
 			DisplayName = mSPItem.ToString();
 			mReadDisplayName = DisplayName;
@@ -99,13 +96,7 @@ namespace O365Comm.Data {
 		/// </summary>
 		protected virtual SortedList<BaseColumn, object> buildDataColumns() {
 			SortedList<BaseColumn, object> data = new SortedList<BaseColumn, object>();
-
-			if(mSPItem != null && DescriptionModified) {
-				BaseColumn column = findColumn(descriptionColumnName());
-				if(column != null) {
-					data[column] = Description;
-				}
-			}
+			if(DescriptionModified) { setValue(data, descriptionColumnName(), Description); }
 			return data;
 		}
 
@@ -114,39 +105,38 @@ namespace O365Comm.Data {
 		/// or the list's DescriptionColumnName.
 		/// </summary>
 		protected void removeDescription(SortedList<BaseColumn, object> data) {
-			removeColumns(data, cDescription, mSPItem?.ContainingList?.DescriptionColumnName);
+			removeColumns(data, cDescription, mSPItem.ContainingList?.DescriptionColumnName);
 		}
 
 		/// <summary>
 		/// Removes the entries whose column has one of the names.
 		/// </summary>
 		private protected static void removeColumns(SortedList<BaseColumn, object> data, params string[] names) {
-			if(data == null) { return; }
-			List<BaseColumn> keys = data.Keys.Where(k => k != null && names.Contains(k.Name)).ToList();
-			foreach(BaseColumn key in keys) {
+			foreach(BaseColumn key in data.Keys.Where(k => names.Contains(k.Name)).ToList()) {
 				data.Remove(key);
 			}
+		}
+
+		/// <summary>
+		/// Sets the value of the item's schema column of that name, when the list has it.
+		/// </summary>
+		private protected void setValue(SortedList<BaseColumn, object> data, string columnName, string value) {
+			BaseColumn column = findColumn(columnName);
+			if(column != null) { data[column] = value; }
 		}
 
 		/// <summary>
 		/// The item's schema column of that name (the list may also know it by another name).
 		/// </summary>
 		private protected BaseColumn findColumn(string columnName) {
-			if(mSPItem == null || string.IsNullOrEmpty(columnName)) { return null; }
-			if(mSPItem.Schema != null && mSPItem.Schema.TryGetValue(columnName, out BaseColumn column)) {
-				return column;
-			}
 			return mSPItem.ContainingList?.FindSchemaColumn(columnName, true);
 		}
 
 		/// <summary>
-		/// The raw value of the column (through its entity name when the schema has it); empty
-		/// when there is no item or no value.
+		/// The raw value of the column (through its entity name when the schema has it).
 		/// </summary>
 		private protected string rawValue(string columnName) {
-			if(mSPItem == null) { return string.Empty; }
-			BaseColumn column = findColumn(columnName);
-			return column != null ? mSPItem.GetAttributeValue(column, true) : mSPItem.GetAttributeValue(columnName, true);
+			return mSPItem.GetAttributeValue(mSPItem.ColumnNameToEntityName(columnName), true);
 		}
 
 		/// <summary>
@@ -154,10 +144,8 @@ namespace O365Comm.Data {
 		/// cDescription; of the two, the first that the list's schema has.
 		/// </summary>
 		private string descriptionColumnName() {
-			string listColumnName = mSPItem?.ContainingList?.DescriptionColumnName;
-			if(string.IsNullOrEmpty(listColumnName)) { return cDescription; }
-			if(findColumn(listColumnName) == null && findColumn(cDescription) != null) { return cDescription; }
-			return listColumnName;
+			string listColumnName = mSPItem.ContainingList?.DescriptionColumnName ?? cDescription;
+			return (findColumn(listColumnName) == null && findColumn(cDescription) != null) ? cDescription : listColumnName;
 		}
 	}
 }

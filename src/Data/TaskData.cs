@@ -33,21 +33,12 @@ namespace O365Comm.Data {
 		public bool StatusModified => Status != RawStatus;
 
 		/// <summary>
-		/// The choices of the status column; empty when the schema has no Choice column of that
-		/// name. Each call gives a new list.
+		/// The choices of the status column; empty when the list has no Choice column of that
+		/// name.
 		/// </summary>
-		public virtual List<string> Statuses {
-			get {
-				List<string> retVal = new List<string>();
-				if(mSPItem?.Schema?.TryGetValue(cStatus, out BaseColumn col) == true && col is Choice) {
-					retVal.AddRange((col as Choice).Choices ?? new List<string>());
-				}
-				return retVal;
-			}
-		}
+		public virtual List<string> Statuses => (findColumn(cStatus) as Choice)?.Choices ?? new List<string>();
 
 		protected override void build() {
-			if(mSPItem == null) { return; }
 			base.build();
 			Status = RawStatus;
 		}
@@ -58,13 +49,7 @@ namespace O365Comm.Data {
 		/// </summary>
 		protected override SortedList<BaseColumn, object> buildDataColumns() {
 			SortedList<BaseColumn, object> data = base.buildDataColumns();
-
-			if(mSPItem != null && StatusModified) {
-				BaseColumn column = findColumn(cStatus);
-				if(column != null) {
-					data[column] = Status;
-				}
-			}
+			if(StatusModified) { setValue(data, cStatus, Status); }
 			return data;
 		}
 

@@ -25,8 +25,6 @@ namespace O365Comm.REST {
     private const String cAtomNamespace = "http://www.w3.org/2005/Atom";
     private const String cDataServicesNamespace = "http://schemas.microsoft.com/ado/2007/08/dataservices";
     private const String cMetadataNamespace = "http://schemas.microsoft.com/ado/2007/08/dataservices/metadata";
-    private const String cGeoRssNamespace = "http://www.georss.org/georss";
-    private const String cGmlNamespace = "http://www.opengis.net/gml";
 
     private const String cAtomXml = "application/atom+xml";
     private const String cJsonVerbose = "application/json;odata=verbose";
@@ -37,7 +35,6 @@ namespace O365Comm.REST {
     private const String cHttpMethodHeader = "X-HTTP-Method";
 
     private const String cContextInfoPath = "_api/contextinfo";
-    private const String cApiSegment = "/_api/";
 
     /// <summary>
     /// The m:code of the OData error a server sends for a form digest it does not know or that
@@ -55,22 +52,17 @@ namespace O365Comm.REST {
     private static readonly ConcurrentDictionary<String, FormDigestValue> sFormDigests = new ConcurrentDictionary<String, FormDigestValue>();
 
     /// <summary>
-    /// One gate per site, so concurrent POSTs to one site fetch its digest once.
-    /// </summary>
-    private static readonly ConcurrentDictionary<String, SemaphoreSlim> sFormDigestLocks = new ConcurrentDictionary<String, SemaphoreSlim>();
-
-    /// <summary>
     /// The plain client for requests that carry no authorization (the site probe, the token
     /// endpoint). HttpClient is safe for concurrent requests, so one instance serves them all.
     /// </summary>
-    private static readonly Lazy<HttpClient> sNonAuthorizedHttpClient = new Lazy<HttpClient>(() => new HttpClient(), LazyThreadSafetyMode.ExecutionAndPublication);
+    private static readonly HttpClient sNonAuthorizedHttpClient = new HttpClient();
 
     #endregion Fields
 
     #region Methods - XML
 
     /// <summary>
-    /// The first node the xpath selects, with the prefixes atom, d, m, georss and gml known.
+    /// The first node the xpath selects, with the prefixes atom, d and m known.
     /// </summary>
     /// <returns>The node, or null when node is null or nothing matches.</returns>
     public static XmlNode SelectSingleNode(XmlNode node, String xpath) {
@@ -91,7 +83,7 @@ namespace O365Comm.REST {
     }
 
     /// <summary>
-    /// The nodes the xpath selects, with the prefixes atom, d, m, georss and gml known.
+    /// The nodes the xpath selects, with the prefixes atom, d and m known.
     /// </summary>
     /// <returns>The node list, or null when node is null.</returns>
     public static XmlNodeList SelectNodes(XmlNode node, String xpath) {
@@ -146,8 +138,6 @@ namespace O365Comm.REST {
       namespaceManager.AddNamespace("atom", cAtomNamespace);
       namespaceManager.AddNamespace("d", cDataServicesNamespace);
       namespaceManager.AddNamespace("m", cMetadataNamespace);
-      namespaceManager.AddNamespace("georss", cGeoRssNamespace);
-      namespaceManager.AddNamespace("gml", cGmlNamespace);
 
       return namespaceManager;
     }
@@ -176,7 +166,7 @@ namespace O365Comm.REST {
     }
 
     private static XmlDocument ParseXml(byte[] body) {
-      if (body == null || body.Length == 0) {
+      if (body.Length == 0) {
         return null;
       }
 
@@ -217,7 +207,7 @@ namespace O365Comm.REST {
     /// The shared client without authorization.
     /// </summary>
     public static HttpClient GetNonAuthorizedHttpClient() {
-      return sNonAuthorizedHttpClient.Value;
+      return sNonAuthorizedHttpClient;
     }
 
     /// <summary>
@@ -240,7 +230,7 @@ namespace O365Comm.REST {
       Reply reply;
 
       try {
-        reply = await SendAsync(authorization, () => CreateRequest(HttpMethod.Get, api, cAtomXml), cancellationToken).ConfigureAwait(false);
+        reply = await SendAsync(authorization, () => CreateRequest(HttpMethod.Get, api, cAtomXml, null), cancellationToken).ConfigureAwait(false);
       } catch (Exception e) when (IsRequestFailure(e)) {
         Logger.LogException(api, e);
         throw new HttpRequestResultException($"The request to {api} could not be made: {e.Message}", null, e);
@@ -276,23 +266,9 @@ namespace O365Comm.REST {
     /// </returns>
     /// <exception cref="HttpRequestResultException">The server answered with an error that is
     /// not an OData error document.</exception>
-    public static async Task<XmlDocument> PostAsync(Authorization authorization, Uri siteUri, Uri api, String body, String ifMatch, CancellationToken cancellationToken) {
-      var hasBody = !String.IsNullOrEmpty(body);
-
-      return await PostForDocumentAsync(authorization, siteUri, api, () => {
-        var request = CreateRequest(HttpMethod.Post, api, cAtomXml);
-        request.Content = hasBody ? CreateJsonContent(body) : CreateEmptyContent();
-
-        if (!String.IsNullOrEmpty(ifMatch)) {
-          request.Headers.TryAddWithoutValidation(cIfMatchHeader, ifMatch);
-
-          if (hasBody) {
-            request.Headers.TryAddWithoutValidation(cHttpMethodHeader, "MERGE");
-          }
-        }
-
-        return request;
-      }, cancellationToken).ConfigureAwait(false);
+    public static Task<XmlDocument> PostAsync(Authorization authorization, Uri siteUri, Uri api, String body, String ifMatch, CancellationToken cancellationToken) {
+      var method = !String.IsNullOrEmpty(body) && !String.IsNullOrEmpty(ifMatch) ? "MERGE" : null;
+      return PostForDocumentAsync(authorization, siteUri, api, () => CreatePostRequest(api, cAtomXml, CreateContent(body), ifMatch, method), cancellationToken);
     }
 
     /// <summary>
@@ -307,16 +283,7 @@ namespace O365Comm.REST {
       Reply reply;
 
       try {
-        reply = await SendWithDigestAsync(authorization, siteUri, api, () => {
-          var request = CreateRequest(HttpMethod.Post, api, cJsonVerbose);
-          request.Content = !String.IsNullOrEmpty(body) ? CreateJsonContent(body) : CreateEmptyContent();
-
-          if (!String.IsNullOrEmpty(ifMatch)) {
-            request.Headers.TryAddWithoutValidation(cIfMatchHeader, ifMatch);
-          }
-
-          return request;
-        }, cancellationToken).ConfigureAwait(false);
+        reply = await SendWithDigestAsync(authorization, siteUri, () => CreatePostRequest(api, cJsonVerbose, CreateContent(body), ifMatch, null), cancellationToken).ConfigureAwait(false);
       } catch (Exception e) when (IsRequestFailure(e)) {
         Logger.LogException(api, e);
         throw new HttpRequestResultException($"The request to {api} could not be made: {e.Message}", null, e);
@@ -337,22 +304,8 @@ namespace O365Comm.REST {
     /// </summary>
     /// <returns>As PostAsync: the new entry, the OData error document, or null.</returns>
     public static Task<XmlDocument> CreateAsync(Authorization authorization, Uri siteUri, Uri api, Stream content, String ifMatch, CancellationToken cancellationToken) {
-      var body = new ReplayableStream(content);
-
-      return PostForDocumentAsync(authorization, siteUri, api, () => {
-        if (!body.CanReplay) {
-          return null;
-        }
-
-        var request = CreateRequest(HttpMethod.Post, api, cAtomXml);
-        request.Content = body.CreateContent();
-
-        if (!String.IsNullOrEmpty(ifMatch)) {
-          request.Headers.TryAddWithoutValidation(cIfMatchHeader, ifMatch);
-        }
-
-        return request;
-      }, cancellationToken);
+      var start = content.Position;
+      return PostForDocumentAsync(authorization, siteUri, api, () => CreatePostRequest(api, cAtomXml, new CallerStreamContent(content, start), ifMatch, null), cancellationToken);
     }
 
     /// <summary>
@@ -360,16 +313,7 @@ namespace O365Comm.REST {
     /// </summary>
     /// <returns>As PostAsync: the new entry, the OData error document, or null.</returns>
     public static Task<XmlDocument> CreateAsync(Authorization authorization, Uri siteUri, Uri api, String body, String ifMatch, CancellationToken cancellationToken) {
-      return PostForDocumentAsync(authorization, siteUri, api, () => {
-        var request = CreateRequest(HttpMethod.Post, api, cAtomXml);
-        request.Content = !String.IsNullOrEmpty(body) ? CreateJsonContent(body) : CreateEmptyContent();
-
-        if (!String.IsNullOrEmpty(ifMatch)) {
-          request.Headers.TryAddWithoutValidation(cIfMatchHeader, ifMatch);
-        }
-
-        return request;
-      }, cancellationToken);
+      return PostForDocumentAsync(authorization, siteUri, api, () => CreatePostRequest(api, cAtomXml, CreateContent(body), ifMatch, null), cancellationToken);
     }
 
     /// <summary>
@@ -377,24 +321,9 @@ namespace O365Comm.REST {
     /// </summary>
     /// <returns>True when the server accepted it; false for an HTTP error or when the request
     /// could not be made (both logged).</returns>
-    public static async Task<Boolean> UploadAsync(Authorization authorization, Uri siteUri, Uri api, Stream content, String ifMatch, CancellationToken cancellationToken) {
-      var body = new ReplayableStream(content);
-
-      return await PostForSuccessAsync(authorization, siteUri, api, () => {
-        if (!body.CanReplay) {
-          return null;
-        }
-
-        var request = CreateRequest(HttpMethod.Post, api, cAtomXml);
-        request.Content = body.CreateContent();
-        request.Headers.TryAddWithoutValidation(cHttpMethodHeader, "PUT");
-
-        if (!String.IsNullOrEmpty(ifMatch)) {
-          request.Headers.TryAddWithoutValidation(cIfMatchHeader, ifMatch);
-        }
-
-        return request;
-      }, cancellationToken).ConfigureAwait(false);
+    public static Task<Boolean> UploadAsync(Authorization authorization, Uri siteUri, Uri api, Stream content, String ifMatch, CancellationToken cancellationToken) {
+      var start = content.Position;
+      return PostForSuccessAsync(authorization, siteUri, api, () => CreatePostRequest(api, cAtomXml, new CallerStreamContent(content, start), ifMatch, "PUT"), cancellationToken);
     }
 
     /// <summary>
@@ -402,18 +331,8 @@ namespace O365Comm.REST {
     /// </summary>
     /// <returns>True when the server deleted it; false for an HTTP error (404 included) or when
     /// the request could not be made (both logged).</returns>
-    public static async Task<Boolean> DeleteAsync(Authorization authorization, Uri siteUri, Uri api, String body, String ifMatch, CancellationToken cancellationToken) {
-      return await PostForSuccessAsync(authorization, siteUri, api, () => {
-        var request = CreateRequest(HttpMethod.Post, api, cAtomXml);
-        request.Content = !String.IsNullOrEmpty(body) ? CreateJsonContent(body) : CreateEmptyContent();
-        request.Headers.TryAddWithoutValidation(cHttpMethodHeader, "DELETE");
-
-        if (!String.IsNullOrEmpty(ifMatch)) {
-          request.Headers.TryAddWithoutValidation(cIfMatchHeader, ifMatch);
-        }
-
-        return request;
-      }, cancellationToken).ConfigureAwait(false);
+    public static Task<Boolean> DeleteAsync(Authorization authorization, Uri siteUri, Uri api, String body, String ifMatch, CancellationToken cancellationToken) {
+      return PostForSuccessAsync(authorization, siteUri, api, () => CreatePostRequest(api, cAtomXml, CreateContent(body), ifMatch, "DELETE"), cancellationToken);
     }
 
     /// <summary>
@@ -426,15 +345,7 @@ namespace O365Comm.REST {
       Reply reply;
 
       try {
-        reply = await SendAsync(authorization, () => {
-          var request = CreateRequest(HttpMethod.Get, api, cAtomXml);
-
-          if (!String.IsNullOrEmpty(ifMatch)) {
-            request.Headers.TryAddWithoutValidation(cIfMatchHeader, ifMatch);
-          }
-
-          return request;
-        }, cancellationToken).ConfigureAwait(false);
+        reply = await SendAsync(authorization, () => CreateRequest(HttpMethod.Get, api, cAtomXml, ifMatch), cancellationToken).ConfigureAwait(false);
       } catch (Exception e) when (IsRequestFailure(e)) {
         Logger.LogException(api, e);
         return null;
@@ -445,14 +356,14 @@ namespace O365Comm.REST {
         return null;
       }
 
-      return new MemoryStream(reply.Body, 0, reply.Body.Length, false, true);
+      return new MemoryStream(reply.Body, false);
     }
 
     private static async Task<XmlDocument> PostForDocumentAsync(Authorization authorization, Uri siteUri, Uri api, Func<HttpRequestMessage> createRequest, CancellationToken cancellationToken) {
       Reply reply;
 
       try {
-        reply = await SendWithDigestAsync(authorization, siteUri, api, createRequest, cancellationToken).ConfigureAwait(false);
+        reply = await SendWithDigestAsync(authorization, siteUri, createRequest, cancellationToken).ConfigureAwait(false);
       } catch (Exception e) when (IsRequestFailure(e)) {
         Logger.LogException(api, e);
         return null;
@@ -476,7 +387,7 @@ namespace O365Comm.REST {
       Reply reply;
 
       try {
-        reply = await SendWithDigestAsync(authorization, siteUri, api, createRequest, cancellationToken).ConfigureAwait(false);
+        reply = await SendWithDigestAsync(authorization, siteUri, createRequest, cancellationToken).ConfigureAwait(false);
       } catch (Exception e) when (IsRequestFailure(e)) {
         Logger.LogException(api, e);
         return false;
@@ -491,17 +402,15 @@ namespace O365Comm.REST {
 
     /// <summary>
     /// Sends a POST with the site's form digest. When the server refuses the digest (it expired
-    /// early, or the server forgot it), the digest is fetched anew and the request sent once more,
-    /// if its content can be sent again.
+    /// early, or was issued to another user), a new digest is fetched and the request sent once more.
     /// </summary>
-    private static async Task<Reply> SendWithDigestAsync(Authorization authorization, Uri siteUri, Uri api, Func<HttpRequestMessage> createRequest, CancellationToken cancellationToken) {
-      var digestSiteUri = siteUri ?? GetSiteUri(api);
-      var digest = await GetFormDigestAsync(authorization, digestSiteUri, null, cancellationToken).ConfigureAwait(false);
+    private static async Task<Reply> SendWithDigestAsync(Authorization authorization, Uri siteUri, Func<HttpRequestMessage> createRequest, CancellationToken cancellationToken) {
+      var digest = await GetFormDigestAsync(authorization, siteUri, false, cancellationToken).ConfigureAwait(false);
 
       Func<HttpRequestMessage> createDigestRequest = () => {
         var request = createRequest();
 
-        if (request != null && digest != null) {
+        if (digest != null) {
           request.Headers.TryAddWithoutValidation(cRequestDigestHeader, digest.Original);
         }
 
@@ -510,12 +419,11 @@ namespace O365Comm.REST {
 
       var reply = await SendAsync(authorization, createDigestRequest, cancellationToken).ConfigureAwait(false);
 
-      if (reply.StatusCode == HttpStatusCode.Forbidden && reply.IsInvalidDigestError()) {
-        var renewed = await GetFormDigestAsync(authorization, digestSiteUri, digest, cancellationToken).ConfigureAwait(false);
+      if (reply.IsInvalidDigestError()) {
+        digest = await GetFormDigestAsync(authorization, siteUri, true, cancellationToken).ConfigureAwait(false);
 
-        if (renewed != null) {
-          digest = renewed;
-          reply = await SendAsync(authorization, createDigestRequest, cancellationToken).ConfigureAwait(false) ?? reply;
+        if (digest != null) {
+          reply = await SendAsync(authorization, createDigestRequest, cancellationToken).ConfigureAwait(false);
         }
       }
 
@@ -523,48 +431,65 @@ namespace O365Comm.REST {
     }
 
     /// <summary>
-    /// Sends one request through a new IOHttpClient, whose handler authorizes it, and reads the
-    /// whole reply. createRequest may give null (content that can't be sent again): the result
-    /// is then null.
+    /// Sends one request through a new IOHttpClient, whose handler authorizes it (a null
+    /// authorization sends it without), and reads the whole reply.
     /// </summary>
     /// <exception cref="TimeoutException">The request timed out (not cancelled by the caller).</exception>
     private static async Task<Reply> SendAsync(Authorization authorization, Func<HttpRequestMessage> createRequest, CancellationToken cancellationToken) {
-      using (var request = createRequest()) {
-        if (request == null) {
-          return null;
-        }
-
-        using (var client = new IOHttpClient(authorization ?? new Authorization())) {
-          try {
-            using (var response = await client.SendAsync(request, HttpCompletionOption.ResponseContentRead, cancellationToken).ConfigureAwait(false)) {
-              var body = response.Content != null ? await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false) : null;
-              return new Reply(response, body);
-            }
-          } catch (OperationCanceledException e) when (!cancellationToken.IsCancellationRequested) {
-            // HttpClient reports its own timeout as a cancellation.
-            throw new TimeoutException($"The request to {request.RequestUri} timed out.", e);
+      using (var request = createRequest())
+      using (var client = new IOHttpClient(authorization ?? new Authorization())) {
+        try {
+          using (var response = await client.SendAsync(request, HttpCompletionOption.ResponseContentRead, cancellationToken).ConfigureAwait(false)) {
+            var body = response.Content != null ? await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false) : null;
+            return new Reply(response, body);
           }
+        } catch (OperationCanceledException e) when (!cancellationToken.IsCancellationRequested) {
+          // HttpClient reports its own timeout as a cancellation.
+          throw new TimeoutException($"The request to {request.RequestUri} timed out.", e);
         }
       }
     }
 
-    private static HttpRequestMessage CreateRequest(HttpMethod method, Uri api, String accept) {
+    /// <summary>
+    /// A request with the Accept header, and IF-MATCH when ifMatch is given.
+    /// </summary>
+    private static HttpRequestMessage CreateRequest(HttpMethod method, Uri api, String accept, String ifMatch) {
       var request = new HttpRequestMessage(method, api);
       request.Headers.TryAddWithoutValidation("Accept", accept);
+
+      if (!String.IsNullOrEmpty(ifMatch)) {
+        request.Headers.TryAddWithoutValidation(cIfMatchHeader, ifMatch);
+      }
+
       return request;
     }
 
-    private static HttpContent CreateJsonContent(String body) {
-      var content = new ByteArrayContent(Encoding.UTF8.GetBytes(body));
-      content.Headers.TryAddWithoutValidation("Content-Type", cJsonVerbose);
-      return content;
+    /// <summary>
+    /// A POST of content; httpMethod, when given, goes in X-HTTP-Method (MERGE, PUT, DELETE).
+    /// </summary>
+    private static HttpRequestMessage CreatePostRequest(Uri api, String accept, HttpContent content, String ifMatch, String httpMethod) {
+      var request = CreateRequest(HttpMethod.Post, api, accept, ifMatch);
+      request.Content = content;
+
+      if (httpMethod != null) {
+        request.Headers.TryAddWithoutValidation(cHttpMethodHeader, httpMethod);
+      }
+
+      return request;
     }
 
     /// <summary>
-    /// An empty body still sends Content-Length: 0, which some servers require on a POST.
+    /// Verbose JSON content; for an empty body, empty content, which still sends
+    /// Content-Length: 0 (some servers require it on a POST).
     /// </summary>
-    private static HttpContent CreateEmptyContent() {
-      return new ByteArrayContent(new byte[0]);
+    private static HttpContent CreateContent(String body) {
+      if (String.IsNullOrEmpty(body)) {
+        return new ByteArrayContent(new byte[0]);
+      }
+
+      var content = new ByteArrayContent(Encoding.UTF8.GetBytes(body));
+      content.Headers.TryAddWithoutValidation("Content-Type", cJsonVerbose);
+      return content;
     }
 
     /// <summary>
@@ -575,70 +500,38 @@ namespace O365Comm.REST {
       return !(e is OperationCanceledException) && !(e is TimeoutException);
     }
 
-    /// <summary>
-    /// The site part of a REST uri: everything before "/_api/".
-    /// </summary>
-    private static Uri GetSiteUri(Uri api) {
-      var text = api.GetLeftPart(UriPartial.Path);
-      var index = text.IndexOf(cApiSegment, StringComparison.OrdinalIgnoreCase);
-      return new Uri(index >= 0 ? text.Substring(0, index + 1) : text);
-    }
-
     #endregion Methods - Requests
 
     #region Methods - Form digest
 
     /// <summary>
-    /// The site's form digest: the cached one while it has not expired, else a new one from
-    /// POST site/_api/contextinfo.
+    /// The site's form digest: the cached one while it has not expired (unless renew), else a
+    /// new one from POST site/_api/contextinfo.
     /// </summary>
     /// <returns>The digest, or null when none could be got (logged); the POST then goes without
     /// one and the server's refusal comes back to the caller.</returns>
-    /// <param name="refused">A digest the server refused, or null: it is not handed out again.</param>
-    private static async Task<FormDigestValue> GetFormDigestAsync(Authorization authorization, Uri siteUri, FormDigestValue refused, CancellationToken cancellationToken) {
+    private static async Task<FormDigestValue> GetFormDigestAsync(Authorization authorization, Uri siteUri, Boolean renew, CancellationToken cancellationToken) {
       var key = siteUri.CreateUriKey();
       FormDigestValue digest;
 
-      if (IsUsable(sFormDigests.TryGetValue(key, out digest) ? digest : null, refused)) {
+      if (!renew && sFormDigests.TryGetValue(key, out digest) && !digest.HasExpired) {
         return digest;
       }
 
-      var gate = sFormDigestLocks.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
-      await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+      digest = await RequestFormDigestAsync(authorization, siteUri, cancellationToken).ConfigureAwait(false);
 
-      try {
-        // Another request may have got a new one while this one waited.
-        if (IsUsable(sFormDigests.TryGetValue(key, out digest) ? digest : null, refused)) {
-          return digest;
-        }
-
-        digest = await RequestFormDigestAsync(authorization, siteUri, cancellationToken).ConfigureAwait(false);
-
-        if (digest != null) {
-          sFormDigests[key] = digest;
-        } else {
-          sFormDigests.TryRemove(key, out _);
-        }
-
-        return digest;
-      } finally {
-        gate.Release();
+      if (digest != null) {
+        sFormDigests[key] = digest;
       }
-    }
 
-    private static Boolean IsUsable(FormDigestValue digest, FormDigestValue refused) {
-      return digest != null && !digest.HasExpired && !Object.ReferenceEquals(digest, refused);
+      return digest;
     }
 
     private static async Task<FormDigestValue> RequestFormDigestAsync(Authorization authorization, Uri siteUri, CancellationToken cancellationToken) {
       var api = General.AppendUriPath(siteUri, cContextInfoPath);
 
       try {
-        var reply = await SendAsync(authorization, () => {
-          var request = CreateRequest(HttpMethod.Post, api, cAtomXml);
-          request.Content = CreateEmptyContent();
-          return request;
-        }, cancellationToken).ConfigureAwait(false);
+        var reply = await SendAsync(authorization, () => CreatePostRequest(api, cAtomXml, CreateContent(null), null, null), cancellationToken).ConfigureAwait(false);
 
         if (!reply.IsSuccessStatusCode) {
           Logger.LogError(api, "No form digest: " + reply.Describe());
@@ -669,10 +562,8 @@ namespace O365Comm.REST {
     /// A reply read to its end, so it outlives the client that got it.
     /// </summary>
     private sealed class Reply {
-      private XmlDocument m_xml;
-      private Boolean m_xmlParsed;
-      private JObject m_json;
-      private Boolean m_jsonParsed;
+      private readonly Lazy<XmlDocument> m_xml;
+      private readonly Lazy<JObject> m_json;
 
       internal Reply(HttpResponseMessage response, byte[] body) {
         StatusCode = response.StatusCode;
@@ -680,6 +571,8 @@ namespace O365Comm.REST {
         ReasonPhrase = response.ReasonPhrase ?? String.Empty;
         MediaType = response.Content?.Headers?.ContentType?.MediaType ?? String.Empty;
         Body = body ?? new byte[0];
+        m_xml = new Lazy<XmlDocument>(() => ParseXml(Body));
+        m_json = new Lazy<JObject>(() => ParseJson(Body));
       }
 
       internal HttpStatusCode StatusCode { get; }
@@ -695,30 +588,12 @@ namespace O365Comm.REST {
       /// <summary>
       /// The body as XML, or null when it is empty or not XML.
       /// </summary>
-      internal XmlDocument Xml {
-        get {
-          if (!m_xmlParsed) {
-            m_xml = ParseXml(Body);
-            m_xmlParsed = true;
-          }
-
-          return m_xml;
-        }
-      }
+      internal XmlDocument Xml => m_xml.Value;
 
       /// <summary>
       /// The body as a JSON object, or null when it is not one. Dates stay strings, as sent.
       /// </summary>
-      internal JObject Json {
-        get {
-          if (!m_jsonParsed) {
-            m_json = ParseJson(Body);
-            m_jsonParsed = true;
-          }
-
-          return m_json;
-        }
-      }
+      internal JObject Json => m_json.Value;
 
       private static JObject ParseJson(byte[] body) {
         if (body.Length == 0) {
@@ -736,21 +611,6 @@ namespace O365Comm.REST {
       }
 
       /// <summary>
-      /// The code of the OData error in the body (Atom or verbose JSON), else null.
-      /// </summary>
-      internal String ErrorCode {
-        get {
-          var error = GetErrorElement(Xml);
-
-          if (error != null) {
-            return SelectSingleNode(error, "m:code")?.InnerText;
-          }
-
-          return ReadJsonError()?["code"]?.ToString();
-        }
-      }
-
-      /// <summary>
       /// Status and, when the body is an OData error (Atom or verbose JSON), its message: for
       /// the log.
       /// </summary>
@@ -761,10 +621,16 @@ namespace O365Comm.REST {
       }
 
       /// <summary>
-      /// Whether the server refused the request's form digest.
+      /// Whether the server refused the request's form digest: 403 with that OData error code
+      /// (Atom or verbose JSON).
       /// </summary>
       internal Boolean IsInvalidDigestError() {
-        var code = ErrorCode;
+        if (StatusCode != HttpStatusCode.Forbidden) {
+          return false;
+        }
+
+        var error = GetErrorElement(Xml);
+        var code = error != null ? SelectSingleNode(error, "m:code")?.InnerText : ReadJsonError()?["code"]?.ToString();
         return code != null && code.Trim().StartsWith(cInvalidDigestCode + ",", StringComparison.Ordinal);
       }
 
@@ -781,54 +647,27 @@ namespace O365Comm.REST {
     }
 
     /// <summary>
-    /// A caller's stream as request content that can be sent more than once (from the position
-    /// it had at the start) and that is left open: the caller owns it.
+    /// A caller's stream as binary request content, sent from the position it had at the start
+    /// each time (the digest retry sends it again), and left open: the caller owns it.
     /// </summary>
-    private sealed class ReplayableStream {
+    private sealed class CallerStreamContent : HttpContent {
       private readonly Stream m_stream;
       private readonly long m_start;
-      private Boolean m_sent;
 
-      internal ReplayableStream(Stream stream) {
-        m_stream = stream ?? Stream.Null;
-        m_start = m_stream.CanSeek ? m_stream.Position : 0;
-      }
-
-      internal Boolean CanReplay => !m_sent || m_stream.CanSeek;
-
-      internal HttpContent CreateContent() {
-        if (m_sent) {
-          m_stream.Position = m_start;
-        }
-
-        m_sent = true;
-        var content = new StreamBodyContent(m_stream, m_stream.CanSeek ? (long?)(m_stream.Length - m_start) : null);
-        content.Headers.TryAddWithoutValidation("Content-Type", cOctetStream);
-        return content;
-      }
-    }
-
-    private sealed class StreamBodyContent : HttpContent {
-      private readonly Stream m_stream;
-      private readonly long? m_length;
-
-      internal StreamBodyContent(Stream stream, long? length) {
+      internal CallerStreamContent(Stream stream, long start) {
         m_stream = stream;
-        m_length = length;
+        m_start = start;
+        Headers.TryAddWithoutValidation("Content-Type", cOctetStream);
       }
 
       protected override Task SerializeToStreamAsync(Stream stream, TransportContext context) {
+        m_stream.Position = m_start;
         return m_stream.CopyToAsync(stream);
       }
 
       protected override Boolean TryComputeLength(out long length) {
-        length = m_length ?? 0;
-        return m_length.HasValue;
-      }
-
-      protected override void Dispose(Boolean disposing) {
-        // The stream is not disposed here: it belongs to the caller.
-        base.Dispose(disposing);
+        length = m_stream.Length - m_start;
+        return true;
       }
     }
 

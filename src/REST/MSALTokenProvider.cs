@@ -20,7 +20,7 @@ namespace O365Comm.REST {
   /// <c>client_id</c>, <c>redirect_uri</c>, <c>token_uri</c> (the token endpoint the tokens came
   /// from), <c>access_token</c>, <c>expires_on</c> (when the access token expires: ISO 8601 UTC,
   /// "yyyy-MM-ddTHH:mm:ssZ"), <c>refresh_token</c> and <c>graph_access_token</c>. Each may be
-  /// absent; other fields are kept as they are.
+  /// absent. A refresh writes access_token, expires_on and refresh_token into it.
   /// </remarks>
   public class MSALTokenProvider : IAuthenticationTokenProvider {
     #region Constants
@@ -38,34 +38,14 @@ namespace O365Comm.REST {
     /// </summary>
     internal const String cExpiresOnFormat = "yyyy-MM-dd'T'HH:mm:ss'Z'";
 
-    /// <summary>
-    /// Lifetime assumed when a token reply gives none (RFC 6749 leaves expires_in optional).
-    /// </summary>
-    private const Int32 cDefaultLifetimeSeconds = 3600;
-
     #endregion Constants
 
     #region Fields
 
     /// <summary>
-    /// Guards the token state and the cache object.
-    /// </summary>
-    private readonly Object m_sync = new Object();
-
-    /// <summary>
-    /// One refresh at a time: a refresh token may be good for one use only.
-    /// </summary>
-    private readonly SemaphoreSlim m_refreshGate = new SemaphoreSlim(1, 1);
-
-    /// <summary>
-    /// The cache as read, updated in place, so fields this class does not know survive.
+    /// The token cache as read; a refresh writes the new tokens into it.
     /// </summary>
     private readonly JObject m_cache;
-
-    private String m_tokenCache;
-    private Tuple<String, DateTimeOffset> m_accessToken;
-    private String m_refreshToken;
-    private String m_graphAccessToken;
 
     #endregion Fields
 
@@ -77,20 +57,20 @@ namespace O365Comm.REST {
     /// <param name="resourceUri">The SharePoint resource (site) the access token is for.</param>
     /// <param name="tenantId">The tenant the tokens belong to.</param>
     /// <param name="tokenCache">The serialized token cache; null, empty or unreadable gives a
-    /// provider without tokens (logged).</param>
+    /// provider without tokens.</param>
     public MSALTokenProvider(Uri resourceUri, String tenantId, String tokenCache) {
-      ResourceUri = resourceUri ?? throw new ArgumentNullException(nameof(resourceUri));
+      ResourceUri = resourceUri;
       TenantId = tenantId ?? String.Empty;
 
-      m_cache = ParseCache(resourceUri, tokenCache);
-      m_tokenCache = String.IsNullOrEmpty(tokenCache) ? m_cache.ToString(Formatting.None) : tokenCache;
+      m_cache = ParseJson(tokenCache) ?? new JObject();
+      TokenCache = m_cache.ToString(Formatting.None);
 
       ClientId = ReadString(m_cache, cClientIdField);
       RedirectUri = ReadString(m_cache, cRedirectUriField);
       TokenUri = ReadString(m_cache, cTokenUriField);
-      m_accessToken = Tuple.Create(ReadString(m_cache, cAccessTokenField), ReadExpiresOn(m_cache));
-      m_refreshToken = ReadString(m_cache, cRefreshTokenField);
-      m_graphAccessToken = ReadString(m_cache, cGraphAccessTokenField);
+      AccessToken = Tuple.Create(ReadString(m_cache, cAccessTokenField), ReadExpiresOn(m_cache));
+      RefreshToken = ReadString(m_cache, cRefreshTokenField);
+      GraphAccessToken = ReadString(m_cache, cGraphAccessTokenField);
     }
 
     #endregion Constructors
@@ -113,44 +93,20 @@ namespace O365Comm.REST {
     /// <summary>
     /// The current token cache, serialized (see the class remarks).
     /// </summary>
-    public String TokenCache {
-      get {
-        lock (m_sync) {
-          return m_tokenCache;
-        }
-      }
-    }
+    public String TokenCache { get; private set; }
 
     /// <summary>
     /// The access token and when it expires. Without a token: an empty string and
     /// DateTimeOffset.MinValue.
     /// </summary>
-    public Tuple<String, DateTimeOffset> AccessToken {
-      get {
-        lock (m_sync) {
-          return m_accessToken;
-        }
-      }
-    }
+    public Tuple<String, DateTimeOffset> AccessToken { get; private set; }
 
     /// <summary>
     /// The Microsoft Graph access token from the cache, or an empty string. It is not refreshed.
     /// </summary>
-    public String GraphAccessToken {
-      get {
-        lock (m_sync) {
-          return m_graphAccessToken;
-        }
-      }
-    }
+    public String GraphAccessToken { get; }
 
-    public String RefreshToken {
-      get {
-        lock (m_sync) {
-          return m_refreshToken;
-        }
-      }
-    }
+    public String RefreshToken { get; private set; }
 
     public String ClientId { get; }
 
@@ -180,19 +136,8 @@ namespace O365Comm.REST {
     /// then refuses it).
     /// </summary>
     public async Task<String> GetAccessTokenAsync(CancellationToken cancellationToken, Int32 margin) {
-      if (IsAccessTokenValid(margin)) {
-        return AccessToken.Item1;
-      }
-
-      await m_refreshGate.WaitAsync(cancellationToken).ConfigureAwait(false);
-
-      try {
-        // Another request may have refreshed it while this one waited.
-        if (!IsAccessTokenValid(margin)) {
-          await RefreshCoreAsync(cancellationToken).ConfigureAwait(false);
-        }
-      } finally {
-        m_refreshGate.Release();
+      if (!IsAccessTokenValid(margin)) {
+        await RefreshAccessTokenAsync(cancellationToken).ConfigureAwait(false);
       }
 
       return AccessToken.Item1;
@@ -204,36 +149,14 @@ namespace O365Comm.REST {
     /// <returns>True when new tokens were got and stored; false for any failure (logged).</returns>
     /// <exception cref="OperationCanceledException">cancellationToken was cancelled.</exception>
     public async Task<Boolean> RefreshAccessTokenAsync(CancellationToken cancellationToken) {
-      await m_refreshGate.WaitAsync(cancellationToken).ConfigureAwait(false);
-
-      try {
-        return await RefreshCoreAsync(cancellationToken).ConfigureAwait(false);
-      } finally {
-        m_refreshGate.Release();
-      }
-    }
-
-    /// <summary>
-    /// The refresh itself; the caller holds m_refreshGate.
-    /// </summary>
-    private async Task<Boolean> RefreshCoreAsync(CancellationToken cancellationToken) {
-      Uri tokenUri;
-      if (String.IsNullOrEmpty(TokenUri) ||
-          !Uri.TryCreate(TokenUri, UriKind.Absolute, out tokenUri) ||
-          (tokenUri.Scheme != Uri.UriSchemeHttps && tokenUri.Scheme != Uri.UriSchemeHttp)) {
-        Logger.LogError(ResourceUri, "Access token refresh: the token cache names no token endpoint.");
-        return false;
-      }
-
-      var refreshToken = RefreshToken;
-      if (String.IsNullOrEmpty(refreshToken)) {
-        Logger.LogError(ResourceUri, "Access token refresh: there is no refresh token.");
+      if (String.IsNullOrEmpty(TokenUri) || String.IsNullOrEmpty(RefreshToken)) {
+        Logger.LogError(ResourceUri, "Access token refresh: the token cache has no token endpoint or no refresh token.");
         return false;
       }
 
       var parameters = new List<KeyValuePair<String, String>>() {
         new KeyValuePair<String, String>("grant_type", "refresh_token"),
-        new KeyValuePair<String, String>("refresh_token", refreshToken)
+        new KeyValuePair<String, String>("refresh_token", RefreshToken)
       };
       if (!String.IsNullOrEmpty(ClientId)) {
         parameters.Add(new KeyValuePair<String, String>("client_id", ClientId));
@@ -245,18 +168,17 @@ namespace O365Comm.REST {
 
       JObject reply;
       try {
-        using (var request = new HttpRequestMessage(HttpMethod.Post, tokenUri)) {
+        using (var request = new HttpRequestMessage(HttpMethod.Post, TokenUri)) {
           request.Headers.TryAddWithoutValidation("Accept", "application/json");
           request.Content = new FormUrlEncodedContent(parameters);
 
           using (var response = await IO.GetNonAuthorizedHttpClient().SendAsync(request, cancellationToken).ConfigureAwait(false)) {
-            var body = response.Content != null ? await response.Content.ReadAsStringAsync().ConfigureAwait(false) : String.Empty;
-            reply = ParseJson(body);
+            reply = ParseJson(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
 
             if (!response.IsSuccessStatusCode) {
               var error = ReadString(reply, "error");
               var description = ReadString(reply, "error_description");
-              Logger.LogError(tokenUri, $"Access token refresh refused: HTTP {(Int32)response.StatusCode} {response.ReasonPhrase} {error} {description}".TrimEnd());
+              Logger.LogError(ResourceUri, $"Access token refresh refused by {TokenUri}: HTTP {(Int32)response.StatusCode} {response.ReasonPhrase} {error} {description}".TrimEnd());
               return false;
             }
           }
@@ -264,60 +186,32 @@ namespace O365Comm.REST {
       } catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) {
         throw;
       } catch (Exception e) {
-        // Network failures and the client's own timeout.
-        Logger.LogException(tokenUri, e);
+        // Network failures, the client's own timeout and a token_uri that is not a url.
+        Logger.LogException(ResourceUri, e);
         return false;
       }
 
       var accessToken = ReadString(reply, cAccessTokenField);
       if (String.IsNullOrEmpty(accessToken)) {
-        Logger.LogError(tokenUri, "Access token refresh: the reply holds no access token.");
+        Logger.LogError(ResourceUri, "Access token refresh: the reply holds no access token.");
         return false;
       }
 
-      var expiresOn = DateTimeOffset.UtcNow.AddSeconds(ReadLifetimeSeconds(reply));
-      // Truncated to whole seconds, as the cache keeps it.
-      expiresOn = new DateTimeOffset(expiresOn.Ticks - expiresOn.Ticks % TimeSpan.TicksPerSecond, TimeSpan.Zero);
+      var expiresOn = DateTimeOffset.UtcNow.AddSeconds(reply.Value<Int32>("expires_in"));
+      // A reply without a refresh token leaves the current one in use (RFC 6749 5.1).
       var newRefreshToken = ReadString(reply, cRefreshTokenField);
-
-      lock (m_sync) {
-        m_accessToken = Tuple.Create(accessToken, expiresOn);
-        // A reply without a refresh token leaves the current one in use.
-        if (!String.IsNullOrEmpty(newRefreshToken)) {
-          m_refreshToken = newRefreshToken;
-        }
-
-        m_cache[cAccessTokenField] = accessToken;
-        m_cache[cExpiresOnField] = expiresOn.UtcDateTime.ToString(cExpiresOnFormat, CultureInfo.InvariantCulture);
-        m_cache[cRefreshTokenField] = m_refreshToken;
-        m_tokenCache = m_cache.ToString(Formatting.None);
+      if (!String.IsNullOrEmpty(newRefreshToken)) {
+        RefreshToken = newRefreshToken;
       }
 
-      OnSessionChanged();
+      AccessToken = Tuple.Create(accessToken, expiresOn);
+      m_cache[cAccessTokenField] = accessToken;
+      m_cache[cExpiresOnField] = expiresOn.UtcDateTime.ToString(cExpiresOnFormat, CultureInfo.InvariantCulture);
+      m_cache[cRefreshTokenField] = RefreshToken;
+      TokenCache = m_cache.ToString(Formatting.None);
+
+      SessionChanged?.Invoke(this, EventArgs.Empty);
       return true;
-    }
-
-    private void OnSessionChanged() {
-      try {
-        SessionChanged?.Invoke(this, EventArgs.Empty);
-      } catch (Exception e) {
-        // The new tokens are in place; a listener's failure (storing them) does not undo that.
-        Logger.LogException(ResourceUri, e);
-      }
-    }
-
-    private static JObject ParseCache(Uri resourceUri, String tokenCache) {
-      if (!String.IsNullOrEmpty(tokenCache)) {
-        var cache = ParseJson(tokenCache);
-
-        if (cache != null) {
-          return cache;
-        }
-
-        Logger.LogError(resourceUri, "The token cache is not readable; starting without tokens.");
-      }
-
-      return new JObject();
     }
 
     /// <returns>The JSON object, or null when text is not one. Dates stay strings.</returns>
@@ -340,7 +234,7 @@ namespace O365Comm.REST {
     private static String ReadString(JObject json, String name) {
       var token = json?[name];
 
-      if (token == null || token.Type == JTokenType.Null || token.Type == JTokenType.Undefined) {
+      if (token == null || token.Type == JTokenType.Null) {
         return String.Empty;
       }
 
@@ -348,39 +242,13 @@ namespace O365Comm.REST {
     }
 
     /// <summary>
-    /// expires_on: ISO 8601 (a time without offset is UTC); Unix seconds are read too. Absent or
-    /// unreadable gives DateTimeOffset.MinValue: the token counts as expired.
+    /// expires_on (ISO 8601; a time without offset is UTC). Absent or unreadable gives
+    /// DateTimeOffset.MinValue: the token counts as expired.
     /// </summary>
     private static DateTimeOffset ReadExpiresOn(JObject json) {
-      var text = ReadString(json, cExpiresOnField);
       DateTimeOffset expiresOn;
-      Int64 seconds;
-
-      if (DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out expiresOn)) {
-        return expiresOn;
-      }
-
-      if (Int64.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out seconds)) {
-        try {
-          return DateTimeOffset.FromUnixTimeSeconds(seconds);
-        } catch (ArgumentOutOfRangeException) {
-        }
-      }
-
-      return DateTimeOffset.MinValue;
-    }
-
-    /// <summary>
-    /// The token reply's expires_in (seconds, a number or a string).
-    /// </summary>
-    private static Int32 ReadLifetimeSeconds(JObject reply) {
-      Int32 seconds;
-
-      if (Int32.TryParse(ReadString(reply, "expires_in"), NumberStyles.None, CultureInfo.InvariantCulture, out seconds)) {
-        return seconds;
-      }
-
-      return cDefaultLifetimeSeconds;
+      return DateTimeOffset.TryParse(ReadString(json, cExpiresOnField), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out expiresOn)
+        ? expiresOn : DateTimeOffset.MinValue;
     }
 
     #endregion Methods

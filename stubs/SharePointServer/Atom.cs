@@ -16,7 +16,7 @@ namespace SharePointServer
         public object Value;
     }
 
-    /// <summary>An inline expansion: an entry, a feed (Feed set) or null (neither set).</summary>
+    /// <summary>An inline expansion: an entry, or a feed when Feed is set.</summary>
     internal sealed class Link
     {
         public string Title, Href;
@@ -64,9 +64,19 @@ namespace SharePointServer
             return v.ToString();
         }
 
-        private static XmlWriter Writer(MemoryStream ms)
+        /// <summary>A UTF-8 XML document (no byte order mark) that write fills.</summary>
+        private static byte[] Document(Action<XmlWriter> write)
         {
-            return XmlWriter.Create(ms, new XmlWriterSettings { Encoding = new UTF8Encoding(false) });
+            using (var ms = new MemoryStream())
+            {
+                using (var w = XmlWriter.Create(ms, new XmlWriterSettings { Encoding = new UTF8Encoding(false) }))
+                {
+                    w.WriteStartDocument();
+                    write(w);
+                    w.WriteEndDocument();
+                }
+                return ms.ToArray();
+            }
         }
 
         private static void Namespaces(XmlWriter w, string apiBase)
@@ -81,30 +91,12 @@ namespace SharePointServer
 
         public static byte[] EntryDocument(Entry e, string apiBase)
         {
-            using (var ms = new MemoryStream())
-            {
-                using (var w = Writer(ms))
-                {
-                    w.WriteStartDocument();
-                    WriteEntry(w, e, apiBase, true);
-                    w.WriteEndDocument();
-                }
-                return ms.ToArray();
-            }
+            return Document(w => WriteEntry(w, e, apiBase, true));
         }
 
         public static byte[] FeedDocument(string id, List<Entry> entries, string apiBase)
         {
-            using (var ms = new MemoryStream())
-            {
-                using (var w = Writer(ms))
-                {
-                    w.WriteStartDocument();
-                    WriteFeed(w, id, entries, apiBase, true);
-                    w.WriteEndDocument();
-                }
-                return ms.ToArray();
-            }
+            return Document(w => WriteFeed(w, id, entries, apiBase, true));
         }
 
         private static void WriteFeed(XmlWriter w, string id, List<Entry> entries, string apiBase, bool top)
@@ -147,7 +139,7 @@ namespace SharePointServer
                 w.WriteAttributeString("href", l.Href);
                 w.WriteStartElement("m", "inline", NsM);
                 if (l.Feed != null) WriteFeed(w, l.Href, l.Feed, apiBase, false);
-                else if (l.Entry != null) WriteEntry(w, l.Entry, apiBase, false);
+                else WriteEntry(w, l.Entry, apiBase, false);
                 w.WriteEndElement();
                 w.WriteEndElement();
             }
@@ -178,77 +170,53 @@ namespace SharePointServer
             w.WriteEndElement();
         }
 
-        /// <summary>A bare d: value document, as SharePoint answers a service operation.</summary>
-        public static byte[] ValueDocument(string name, string edmType, string value)
+        /// <summary>A bare null d: value document, as SharePoint answers a service operation without a result.</summary>
+        public static byte[] ValueDocument(string name)
         {
-            using (var ms = new MemoryStream())
+            return Document(w =>
             {
-                using (var w = Writer(ms))
-                {
-                    w.WriteStartDocument();
-                    w.WriteStartElement("d", name, NsD);
-                    w.WriteAttributeString("xmlns", "d", null, NsD);
-                    w.WriteAttributeString("xmlns", "m", null, NsM);
-                    if (edmType != null) w.WriteAttributeString("m", "type", NsM, edmType);
-                    if (value == null) w.WriteAttributeString("m", "null", NsM, "true");
-                    else w.WriteString(value);
-                    w.WriteEndElement();
-                    w.WriteEndDocument();
-                }
-                return ms.ToArray();
-            }
+                w.WriteStartElement("d", name, NsD);
+                w.WriteAttributeString("xmlns", "d", null, NsD);
+                w.WriteAttributeString("xmlns", "m", null, NsM);
+                w.WriteAttributeString("m", "null", NsM, "true");
+                w.WriteEndElement();
+            });
         }
 
-        /// <summary>The contextinfo reply (SP.ContextWebInformation).</summary>
-        public static byte[] ContextInfo(string digest, string siteUrl, string webUrl)
+        /// <summary>The contextinfo reply (SP.ContextWebInformation); url is both the site's and the web's.</summary>
+        public static byte[] ContextInfo(string digest, string url)
         {
-            using (var ms = new MemoryStream())
+            return Document(w =>
             {
-                using (var w = Writer(ms))
-                {
-                    w.WriteStartDocument();
-                    w.WriteStartElement("d", "GetContextWebInformation", NsD);
-                    w.WriteAttributeString("xmlns", "d", null, NsD);
-                    w.WriteAttributeString("xmlns", "m", null, NsM);
-                    w.WriteAttributeString("xmlns", "georss", null, "http://www.georss.org/georss");
-                    w.WriteAttributeString("xmlns", "gml", null, "http://www.opengis.net/gml");
-                    w.WriteAttributeString("m", "type", NsM, "SP.ContextWebInformation");
-                    WriteProp(w, new Prop { Name = "FormDigestTimeoutSeconds", Type = "Edm.Int32", Value = "1800" });
-                    WriteProp(w, new Prop { Name = "FormDigestValue", Type = "Edm.String", Value = digest });
-                    WriteProp(w, new Prop { Name = "LibraryVersion", Type = "Edm.String", Value = "16.0.0.0" });
-                    WriteProp(w, new Prop { Name = "SiteFullUrl", Type = "Edm.String", Value = siteUrl });
-                    WriteProp(w, new Prop
-                    {
-                        Name = "SupportedSchemaVersions", Type = "Collection(Edm.String)",
-                        Value = new List<string> { "14.0.0.0", "15.0.0.0" }
-                    });
-                    WriteProp(w, new Prop { Name = "WebFullUrl", Type = "Edm.String", Value = webUrl });
-                    w.WriteEndElement();
-                    w.WriteEndDocument();
-                }
-                return ms.ToArray();
-            }
+                w.WriteStartElement("d", "GetContextWebInformation", NsD);
+                w.WriteAttributeString("xmlns", "d", null, NsD);
+                w.WriteAttributeString("xmlns", "m", null, NsM);
+                w.WriteAttributeString("xmlns", "georss", null, "http://www.georss.org/georss");
+                w.WriteAttributeString("xmlns", "gml", null, "http://www.opengis.net/gml");
+                w.WriteAttributeString("m", "type", NsM, "SP.ContextWebInformation");
+                WriteProp(w, new Prop { Name = "FormDigestTimeoutSeconds", Type = "Edm.Int32", Value = "1800" });
+                WriteProp(w, new Prop { Name = "FormDigestValue", Type = "Edm.String", Value = digest });
+                WriteProp(w, new Prop { Name = "LibraryVersion", Type = "Edm.String", Value = "16.0.0.0" });
+                WriteProp(w, new Prop { Name = "SiteFullUrl", Type = "Edm.String", Value = url });
+                WriteProp(w, new Prop { Name = "SupportedSchemaVersions", Type = "Collection(Edm.String)", Value = new List<string> { "14.0.0.0", "15.0.0.0" } });
+                WriteProp(w, new Prop { Name = "WebFullUrl", Type = "Edm.String", Value = url });
+                w.WriteEndElement();
+            });
         }
 
         public static byte[] Error(string code, string message)
         {
-            using (var ms = new MemoryStream())
+            return Document(w =>
             {
-                using (var w = Writer(ms))
-                {
-                    w.WriteStartDocument();
-                    w.WriteStartElement("m", "error", NsM);
-                    w.WriteAttributeString("xmlns", "m", null, NsM);
-                    w.WriteElementString("m", "code", NsM, code);
-                    w.WriteStartElement("m", "message", NsM);
-                    w.WriteAttributeString("xml", "lang", null, "en-US");
-                    w.WriteString(message);
-                    w.WriteEndElement();
-                    w.WriteEndElement();
-                    w.WriteEndDocument();
-                }
-                return ms.ToArray();
-            }
+                w.WriteStartElement("m", "error", NsM);
+                w.WriteAttributeString("xmlns", "m", null, NsM);
+                w.WriteElementString("m", "code", NsM, code);
+                w.WriteStartElement("m", "message", NsM);
+                w.WriteAttributeString("xml", "lang", null, "en-US");
+                w.WriteString(message);
+                w.WriteEndElement();
+                w.WriteEndElement();
+            });
         }
     }
 }

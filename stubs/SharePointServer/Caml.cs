@@ -1,11 +1,10 @@
 // Stand-in for a SharePoint server, used to run the O365Comm library here: evaluates the CAML of
-// a getitems request (View Scope, Query/Where with And/Or nesting, the comparison elements,
-// OrderBy, RowLimit) over a list's in-memory items.
+// a getitems request (View Scope, Query/Where with And/Or nesting, the comparison elements that
+// Predicate writes, OrderBy, RowLimit) over a list's in-memory items.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Xml;
 using System.Xml.Linq;
 
 namespace SharePointServer
@@ -16,9 +15,8 @@ namespace SharePointServer
 
         private readonly Model m;
         private readonly ListData l;
-        private readonly int userId;
 
-        private Caml(Model model, ListData list, int user) { m = model; l = list; userId = user; }
+        private Caml(Model model, ListData list) { m = model; l = list; }
 
         private static SpError Bad(string message)
         {
@@ -26,45 +24,25 @@ namespace SharePointServer
         }
 
         /// <summary>The items of the list that the view XML selects, in its order.</summary>
-        public static List<ItemData> Run(Model m, ListData l, int userId, string viewXml, string folderUrl)
+        public static List<ItemData> Run(Model m, ListData l, string viewXml, string folderUrl)
         {
-            XElement view;
-            try
-            {
-                view = string.IsNullOrWhiteSpace(viewXml) ? new XElement("View") : XElement.Parse(viewXml);
-            }
-            catch (XmlException e)
-            {
-                throw Bad("Invalid CAML query: " + e.Message);
-            }
-            if (view.Name.LocalName != "View") view = new XElement("View", view);
-            var c = new Caml(m, l, userId);
-            string scope = (string)view.Attribute("Scope") ?? "Default";
-            var query = view.Element("Query") ?? view;
-            var where = query.Element("Where");
+            var view = XElement.Parse(viewXml);
+            var c = new Caml(m, l);
+            var query = view.Element("Query");
+            var where = query.Element("Where")?.Elements().FirstOrDefault();
             var orderBy = query.Element("OrderBy");
 
             string folder = string.IsNullOrEmpty(folderUrl) ? l.RootUrl : folderUrl.TrimEnd('/');
             if (!m.FolderExists(l, folder)) return new List<ItemData>();
 
             IEnumerable<ItemData> items;
-            switch (scope.ToLowerInvariant())
+            switch (((string)view.Attribute("Scope") ?? string.Empty).ToLowerInvariant())
             {
-                case "recursive": items = l.Items.Where(i => !i.IsFolder && (Model.SamePath(i.Dir, folder) || Model.Under(i.Dir, folder))); break;
-                case "recursiveall": items = l.Items.Where(i => Model.SamePath(i.Dir, folder) || Model.Under(i.Dir, folder)); break;
-                case "filesonly": items = l.Items.Where(i => !i.IsFolder && Model.SamePath(i.Dir, folder)); break;
+                case "recursive": items = l.Items.Where(i => !i.IsFolder && Model.AtOrUnder(i.Dir, folder)); break;
+                case "recursiveall": items = l.Items.Where(i => Model.AtOrUnder(i.Dir, folder)); break;
                 default: items = l.Items.Where(i => Model.SamePath(i.Dir, folder)); break;
             }
-            if (where != null)
-            {
-                var cond = where.Elements().ToList();
-                if (cond.Count > 1) throw Bad("The Where element must hold one condition.");
-                if (cond.Count == 1)
-                {
-                    c.Check(cond[0]);
-                    items = items.Where(i => c.Eval(cond[0], i));
-                }
-            }
+            if (where != null) items = items.Where(i => c.Eval(where, i));
             var result = items.OrderBy(i => i.Id).ToList();
             if (orderBy != null)
             {
@@ -85,38 +63,10 @@ namespace SharePointServer
             return result;
         }
 
-        /// <summary>Validates the condition tree before it runs, so an error is reported even for an empty list.</summary>
-        private void Check(XElement e)
-        {
-            string op = e.Name.LocalName;
-            if (op == "And" || op == "Or")
-            {
-                var kids = e.Elements().ToList();
-                if (kids.Count < 2) throw Bad("The " + op + " element must hold two conditions.");
-                kids.ForEach(Check);
-                return;
-            }
-            if (!Ops.Contains(op)) throw Bad("Unsupported CAML element <" + op + ">.");
-            var fr = e.Element("FieldRef");
-            if (fr == null) throw Bad("<" + op + "> has no FieldRef.");
-            Resolve(fr);
-            if (op != "IsNull" && op != "IsNotNull" && e.Element("Value") == null && e.Element("Values") == null)
-                throw Bad("<" + op + "> has no Value.");
-        }
-
-        private static readonly HashSet<string> Ops = new HashSet<string>
-        {
-            "Eq", "Neq", "Gt", "Geq", "Lt", "Leq", "Contains", "BeginsWith", "IsNull", "IsNotNull", "In", "Includes", "NotIncludes"
-        };
-
-        /// <summary>The internal name a FieldRef points at (by Name or ID); unknown fields are an error, as on SharePoint.</summary>
+        /// <summary>The internal name a FieldRef points at; unknown fields are an error, as on SharePoint.</summary>
         private string Resolve(XElement fieldRef)
         {
             string name = (string)fieldRef.Attribute("Name");
-            string id = (string)fieldRef.Attribute("ID");
-            if (name == null && id != null && Guid.TryParse(id, out Guid g))
-                name = l.Fields.FirstOrDefault(f => f.Id == g)?.Name;
-            if (name == "Id") name = "ID";
             var field = name == null ? null : l.Field(name);
             if (field == null && !Model.Special.Contains(name ?? string.Empty))
                 throw new SpError(400, "-2130575340, Microsoft.SharePoint.SPException",
@@ -144,37 +94,29 @@ namespace SharePointServer
                 return op == "IsNull" ? empty : !empty;
             }
 
-            var values = op == "In" ? (e.Element("Values")?.Elements("Value") ?? Enumerable.Empty<XElement>()).ToList()
-                                    : e.Elements("Value").ToList();
+            var v = e.Element("Value");
             bool lookupId = string.Equals((string)fr.Attribute("LookupId"), "TRUE", StringComparison.OrdinalIgnoreCase);
-            foreach (var v in values)
+            Mode mode = op == "Contains" || op == "BeginsWith" ? Mode.Text : ModeOf(v, name, lookupId);
+            var mine = ItemValues(name, it, mode);
+            object target = Target(v, mode);
+            bool includeTime = string.Equals((string)v.Attribute("IncludeTimeValue"), "TRUE", StringComparison.OrdinalIgnoreCase);
+            Func<object, int> cmp = x => CompareValues(x, target, mode, includeTime);
+            switch (op)
             {
-                Mode mode = ModeOf(v, name, lookupId);
-                if (op == "Contains" || op == "BeginsWith") mode = Mode.Text;
-                var mine = ItemValues(name, it, mode);
-                object target = Target(v, mode);
-                bool includeTime = string.Equals((string)v.Attribute("IncludeTimeValue"), "TRUE", StringComparison.OrdinalIgnoreCase);
-                Func<object, int> cmp = x => CompareValues(x, target, mode, includeTime);
-                bool hit;
-                switch (op)
-                {
-                    case "Eq": case "In": case "Includes": hit = mine.Any(x => cmp(x) == 0); break;
-                    case "Neq": case "NotIncludes": hit = !mine.Any(x => cmp(x) == 0); break;
-                    case "Gt": hit = mine.Any(x => cmp(x) > 0); break;
-                    case "Geq": hit = mine.Any(x => cmp(x) >= 0); break;
-                    case "Lt": hit = mine.Any(x => cmp(x) < 0); break;
-                    case "Leq": hit = mine.Any(x => cmp(x) <= 0); break;
-                    case "Contains": hit = mine.Any(x => ((string)x).IndexOf((string)target, StringComparison.OrdinalIgnoreCase) >= 0); break;
-                    default: hit = mine.Any(x => ((string)x).StartsWith((string)target, StringComparison.OrdinalIgnoreCase)); break;
-                }
-                if (hit) return true;
+                case "Eq": return mine.Any(x => cmp(x) == 0);
+                case "Neq": return !mine.Any(x => cmp(x) == 0);
+                case "Gt": return mine.Any(x => cmp(x) > 0);
+                case "Geq": return mine.Any(x => cmp(x) >= 0);
+                case "Lt": return mine.Any(x => cmp(x) < 0);
+                case "Leq": return mine.Any(x => cmp(x) <= 0);
+                case "Contains": return mine.Any(x => ((string)x).IndexOf((string)target, StringComparison.OrdinalIgnoreCase) >= 0);
+                case "BeginsWith": return mine.Any(x => ((string)x).StartsWith((string)target, StringComparison.OrdinalIgnoreCase));
             }
-            return false;
+            throw Bad("Unsupported CAML element <" + op + ">.");
         }
 
         private Mode ModeOf(XElement value, string name, bool lookupId)
         {
-            if (value.Element("UserID") != null) return Mode.Id;
             if (lookupId && IsPrincipalOrLookup(name)) return Mode.Id;
             switch ((string)value.Attribute("Type"))
             {
@@ -185,13 +127,12 @@ namespace SharePointServer
             }
         }
 
-        private object Target(XElement v, Mode mode)
+        private static object Target(XElement v, Mode mode)
         {
             string text = v.Value.Trim();
             switch (mode)
             {
                 case Mode.Id:
-                    if (v.Element("UserID") != null) return userId;
                     if (!int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int id)) throw Bad("'" + text + "' is not a lookup id.");
                     return id;
                 case Mode.Number:
@@ -200,20 +141,11 @@ namespace SharePointServer
                 case Mode.Bool:
                     return text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase) || text.Equals("yes", StringComparison.OrdinalIgnoreCase);
                 case Mode.Date:
-                    var today = v.Element("Today");
-                    if (today != null)
-                        return DateTime.UtcNow.Date.AddDays((int?)today.Attribute("OffsetDays") ?? (int?)today.Attribute("Offset") ?? 0);
-                    if (v.Element("Now") != null) return DateTime.UtcNow;
                     try { return Model.ParseDate(text).Value; }
                     catch (FormatException) { throw Bad("'" + text + "' is not a date."); }
                 default:
-                    return NormText(text);
+                    return text;
             }
-        }
-
-        private static string NormText(string s)
-        {
-            return s.Length == 38 && s[0] == '{' && s[37] == '}' ? s.Substring(1, 36) : s;
         }
 
         private List<object> ItemValues(string name, ItemData it, Mode mode)
@@ -229,7 +161,7 @@ namespace SharePointServer
             }
             if (IsPrincipalOrLookup(name))
             {
-                var f = l.Field(name) ?? new FieldData { Name = name, Type = "User", Props = new Newtonsoft.Json.Linq.JObject() };
+                var f = l.Field(name);
                 var ids = raw as List<int> ?? new List<int> { (int)raw };
                 foreach (var id in ids)
                 {
@@ -259,7 +191,7 @@ namespace SharePointServer
                         else if (x is int ni) result.Add(ni != 0);
                         break;
                     default:
-                        result.Add(NormText(ToText(x)));
+                        result.Add(ToText(x));
                         break;
                 }
             }

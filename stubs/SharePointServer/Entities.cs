@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Net;
 using System.Security;
 using System.Text;
 
@@ -71,10 +70,6 @@ namespace SharePointServer
                 e.Links.Add(new Link { Title = "RootFolder", Href = ListPath(l) + "/RootFolder", Entry = Folder(l, null) });
             if (expand.Contains("contenttypes"))
                 e.Links.Add(new Link { Title = "ContentTypes", Href = ListPath(l) + "/ContentTypes", Feed = l.ContentTypes.Select(c => ContentType(l, c)).ToList() });
-            if (expand.Contains("fields"))
-                e.Links.Add(new Link { Title = "Fields", Href = ListPath(l) + "/Fields", Feed = l.Fields.Select(f => Field(l, f)).ToList() });
-            if (expand.Contains("views"))
-                e.Links.Add(new Link { Title = "Views", Href = ListPath(l) + "/Views", Feed = l.Views.Select(v => View(l, v)).ToList() });
             return e.Add("AllowContentTypes", "Edm.Boolean", true)
                 .Add("BaseTemplate", "Edm.Int32", l.BaseTemplate)
                 .Add("BaseType", "Edm.Int32", l.BaseType)
@@ -291,10 +286,6 @@ namespace SharePointServer
                 e.Links.Add(new Link { Title = "ContentType", Href = path + "/ContentType", Entry = ContentType(l, l.CT(it.ContentType)) });
             if (expand.Contains("attachmentfiles"))
                 e.Links.Add(new Link { Title = "AttachmentFiles", Href = path + "/AttachmentFiles", Feed = it.Attachments.Select(a => Attachment(l, it, a)).ToList() });
-            if (expand.Contains("file"))
-                e.Links.Add(new Link { Title = "File", Href = path + "/File", Entry = it.IsFolder || !l.IsLibrary ? null : File(l, it) });
-            if (expand.Contains("folder"))
-                e.Links.Add(new Link { Title = "Folder", Href = path + "/Folder", Entry = it.IsFolder ? Folder(l, it) : null });
 
             e.Add("FileSystemObjectType", "Edm.Int32", it.FSObjType)
              .Add("Id", "Edm.Int32", it.Id)
@@ -365,16 +356,11 @@ namespace SharePointServer
                 .Add("StringId", c.StringId);
         }
 
-        public Entry Attachment(ListData l, ItemData it, AttachmentData a)
+        public Entry Attachment(ListData l, ItemData it, string fileName)
         {
-            return new Entry(ItemPath(l, it) + "/AttachmentFiles('" + Q(a.FileName) + "')", "SP.Attachment")
-                .Add("FileName", a.FileName)
-                .Add("ServerRelativeUrl", AttachmentUrl(l, it, a));
-        }
-
-        public static string AttachmentUrl(ListData l, ItemData it, AttachmentData a)
-        {
-            return l.RootUrl + "/Attachments/" + it.Id + "/" + a.FileName;
+            return new Entry(ItemPath(l, it) + "/AttachmentFiles('" + Q(fileName) + "')", "SP.Attachment")
+                .Add("FileName", fileName)
+                .Add("ServerRelativeUrl", l.RootUrl + "/Attachments/" + it.Id + "/" + fileName);
         }
 
         public Entry File(ListData l, ItemData it)
@@ -424,12 +410,6 @@ namespace SharePointServer
         public string DisplayFormUrl(ListData l, ItemData it)
         {
             return origin + l.RootUrl + (l.IsLibrary ? "/Forms" : string.Empty) + "/DispForm.aspx?ID=" + it.Id;
-        }
-
-        public static string Html(string title, string body)
-        {
-            return "<!DOCTYPE html><html><head><title>" + WebUtility.HtmlEncode(title) + "</title></head><body><h1>"
-                + WebUtility.HtmlEncode(title) + "</h1>" + body + "</body></html>";
         }
     }
 }

@@ -34,12 +34,6 @@ namespace SharePointServer
         public string Name, StringId, Description, Group;
     }
 
-    internal sealed class AttachmentData
-    {
-        public string FileName;
-        public byte[] Content;
-    }
-
     internal sealed class ViewData
     {
         public Guid Id;
@@ -76,7 +70,7 @@ namespace SharePointServer
         public string Dir, Leaf, ContentType, CheckInComment = string.Empty;
         public byte[] Content;
         public DateTime Created, Modified;
-        public List<AttachmentData> Attachments = new List<AttachmentData>();
+        public List<string> Attachments = new List<string>();
         public Dictionary<string, JToken> Values = new Dictionary<string, JToken>();
 
         public string FileRef { get { return Dir + "/" + Leaf; } }
@@ -130,7 +124,7 @@ namespace SharePointServer
             "LinkTitle", "LinkTitleNoMenu", "LinkFilename", "LinkFilenameNoMenu", "DocIcon", "BaseName", "File_x0020_Type"
         };
 
-        public Guid SiteId, WebId;
+        public Guid WebId;
         public string Title, Description, ServerRelativeUrl, TenantId;
         public int DefaultUserId;
         public DateTime Created;
@@ -162,16 +156,17 @@ namespace SharePointServer
             return string.Equals(a?.TrimEnd('/'), b?.TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
         }
 
-        public static bool Under(string path, string folder)
+        /// <summary>Whether path is the folder or lies below it.</summary>
+        public static bool AtOrUnder(string path, string folder)
         {
-            return path.StartsWith(folder.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase);
+            return SamePath(path, folder) || path.StartsWith(folder.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>The list whose root folder holds the path (or is the path).</summary>
         public ListData ListOfPath(string path)
         {
             return Lists.OrderByDescending(l => l.RootUrl.Length)
-                .FirstOrDefault(l => SamePath(l.RootUrl, path) || Under(path, l.RootUrl));
+                .FirstOrDefault(l => AtOrUnder(path, l.RootUrl));
         }
 
         public ItemData ItemByUrl(ListData l, string path)
@@ -196,7 +191,6 @@ namespace SharePointServer
                 Title = (string)root["title"],
                 Description = (string)root["description"] ?? string.Empty,
                 ServerRelativeUrl = "/" + ((string)root["serverRelativeUrl"]).Trim('/'),
-                SiteId = Guid.Parse((string)root["siteId"]),
                 WebId = Guid.Parse((string)root["webId"]),
                 TenantId = (string)root["tenantId"],
                 DefaultUserId = (int)root["defaultUserId"],
@@ -300,12 +294,7 @@ namespace SharePointServer
             if (l.IsLibrary && it.FSObjType == 0 && it.Content == null) it.Content = new byte[0];
             if (it.ContentType == null) it.ContentType = it.IsFolder ? "Folder" : l.ContentTypes[0].Name;
             foreach (var a in (JArray)j["attachments"] ?? new JArray())
-                it.Attachments.Add(new AttachmentData
-                {
-                    FileName = (string)a["fileName"],
-                    Content = a["contentBase64"] != null ? Convert.FromBase64String((string)a["contentBase64"])
-                                                         : Encoding.UTF8.GetBytes((string)a["content"] ?? string.Empty)
-                });
+                it.Attachments.Add((string)a["fileName"]);
             foreach (var p in j.Properties())
             {
                 string name = p.Name;
@@ -449,8 +438,7 @@ namespace SharePointServer
             if (f.IsUser || f.Name == "Author" || f.Name == "Editor" || f.Name == "CheckoutUser")
                 return Principal(id)?.Title ?? string.Empty;
             string listRef = f.Str("LookupList")?.Trim('{', '}');
-            var target = Lists.FirstOrDefault(x => x.Id.ToString().Equals(listRef, StringComparison.OrdinalIgnoreCase)
-                                                  || x.Title == listRef);
+            var target = Lists.FirstOrDefault(x => x.Id.ToString().Equals(listRef, StringComparison.OrdinalIgnoreCase));
             var it = target?.Item(id);
             if (it == null) return id.ToString(CultureInfo.InvariantCulture);
             return Text(target, it, f.Str("LookupField") ?? "Title");

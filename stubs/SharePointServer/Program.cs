@@ -12,13 +12,12 @@ namespace SharePointServer
     {
         public static int Main(string[] args)
         {
-            if (args.Length < 1 || !int.TryParse(args[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int port))
+            if (args.Length != 2 || !int.TryParse(args[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int port))
             {
-                Console.Error.WriteLine("usage: SharePointServer.exe PORT [DATAFILE]");
+                Console.Error.WriteLine("usage: SharePointServer.exe PORT DATAFILE");
                 return 2;
             }
-            string data = args.Length > 1 ? args[1] : StandInServer.DefaultDataFile;
-            using (var server = new StandInServer(data, port))
+            using (var server = new StandInServer(args[1], port))
             {
                 server.Start();
                 Console.WriteLine(server.SiteUri);

@@ -1,8 +1,8 @@
 // Stand-in for a SharePoint server, used to run the O365Comm library here: the search service
-// (_api/search/postquery and _api/search/query). It evaluates a small part of KQL (free terms with
-// a trailing *, quoted phrases, OR, property restrictions title/filename/fileextension/path/
-// contenttype/author with ':', '=' and '<>') over the items and files of every list, and pages
-// the rows by StartRow/RowLimit.
+// (_api/search/postquery). It evaluates the part of KQL that Query.ToRESTPostQueryText writes
+// (free terms, all of which must match, a trailing * for a prefix; title restrictions title:X,
+// title:X*, title:*X* and title<>X) over the items and files of every list, keeps the rows under
+// the Path refinement filters, and pages them by StartRow/RowLimit.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -59,94 +59,43 @@ namespace SharePointServer
                 }
         }
 
-        private static List<string> Tokens(string q)
-        {
-            return Regex.Matches(q ?? string.Empty, "(?:[^\\s\"]*\"[^\"]*\")+[^\\s\"]*|\\S+").Cast<Match>().Select(x => x.Value).ToList();
-        }
-
+        /// <summary>A free term: a word of the text, or with a trailing * the start of one.</summary>
         private static bool WordMatch(string text, string term)
         {
-            term = term.Trim('"');
-            if (term.Length == 0) return true;
             bool prefix = term.EndsWith("*");
             term = term.TrimEnd('*');
-            if (term.Contains(' ')) return text.IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0;
-            foreach (var w in Regex.Split(text ?? string.Empty, "[^\\p{L}\\p{N}]+"))
-            {
-                if (prefix ? w.StartsWith(term, StringComparison.OrdinalIgnoreCase)
-                           : w.Equals(term, StringComparison.OrdinalIgnoreCase) || w.Equals(term + "s", StringComparison.OrdinalIgnoreCase)
-                             || w.Equals(term + "es", StringComparison.OrdinalIgnoreCase))
-                    return true;
-            }
-            return false;
-        }
-
-        private static string Property(Doc d, string name)
-        {
-            switch (name.ToLowerInvariant())
-            {
-                case "title": return d.Title;
-                case "filename": return d.FileName;
-                case "fileextension": case "filetype": return d.Extension ?? string.Empty;
-                case "path": return d.Path;
-                case "contenttype": return d.ContentType;
-                case "author": return d.Author;
-                default: return null;
-            }
+            if (term.Length == 0) return true;
+            return Regex.Split(text, "[^\\p{L}\\p{N}]+").Any(w => prefix ? w.StartsWith(term, StringComparison.OrdinalIgnoreCase)
+                                                                        : w.Equals(term, StringComparison.OrdinalIgnoreCase));
         }
 
         private static bool TokenMatch(Doc d, string token)
         {
-            var r = Regex.Match(token, "^(\\w+)(:|<>|=)(.*)$");
-            if (r.Success && Property(d, r.Groups[1].Value) != null)
-            {
-                string value = Property(d, r.Groups[1].Value);
-                string x = r.Groups[3].Value.Trim('"');
-                switch (r.Groups[2].Value)
-                {
-                    case "=": return value.Equals(x, StringComparison.OrdinalIgnoreCase);
-                    case "<>": return !value.Equals(x, StringComparison.OrdinalIgnoreCase);
-                }
-                if (x.StartsWith("*") && x.EndsWith("*") && x.Length > 1)
-                    return value.IndexOf(x.Trim('*'), StringComparison.OrdinalIgnoreCase) >= 0;
-                if (x.EndsWith("*")) return value.StartsWith(x.TrimEnd('*'), StringComparison.OrdinalIgnoreCase);
-                return value.Equals(x, StringComparison.OrdinalIgnoreCase) || WordMatch(value, x);
-            }
-            bool negate = token.StartsWith("-") && token.Length > 1;
-            if (negate) token = token.Substring(1);
-            bool hit = WordMatch(d.Title + " " + d.FileName + " " + d.Body, token);
-            return negate ? !hit : hit;
+            var r = Regex.Match(token, "^title(:|<>)(.*)$", RegexOptions.IgnoreCase);
+            if (!r.Success) return WordMatch(d.Title + " " + d.FileName + " " + d.Body, token);
+            string x = r.Groups[2].Value;
+            if (r.Groups[1].Value == "<>") return !d.Title.Equals(x, StringComparison.OrdinalIgnoreCase);
+            if (x.StartsWith("*") && x.EndsWith("*") && x.Length > 1)
+                return d.Title.IndexOf(x.Trim('*'), StringComparison.OrdinalIgnoreCase) >= 0;
+            if (x.EndsWith("*")) return d.Title.StartsWith(x.TrimEnd('*'), StringComparison.OrdinalIgnoreCase);
+            return d.Title.Equals(x, StringComparison.OrdinalIgnoreCase) || WordMatch(d.Title, x);
         }
 
-        private static bool Matches(Doc d, List<string> tokens)
+        /// <summary>Runs one query and answers the verbose JSON body of postquery.</summary>
+        public JObject Run(string queryText, string template, int startRow, int rowLimit, IEnumerable<string> refiners)
         {
-            var groups = new List<List<string>> { new List<string>() };
-            foreach (var t in tokens)
-            {
-                if (t == "OR") groups.Add(new List<string>());
-                else if (t != "AND") groups[groups.Count - 1].Add(t);
-            }
-            return groups.Any(g => g.Count > 0 && g.All(t => TokenMatch(d, t)));
-        }
-
-        /// <summary>Runs one query and answers the verbose JSON body (the "postquery" or "query" wrapper).</summary>
-        public JObject Run(string wrapper, string queryText, string template, int startRow, int rowLimit, IEnumerable<string> refiners)
-        {
-            string q = string.IsNullOrWhiteSpace(template) ? queryText ?? string.Empty
-                : template.Replace("{searchterms}", queryText ?? string.Empty).Replace("{SearchTerms}", queryText ?? string.Empty);
-            var tokens = Tokens(q.Trim());
+            string q = string.IsNullOrWhiteSpace(template) ? queryText ?? string.Empty : template.Replace("{searchterms}", queryText ?? string.Empty);
+            var tokens = q.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             var prefixes = new List<string>();
             foreach (var f in refiners)
             {
-                var r = Regex.Match(f, "^\\s*Path\\s*:\\s*(?:equals)?\\(?\\s*\"([^\"]*)\"", RegexOptions.IgnoreCase);
+                var r = Regex.Match(f, "^Path:\\(\"([^\"]*)\\*\"\\)$");
                 if (r.Success) prefixes.Add(r.Groups[1].Value);
             }
-            var all = tokens.Count == 0 ? new List<Doc>() : Docs().Where(d => Matches(d, tokens)).ToList();
+            var all = tokens.Length == 0 ? new List<Doc>() : Docs().Where(d => tokens.All(t => TokenMatch(d, t))).ToList();
             if (prefixes.Count > 0)
-                all = all.Where(d => prefixes.Any(p => p.EndsWith("*")
-                    ? d.Path.StartsWith(p.TrimEnd('*'), StringComparison.OrdinalIgnoreCase)
-                    : d.Path.Equals(p, StringComparison.OrdinalIgnoreCase))).ToList();
-            var page = all.Skip(Math.Max(0, startRow)).Take(rowLimit <= 0 ? 10 : rowLimit).ToList();
+                all = all.Where(d => prefixes.Any(p => d.Path.StartsWith(p, StringComparison.OrdinalIgnoreCase))).ToList();
+            var page = all.Skip(startRow).Take(rowLimit).ToList();
             var rows = new JArray();
             int rank = page.Count;
             foreach (var d in page)
@@ -189,7 +138,7 @@ namespace SharePointServer
                 new JProperty("SecondaryQueryResults", new JObject(new JProperty("results", new JArray()))),
                 new JProperty("SpellingSuggestion", string.Empty),
                 new JProperty("TriggeredRules", new JObject(new JProperty("results", new JArray()))));
-            return new JObject(new JProperty("d", new JObject(new JProperty(wrapper, result))));
+            return new JObject(new JProperty("d", new JObject(new JProperty("postquery", result))));
         }
 
         private static JProperty Meta(string type)

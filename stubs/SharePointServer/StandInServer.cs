@@ -1,7 +1,7 @@
 // Stand-in for a SharePoint server (and for the OAuth2 sign-in service's token endpoint), used to
 // run the O365Comm library here. An HttpListener on 127.0.0.1 serves one site from the JSON data
-// file: the REST API (_api) in OData v3 Atom XML and verbose JSON, form digests, files and pages
-// under the site, and the refresh-token grant of the token endpoint. Every reply is computed from
+// file: the REST API (_api) in OData v3 Atom XML and verbose JSON, form digests, the site's page
+// and its files, and the refresh-token grant of the token endpoint. Every reply is computed from
 // the in-memory data and the request; one lock guards the data.
 using System;
 using System.Collections.Generic;
@@ -49,7 +49,7 @@ namespace SharePointServer
 
         private sealed class Req
         {
-            public string Method, HttpMethod, Path, RawQuery;
+            public string Method, HttpMethod, Path;
             public Dictionary<string, string> Query = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             public System.Collections.Specialized.NameValueCollection Headers;
             public byte[] Body;
@@ -57,21 +57,14 @@ namespace SharePointServer
 
             public JObject Json()
             {
-                try
-                {
-                    var s = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None };
-                    return JsonConvert.DeserializeObject<JObject>(Encoding.UTF8.GetString(Body), s) ?? new JObject();
-                }
-                catch (JsonException e)
-                {
-                    throw new SpError(400, SpError.BadRequest, "Invalid JSON. " + e.Message);
-                }
+                var s = new JsonSerializerSettings { DateParseHandling = DateParseHandling.None };
+                return JsonConvert.DeserializeObject<JObject>(Encoding.UTF8.GetString(Body), s);
             }
 
             public HashSet<string> Expand()
             {
                 Query.TryGetValue("$expand", out string e);
-                return new HashSet<string>((e ?? string.Empty).Split(',').Select(x => x.Trim().Split('/')[0].ToLowerInvariant()).Where(x => x.Length > 0));
+                return new HashSet<string>((e ?? string.Empty).Split(',').Select(x => x.Trim().ToLowerInvariant()).Where(x => x.Length > 0));
             }
         }
 
@@ -83,32 +76,17 @@ namespace SharePointServer
             public Dictionary<string, string> Headers = new Dictionary<string, string>();
         }
 
-        private static readonly string[] EmptyArgs = new string[0];
         private readonly Model m;
         private readonly Entities en;
         private readonly SearchEngine search;
         private readonly object gate = new object();
+        private readonly Uri baseUri;
         private HttpListener listener;
         private Thread loop;
-
-        /// <summary>The data file beside this assembly (site.json), for callers that have no path of their own.</summary>
-        public static string DefaultDataFile
-        {
-            get
-            {
-                string beside = Path.Combine(Path.GetDirectoryName(typeof(StandInServer).Assembly.Location), "site.json");
-                return System.IO.File.Exists(beside) ? beside : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "site.json");
-            }
-        }
 
         /// <summary>Loads the data file (a fresh in-memory site); port 0 picks a free loopback port.</summary>
         public StandInServer(string dataFile, int port = 0)
         {
-            if (!System.IO.File.Exists(dataFile) && !Path.IsPathRooted(dataFile))
-            {
-                foreach (var dir in new[] { Path.GetDirectoryName(typeof(StandInServer).Assembly.Location), AppDomain.CurrentDomain.BaseDirectory })
-                    if (System.IO.File.Exists(Path.Combine(dir, dataFile))) { dataFile = Path.Combine(dir, dataFile); break; }
-            }
             m = Model.Load(dataFile);
             if (port == 0)
             {
@@ -117,14 +95,12 @@ namespace SharePointServer
                 port = ((IPEndPoint)probe.LocalEndpoint).Port;
                 probe.Stop();
             }
-            BaseUri = new Uri("http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture) + "/");
-            SiteUri = new Uri(BaseUri, m.ServerRelativeUrl.TrimStart('/') + "/");
-            TokenEndpointUri = new Uri(BaseUri, m.TenantId + "/oauth2/v2.0/token");
-            en = new Entities(m, BaseUri.GetLeftPart(UriPartial.Authority));
+            baseUri = new Uri("http://127.0.0.1:" + port.ToString(CultureInfo.InvariantCulture) + "/");
+            SiteUri = new Uri(baseUri, m.ServerRelativeUrl.TrimStart('/') + "/");
+            TokenEndpointUri = new Uri(baseUri, m.TenantId + "/oauth2/v2.0/token");
+            en = new Entities(m, baseUri.GetLeftPart(UriPartial.Authority));
             search = new SearchEngine(m, en);
         }
-
-        public Uri BaseUri { get; }
 
         public Uri SiteUri { get; }
 
@@ -136,7 +112,7 @@ namespace SharePointServer
         public void Start()
         {
             listener = new HttpListener();
-            listener.Prefixes.Add(BaseUri.ToString());
+            listener.Prefixes.Add(baseUri.ToString());
             listener.Start();
             loop = new Thread(Loop) { IsBackground = true, Name = "SharePointServer" };
             loop.Start();
@@ -171,7 +147,7 @@ namespace SharePointServer
             try
             {
                 var req = Read(ctx.Request);
-                site = Model.SamePath(req.Path, m.ServerRelativeUrl) || Model.Under(req.Path, m.ServerRelativeUrl);
+                site = Model.AtOrUnder(req.Path, m.ServerRelativeUrl);
                 lock (gate) resp = Dispatch(req);
             }
             catch (SpError e)
@@ -189,13 +165,13 @@ namespace SharePointServer
                 if (site) r.AddHeader("MicrosoftSharePointTeamServices", "16.0.0.0");
                 foreach (var h in resp.Headers) r.AddHeader(h.Key, h.Value);
                 if (resp.ContentType != null) r.ContentType = resp.ContentType;
-                bool head = ctx.Request.HttpMethod == "HEAD";
-                r.ContentLength64 = head ? 0 : resp.Body.Length;
-                if (!head && resp.Body.Length > 0) r.OutputStream.Write(resp.Body, 0, resp.Body.Length);
+                r.ContentLength64 = resp.Body.Length;
+                if (resp.Body.Length > 0) r.OutputStream.Write(resp.Body, 0, resp.Body.Length);
                 r.OutputStream.Close();
             }
             catch (Exception) { }
         }
+
 
         private static Req Read(HttpListenerRequest hr)
         {
@@ -203,22 +179,27 @@ namespace SharePointServer
             string xMethod = hr.Headers["X-HTTP-Method"];
             req.Method = req.HttpMethod == "POST" && !string.IsNullOrEmpty(xMethod) ? xMethod.Trim().ToUpperInvariant() : req.HttpMethod;
             string raw = hr.RawUrl;
-            if (raw.StartsWith("http://", StringComparison.OrdinalIgnoreCase)) raw = new Uri(raw).PathAndQuery;
             int q = raw.IndexOf('?');
             req.Path = Uri.UnescapeDataString(q < 0 ? raw : raw.Substring(0, q));
-            req.RawQuery = q < 0 ? string.Empty : raw.Substring(q + 1);
-            foreach (var pair in req.RawQuery.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                int eq = pair.IndexOf('=');
-                string k = Decode(eq < 0 ? pair : pair.Substring(0, eq)), v = eq < 0 ? string.Empty : Decode(pair.Substring(eq + 1));
-                req.Query[k] = v;
-            }
+            req.Query = Form(q < 0 ? string.Empty : raw.Substring(q + 1));
             using (var ms = new MemoryStream())
             {
                 if (hr.HasEntityBody) hr.InputStream.CopyTo(ms);
                 req.Body = ms.ToArray();
             }
             return req;
+        }
+
+        /// <summary>The pairs of a query string or of a form-urlencoded body.</summary>
+        private static Dictionary<string, string> Form(string text)
+        {
+            var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var pair in text.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                int eq = pair.IndexOf('=');
+                d[Decode(eq < 0 ? pair : pair.Substring(0, eq))] = eq < 0 ? string.Empty : Decode(pair.Substring(eq + 1));
+            }
+            return d;
         }
 
         private static string Decode(string s) { return Uri.UnescapeDataString(s.Replace('+', ' ')); }
@@ -244,7 +225,7 @@ namespace SharePointServer
 
         private static Resp Bytes(byte[] b, string contentType = "application/octet-stream")
         {
-            return new Resp { ContentType = contentType, Body = b ?? new byte[0] };
+            return new Resp { ContentType = contentType, Body = b };
         }
 
         private static Resp Empty(int status) { return new Resp { Status = status }; }
@@ -256,7 +237,7 @@ namespace SharePointServer
 
         private static Resp Void(string name)
         {
-            return new Resp { ContentType = "application/xml;charset=utf-8", Body = Atom.ValueDocument(name, null, null) };
+            return new Resp { ContentType = "application/xml;charset=utf-8", Body = Atom.ValueDocument(name) };
         }
 
         private static void Allow(Req r, params string[] methods)
@@ -305,13 +286,11 @@ namespace SharePointServer
             return segs;
         }
 
-        /// <summary>An OData literal: 'text' (quotes doubled), guid'..', name='..' or a bare value.</summary>
+        /// <summary>An OData literal: 'text' (quotes doubled), guid'..' or a bare value.</summary>
         private static string Literal(string a)
         {
             a = (a ?? string.Empty).Trim();
             if (a.StartsWith("guid'", StringComparison.OrdinalIgnoreCase)) a = a.Substring(4);
-            int eq = a.IndexOf('='), qt = a.IndexOf('\'');
-            if (eq > 0 && (qt < 0 || eq < qt)) a = a.Substring(eq + 1).Trim();
             if (a.Length >= 2 && a[0] == '\'' && a[a.Length - 1] == '\'') a = a.Substring(1, a.Length - 2).Replace("''", "'");
             return a;
         }
@@ -354,10 +333,10 @@ namespace SharePointServer
 
         private Resp Dispatch(Req r)
         {
-            var token = Regex.Match(r.Path, "^/([^/]+)/oauth2/(?:v2\\.0/)?token/?$", RegexOptions.IgnoreCase);
+            var token = Regex.Match(r.Path, "^/([^/]+)/oauth2/v2\\.0/token/?$", RegexOptions.IgnoreCase);
             if (token.Success) return Token(r, token.Groups[1].Value);
             string sitePath = m.ServerRelativeUrl;
-            if (!Model.SamePath(r.Path, sitePath) && !Model.Under(r.Path, sitePath))
+            if (!Model.AtOrUnder(r.Path, sitePath))
                 return new Resp { Status = 404, ContentType = "text/plain", Body = Encoding.UTF8.GetBytes("404 NOT FOUND") };
             r.UserId = Authenticate(r);
             string rest = r.Path.Length > sitePath.Length ? r.Path.Substring(sitePath.Length + 1) : string.Empty;
@@ -365,10 +344,13 @@ namespace SharePointServer
             {
                 var segs = Split(rest.Substring(4));
                 bool isContext = segs.Count == 1 && segs[0].Name == "contextinfo";
-                if (r.HttpMethod != "GET" && r.HttpMethod != "HEAD" && !isContext) CheckDigest(r);
+                if (r.HttpMethod != "GET" && !isContext) CheckDigest(r);
                 return Api(r, segs);
             }
-            return Page(r, rest);
+            Allow(r, "GET");
+            if (rest.Length == 0) return Html(m.Title, "<p>" + WebUtility.HtmlEncode(m.Description) + "</p>");
+            var file = LibraryFile(r.Path.TrimEnd('/'), out ListData _);
+            return Bytes(file.Content, Mime.TryGetValue(file.Extension, out string mime) ? mime : "application/octet-stream");
         }
 
         private int Authenticate(Req r)
@@ -380,7 +362,7 @@ namespace SharePointServer
             if (t != null && t.ExpiresOn > DateTime.UtcNow) return t.UserId;
             var e = new SpError(401, SpError.Denied, t == null ? "Invalid JWT token. The token is not recognized." : "Invalid JWT token. The token is expired.");
             e.Headers["WWW-Authenticate"] = "Bearer realm=\"" + m.TenantId + "\",client_id=\"00000003-0000-0ff1-ce00-000000000000\",authorization_uri=\""
-                + new Uri(BaseUri, m.TenantId + "/oauth2/authorize") + "\"";
+                + new Uri(baseUri, m.TenantId + "/oauth2/authorize") + "\"";
             throw e;
         }
 
@@ -409,22 +391,21 @@ namespace SharePointServer
                     m.Digests[hash] = now.AddSeconds(1800);
                     string value = hash + "," + now.ToString("dd MMM yyyy HH:mm:ss", CultureInfo.InvariantCulture) + " -0000";
                     string url = SiteUri.ToString().TrimEnd('/');
-                    return new Resp { ContentType = "application/xml;charset=utf-8", Body = Atom.ContextInfo(value, url, url) };
+                    return new Resp { ContentType = "application/xml;charset=utf-8", Body = Atom.ContextInfo(value, url) };
                 case "search":
                     if (s.Count == 2 && s[1].Name == "postquery") return PostQuery(r);
-                    if (s.Count == 2 && s[1].Name == "query") return GetQuery(r);
                     break;
                 case "web":
-                    return Web(r, s, 1);
+                    return Web(r, s);
             }
             throw NotFound(r);
         }
 
-        private Resp Web(Req r, List<Seg> s, int i)
+        private Resp Web(Req r, List<Seg> s)
         {
-            if (i == s.Count) { Allow(r, "GET"); return EntryResp(en.Web()); }
-            var seg = s[i];
-            bool last = i + 1 == s.Count;
+            if (s.Count == 1) { Allow(r, "GET"); return EntryResp(en.Web()); }
+            var seg = s[1];
+            bool last = s.Count == 2;
             switch (seg.Name)
             {
                 case "currentuser":
@@ -433,50 +414,26 @@ namespace SharePointServer
                     return EntryResp(en.Principal(m.Principal(r.UserId)));
                 case "siteusers":
                 case "sitegroups":
-                    var set = seg.Name == "siteusers" ? m.Users : m.Groups;
-                    if (last) { Allow(r, "GET"); return FeedResp("Web/" + (seg.Name == "siteusers" ? "SiteUsers" : "SiteGroups"), set.Select(en.Principal)); }
-                    if (i + 2 == s.Count && s[i + 1].Name == "getbyid") return PrincipalResp(r, set, IntArg(s[i + 1].Args));
-                    break;
-                case "getuserbyid":
-                    if (last) return PrincipalResp(r, m.Users, IntArg(seg.Args));
-                    break;
+                    if (!last) break;
+                    Allow(r, "GET");
+                    return seg.Name == "siteusers" ? FeedResp("Web/SiteUsers", m.Users.Select(en.Principal))
+                                                   : FeedResp("Web/SiteGroups", m.Groups.Select(en.Principal));
                 case "lists":
-                    ListData l;
-                    if (seg.Args != null) { l = ListById(Literal(seg.Args)); i += 1; }
-                    else if (last) { Allow(r, "GET"); return FeedResp("Web/Lists", m.Lists.Select(x => en.List(x, r.Expand()))); }
-                    else if (s[i + 1].Name == "getbytitle")
-                    {
-                        string title = Literal(s[i + 1].Args);
-                        l = m.ListByTitle(title);
-                        if (l == null) throw new SpError(404, SpError.Argument, "List '" + title + "' does not exist at site with URL '" + SiteUri.ToString().TrimEnd('/') + "'.");
-                        i += 2;
-                    }
-                    else if (s[i + 1].Name == "getbyid") { l = ListById(Literal(s[i + 1].Args)); i += 2; }
-                    else break;
-                    return ListRoute(r, l, s, i);
+                    if (seg.Args != null) return ListRoute(r, ListById(Literal(seg.Args)), s, 2);
+                    if (s.Count < 3 || s[2].Name != "getbytitle") break;
+                    string title = Literal(s[2].Args);
+                    var l = m.ListByTitle(title);
+                    if (l == null) throw new SpError(404, SpError.Argument, "List '" + title + "' does not exist at site with URL '" + SiteUri.ToString().TrimEnd('/') + "'.");
+                    return ListRoute(r, l, s, 3);
                 case "folders":
                     if (!last) break;
                     Allow(r, "POST");
                     return CreateFolder(r);
                 case "getfilebyserverrelativeurl":
-                case "getfilebyserverrelativepath":
-                    return FileByUrl(r, Literal(seg.Args), s, i + 1);
-                case "getfolderbyserverrelativeurl":
-                case "getfolderbyserverrelativepath":
-                    string path = Literal(seg.Args).TrimEnd('/');
-                    var fl = m.ListOfPath(path);
-                    if (fl == null || !m.FolderExists(fl, path)) throw FileMissing();
-                    return FolderRoute(r, fl, Model.SamePath(fl.RootUrl, path) ? null : m.ItemByUrl(fl, path), s, i + 1);
+                    var file = LibraryFile(Literal(seg.Args), out ListData fl);
+                    return FileRoute(r, fl, file, s, 2);
             }
             throw NotFound(r);
-        }
-
-        private Resp PrincipalResp(Req r, List<UserData> set, int id)
-        {
-            Allow(r, "GET");
-            var p = set.FirstOrDefault(u => u.Id == id);
-            if (p == null) throw new SpError(404, SpError.ItemArgument, "User cannot be found.");
-            return EntryResp(en.Principal(p));
         }
 
         private ListData ListById(string id)
@@ -487,6 +444,15 @@ namespace SharePointServer
             return l;
         }
 
+        /// <summary>The file of a document library at a server relative URL, else 404.</summary>
+        private ItemData LibraryFile(string path, out ListData l)
+        {
+            l = m.ListOfPath(path);
+            var it = m.ItemByUrl(l, path);
+            if (it == null || it.IsFolder || !l.IsLibrary) throw FileMissing();
+            return it;
+        }
+
         private Resp ListRoute(Req r, ListData l, List<Seg> s, int i)
         {
             if (i == s.Count) { Allow(r, "GET"); return EntryResp(en.List(l, r.Expand())); }
@@ -495,53 +461,33 @@ namespace SharePointServer
             switch (seg.Name)
             {
                 case "fields":
-                    FieldData f = null;
-                    if (seg.Args != null && last) f = l.Fields.FirstOrDefault(x => x.Id.ToString() == Literal(seg.Args).ToLowerInvariant());
-                    else if (last) { Allow(r, "GET"); return FeedResp(Entities.ListPath(l) + "/Fields", l.Fields.Select(x => en.Field(l, x))); }
-                    else if (i + 2 == s.Count && (s[i + 1].Name == "getbyinternalnameortitle" || s[i + 1].Name == "getbytitle"))
-                    {
-                        string n = Literal(s[i + 1].Args);
-                        f = l.Field(n) ?? l.Fields.FirstOrDefault(x => string.Equals(x.Title, n, StringComparison.OrdinalIgnoreCase));
-                    }
-                    else break;
+                    if (!last || seg.Args != null) break;
                     Allow(r, "GET");
-                    if (f == null) throw new SpError(404, SpError.Argument, "Column '" + Literal(seg.Args ?? s[i + 1].Args) + "' does not exist.");
-                    return EntryResp(en.Field(l, f));
+                    return FeedResp(Entities.ListPath(l) + "/Fields", l.Fields.Select(x => en.Field(l, x)));
                 case "views":
-                case "defaultview":
                     ViewData v;
-                    if (seg.Name == "defaultview" && last) v = l.Views.FirstOrDefault(x => x.DefaultView);
-                    else if (seg.Args != null && last) v = l.Views.FirstOrDefault(x => x.Id.ToString() == Literal(seg.Args).ToLowerInvariant());
+                    if (seg.Args != null && last) v = l.Views.FirstOrDefault(x => x.Id.ToString() == Literal(seg.Args).ToLowerInvariant());
                     else if (last) { Allow(r, "GET"); return FeedResp(Entities.ListPath(l) + "/Views", l.Views.Select(x => en.View(l, x))); }
                     else if (i + 2 == s.Count && s[i + 1].Name == "getbytitle")
                         v = l.Views.FirstOrDefault(x => string.Equals(x.Title, Literal(s[i + 1].Args), StringComparison.OrdinalIgnoreCase));
-                    else if (i + 2 == s.Count && s[i + 1].Name == "getbyid")
-                        v = l.Views.FirstOrDefault(x => x.Id.ToString() == Literal(s[i + 1].Args).ToLowerInvariant());
                     else break;
                     Allow(r, "GET");
                     if (v == null) throw new SpError(404, SpError.Argument, "The specified view is invalid.");
                     return EntryResp(en.View(l, v));
                 case "rootfolder":
                     return FolderRoute(r, l, null, s, i + 1);
-                case "contenttypes":
-                    if (!last) break;
-                    Allow(r, "GET");
-                    return FeedResp(Entities.ListPath(l) + "/ContentTypes", l.ContentTypes.Select(c => en.ContentType(l, c)));
                 case "items":
                     if (seg.Args != null) return ItemRoute(r, l, l.Item(IntArg(seg.Args)), s, i + 1);
                     if (!last) break;
-                    Allow(r, "GET", "POST");
-                    if (r.Method == "POST") return CreateItem(r, l);
-                    IEnumerable<ItemData> all = l.Items.OrderBy(x => x.Id);
-                    if (r.Query.TryGetValue("$top", out string top) && int.TryParse(top, out int n2)) all = all.Take(n2);
-                    var expand = r.Expand();
-                    return FeedResp(Entities.ListPath(l) + "/Items", all.Select(x => en.Item(l, x, expand)));
-                case "getitembyid":
-                    return ItemRoute(r, l, l.Item(IntArg(seg.Args)), s, i + 1);
+                    Allow(r, "POST");
+                    return CreateItem(r, l);
                 case "getitems":
                     if (!last) break;
                     Allow(r, "POST");
-                    return GetItems(r, l);
+                    var q = (JObject)r.Json()["query"];
+                    var items = Caml.Run(m, l, (string)q["ViewXml"], (string)q["FolderServerRelativeUrl"]);
+                    var expand = r.Expand();
+                    return FeedResp(Entities.ListPath(l) + "/Items", items.Select(x => en.Item(l, x, expand)));
             }
             throw NotFound(r);
         }
@@ -552,28 +498,14 @@ namespace SharePointServer
             if (it == null) throw new SpError(404, SpError.ItemArgument, "Item does not exist. It may have been deleted by another user.");
             if (i == s.Count)
             {
-                Allow(r, "GET", "MERGE", "PATCH", "PUT", "DELETE");
+                Allow(r, "GET", "MERGE");
                 if (r.Method == "GET") return EntryResp(en.Item(l, it, r.Expand()));
-                CheckETag(r, it);
-                if (r.Method == "DELETE") return Delete(r, l, it);
-                return UpdateItem(r, l, it);
+                Apply(l, it, r.Json());
+                Touch(it, r.UserId);
+                return Empty(204);
             }
-            var seg = s[i];
-            bool last = i + 1 == s.Count;
-            switch (seg.Name)
+            switch (s[i].Name)
             {
-                case "fieldvaluesastext":
-                    if (!last) break;
-                    Allow(r, "GET");
-                    return EntryResp(en.FieldValuesAsText(l, it));
-                case "contenttype":
-                    if (!last) break;
-                    Allow(r, "GET");
-                    return EntryResp(en.ContentType(l, l.CT(it.ContentType)));
-                case "attachmentfiles":
-                    if (!last) break;
-                    Allow(r, "GET");
-                    return FeedResp(Entities.ItemPath(l, it) + "/AttachmentFiles", it.Attachments.Select(a => en.Attachment(l, it, a)));
                 case "file":
                     if (it.IsFolder || !l.IsLibrary) throw FileMissing();
                     return FileRoute(r, l, it, s, i + 1);
@@ -582,20 +514,6 @@ namespace SharePointServer
                     return FolderRoute(r, l, it, s, i + 1);
             }
             throw NotFound(r);
-        }
-
-        private Resp FileByUrl(Req r, string path, List<Seg> s, int i)
-        {
-            var l = m.ListOfPath(path);
-            var it = m.ItemByUrl(l, path);
-            if (it != null && !it.IsFolder && l.IsLibrary) return FileRoute(r, l, it, s, i);
-            if (l != null && i + 1 == s.Count && s[i].Name == "$value")
-            {
-                var a = l.Items.SelectMany(x => x.Attachments.Select(y => new { x, y }))
-                    .FirstOrDefault(p => Model.SamePath(Entities.AttachmentUrl(l, p.x, p.y), path));
-                if (a != null) { Allow(r, "GET"); return Bytes(a.y.Content); }
-            }
-            throw FileMissing();
         }
 
         private Resp FileRoute(Req r, ListData l, ItemData it, List<Seg> s, int i)
@@ -639,46 +557,22 @@ namespace SharePointServer
                     it.CheckInComment = comment ?? string.Empty;
                     Touch(it, r.UserId);
                     return Void("CheckIn");
-                case "listitemallfields":
-                    Allow(r, "GET");
-                    return EntryResp(en.Item(l, it, r.Expand()));
             }
             throw NotFound(r);
         }
 
+        /// <summary>A folder item (its deletion or Files/Add) or, with folder null, the list's root folder (Files/Add).</summary>
         private Resp FolderRoute(Req r, ListData l, ItemData folder, List<Seg> s, int i)
         {
-            string path = folder == null ? l.RootUrl : folder.FileRef;
-            if (i == s.Count)
+            if (i == s.Count && folder != null)
             {
-                Allow(r, "GET", "DELETE");
-                if (r.Method == "GET") return EntryResp(en.Folder(l, folder));
-                if (folder == null) throw new SpError(400, SpError.ItemArgument, "The root folder of a list cannot be deleted.");
+                Allow(r, "DELETE");
                 return Delete(r, l, folder);
             }
-            var seg = s[i];
-            switch (seg.Name)
+            if (i + 2 == s.Count && s[i].Name == "files" && s[i + 1].Name == "add")
             {
-                case "files":
-                    if (i + 1 == s.Count)
-                    {
-                        Allow(r, "GET");
-                        return FeedResp(Entities.ListPath(l) + "/Files", l.Items.Where(x => !x.IsFolder && l.IsLibrary && Model.SamePath(x.Dir, path)).Select(x => en.File(l, x)));
-                    }
-                    if (i + 2 == s.Count && s[i + 1].Name == "add")
-                    {
-                        Allow(r, "POST");
-                        return AddFile(r, l, path, Named(r, s[i + 1].Args));
-                    }
-                    break;
-                case "folders":
-                    if (i + 1 != s.Count) break;
-                    Allow(r, "GET");
-                    return FeedResp(Entities.ListPath(l) + "/Folders", l.Items.Where(x => x.IsFolder && Model.SamePath(x.Dir, path)).Select(x => en.Folder(l, x)));
-                case "listitemallfields":
-                    if (i + 1 != s.Count || folder == null) break;
-                    Allow(r, "GET");
-                    return EntryResp(en.Item(l, folder, r.Expand()));
+                Allow(r, "POST");
+                return AddFile(r, l, folder == null ? l.RootUrl : folder.FileRef, Named(r, s[i + 1].Args));
             }
             throw NotFound(r);
         }
@@ -686,14 +580,6 @@ namespace SharePointServer
         #endregion
 
         #region changes
-
-        private static void CheckETag(Req r, ItemData it)
-        {
-            string match = r.Headers["IF-MATCH"];
-            if (string.IsNullOrEmpty(match) || match.Trim() == "*") return;
-            if (match.Trim().Trim('"').Replace("W/", string.Empty).Trim('"') != it.Version.ToString(CultureInfo.InvariantCulture))
-                throw new SpError(412, SpError.Service, "The request ETag value '" + match + "' does not match the object's ETag value '\"" + it.Version + "\"'.");
-        }
 
         private void CheckNotLockedByOther(ItemData it, int userId)
         {
@@ -734,87 +620,68 @@ namespace SharePointServer
                 + existing.Modified.ToString("dd MMM yyyy HH:mm:ss", CultureInfo.InvariantCulture) + " -0000.");
         }
 
-        private ItemData NewItem(ListData l, string dir, string leaf, int fsObjType, int userId)
+        /// <summary>A new item of the list (a list item when leaf is null); Insert adds it.</summary>
+        private static ItemData NewItem(ListData l, string dir, string leaf, int fsObjType, int userId)
         {
             var now = Now();
-            var it = new ItemData
+            return new ItemData
             {
                 Id = l.NextId, UniqueId = Guid.NewGuid(), FSObjType = fsObjType, Dir = dir, Leaf = leaf ?? l.NextId + "_.000",
                 Created = now, Modified = now, AuthorId = userId, EditorId = userId,
                 ContentType = fsObjType == 1 ? "Folder" : l.ContentTypes[0].Name
             };
-            return it;
         }
 
-        private void Insert(ListData l, ItemData it)
+        private static void Insert(ListData l, ItemData it)
         {
             l.Items.Add(it);
-            l.NextId = Math.Max(l.NextId, it.Id + 1);
+            l.NextId++;
         }
 
         private Resp CreateItem(Req r, ListData l)
         {
             if (l.IsLibrary)
                 throw new SpError(400, SpError.ItemArgument, "To add an item to a document library, use SPFileCollection.Add()");
-            var body = r.Json();
             var it = NewItem(l, l.RootUrl, null, 0, r.UserId);
-            Apply(l, it, body, r.UserId);
+            Apply(l, it, r.Json());
             Insert(l, it);
             return EntryResp(en.Item(l, it, r.Expand()), 201);
-        }
-
-        private Resp UpdateItem(Req r, ListData l, ItemData it)
-        {
-            var body = r.Json();
-            bool dates = body["Modified"] != null, editor = body["EditorId"] != null;
-            Apply(l, it, body, r.UserId);
-            if (!dates) it.Modified = Now();
-            if (!editor) it.EditorId = r.UserId;
-            it.Version++;
-            return Empty(204);
         }
 
         private static readonly HashSet<string> ReadOnly = new HashSet<string>
         {
             "ID", "FileRef", "FileDirRef", "FSObjType", "File_x0020_Size", "UniqueId", "GUID", "ContentTypeId", "ContentType",
             "Attachments", "CheckoutUser", "LinkTitle", "LinkTitleNoMenu", "LinkFilename", "LinkFilenameNoMenu", "DocIcon", "BaseName",
-            "File_x0020_Type"
+            "File_x0020_Type", "Author", "Editor", "Created", "Modified"
         };
 
         /// <summary>Writes the verbose JSON properties of a create or MERGE onto the item (all checked before any is set).</summary>
-        private void Apply(ListData l, ItemData it, JObject body, int userId)
+        private void Apply(ListData l, ItemData it, JObject body)
         {
-            string type = (string)body["__metadata"]?["type"];
-            if (type != null && type != l.ItemType)
-                throw new SpError(400, SpError.BadRequest, "A type named '" + type + "' could not be resolved by the model. When a model is available, each type name must resolve to a valid type.");
             var changes = new List<Action>();
             foreach (var p in body.Properties().Where(x => x.Name != "__metadata"))
             {
-                string key = p.Name.StartsWith("OData_") ? p.Name.Substring(6) : p.Name;
-                var f = l.Fields.FirstOrDefault(x => (x.Name == key || x.Str("EntityPropertyName") == key) && !x.IsPersonOrLookup && x.Name != "Author" && x.Name != "Editor");
-                string baseName = key.EndsWith("StringId") ? key.Substring(0, key.Length - 8) : key.EndsWith("Id") ? key.Substring(0, key.Length - 2) : null;
-                if (f == null && baseName != null)
-                    f = l.Fields.FirstOrDefault(x => x.Name == baseName && (x.IsPersonOrLookup || x.Name == "Author" || x.Name == "Editor"));
+                // Person and lookup fields are written through "<Name>Id".
+                string key = p.Name;
+                var f = l.Fields.FirstOrDefault(x => x.Name == key && !x.IsPersonOrLookup);
+                if (f == null && key.EndsWith("Id"))
+                    f = l.Fields.FirstOrDefault(x => x.Name == key.Substring(0, key.Length - 2) && x.IsPersonOrLookup);
                 if (f == null)
-                    throw new SpError(400, SpError.BadRequest, "The property '" + p.Name + "' does not exist on type '" + l.ItemType + "'. Make sure to only use property names that are defined by the type.");
+                    throw new SpError(400, SpError.BadRequest, "The property '" + key + "' does not exist on type '" + l.ItemType + "'. Make sure to only use property names that are defined by the type.");
                 bool rename = f.Name == "BaseName" && l.IsLibrary;
                 if (!rename && ((ReadOnly.Contains(f.Name) && f.Name != "FSObjType") || f.Type == "Counter" || f.Type == "Computed" || f.Type == "Calculated"))
-                    throw new SpError(400, SpError.BadRequest, "The property '" + p.Name + "' is read-only and cannot be set.");
+                    throw new SpError(400, SpError.BadRequest, "The property '" + key + "' is read-only and cannot be set.");
                 JToken v;
                 try { v = Model.Coerce(f, p.Value); }
                 catch (Exception e) when (e is FormatException || e is OverflowException || e is InvalidOperationException || e is ArgumentException)
                 {
                     throw new SpError(400, "-2146232832, Microsoft.SharePoint.SPFieldValidationException", "Invalid value for the field '" + f.Title + "': " + e.Message);
                 }
-                if ((f.IsUser || f.Name == "Author" || f.Name == "Editor") && Model.Ids(v).Any(id => m.Principal(id) == null))
+                if (f.IsUser && Model.Ids(v).Any(id => m.Principal(id) == null))
                     throw new SpError(400, "-2146232832, Microsoft.SharePoint.SPFieldValidationException", "The user does not exist or is not unique.");
                 var field = f;
                 switch (f.Name)
                 {
-                    case "Author": changes.Add(() => it.AuthorId = v == null ? it.AuthorId : (int)v); break;
-                    case "Editor": changes.Add(() => it.EditorId = v == null ? it.EditorId : (int)v); break;
-                    case "Created": changes.Add(() => it.Created = v == null ? it.Created : Model.ParseDate((string)v).Value); break;
-                    case "Modified": changes.Add(() => it.Modified = v == null ? it.Modified : Model.ParseDate((string)v).Value); break;
                     case "FSObjType":
                         if (p.Value.ToString() != it.FSObjType.ToString(CultureInfo.InvariantCulture))
                             throw new SpError(400, SpError.BadRequest, "The property 'FSObjType' is read-only and cannot be set.");
@@ -842,7 +709,7 @@ namespace SharePointServer
             string old = it.FileRef;
             it.Leaf = leaf;
             if (!it.IsFolder) return;
-            foreach (var x in l.Items.Where(x => Model.SamePath(x.Dir, old) || Model.Under(x.Dir, old)))
+            foreach (var x in l.Items.Where(x => Model.AtOrUnder(x.Dir, old)))
                 x.Dir = it.FileRef + x.Dir.Substring(old.Length);
         }
 
@@ -850,35 +717,18 @@ namespace SharePointServer
         {
             if (!it.IsFolder) CheckNotLockedByOther(it, r.UserId);
             string path = it.FileRef;
-            l.Items.RemoveAll(x => x == it || (it.IsFolder && (Model.SamePath(x.Dir, path) || Model.Under(x.Dir, path))));
+            l.Items.RemoveAll(x => x == it || (it.IsFolder && Model.AtOrUnder(x.Dir, path)));
             return Empty(200);
         }
 
         private Resp AddFile(Req r, ListData l, string folder, Dictionary<string, string> args)
         {
             if (!l.IsLibrary) throw new SpError(400, SpError.ItemArgument, "Files can only be added to a document library.");
-            args.TryGetValue("url", out string url);
-            args.TryGetValue("overwrite", out string ow);
-            url = url ?? string.Empty;
-            string dir = folder;
-            if (url.Contains("/"))
-            {
-                string full = url.StartsWith("/") ? url : folder + "/" + url;
-                dir = full.Substring(0, full.LastIndexOf('/'));
-                url = full.Substring(full.LastIndexOf('/') + 1);
-                if (!m.FolderExists(l, dir)) throw FileMissing();
-            }
-            CheckName(url);
-            var existing = l.Items.FirstOrDefault(x => Model.SamePath(x.FileRef, dir + "/" + url));
-            if (existing != null)
-            {
-                if (!string.Equals(ow, "true", StringComparison.OrdinalIgnoreCase) || existing.IsFolder) throw Clash(existing);
-                CheckNotLockedByOther(existing, r.UserId);
-                existing.Content = r.Body;
-                Touch(existing, r.UserId);
-                return EntryResp(en.File(l, existing));
-            }
-            var it = NewItem(l, dir, url, 0, r.UserId);
+            args.TryGetValue("url", out string name);
+            CheckName(name);
+            var existing = l.Items.FirstOrDefault(x => Model.SamePath(x.FileRef, folder + "/" + name));
+            if (existing != null) throw Clash(existing);
+            var it = NewItem(l, folder, name, 0, r.UserId);
             it.Content = r.Body;
             Insert(l, it);
             return EntryResp(en.File(l, it), 201);
@@ -886,17 +736,9 @@ namespace SharePointServer
 
         private Resp CreateFolder(Req r)
         {
-            var body = r.Json();
-            var inner = body["parameters"] as JObject ?? body;
-            string path = (string)inner["ServerRelativeUrl"];
-            if (string.IsNullOrEmpty(path)) throw new SpError(400, SpError.BadRequest, "The parameter ServerRelativeUrl is missing.");
-            if (path.StartsWith("http", StringComparison.OrdinalIgnoreCase)) path = Uri.UnescapeDataString(new Uri(path).AbsolutePath);
-            if (!path.StartsWith("/")) path = m.ServerRelativeUrl + "/" + path;
-            path = path.TrimEnd('/');
+            string path = ((string)r.Json()["ServerRelativeUrl"]).TrimEnd('/');
             var l = m.ListOfPath(path);
             if (l == null) throw FileMissing();
-            if (Model.SamePath(l.RootUrl, path))
-                throw new SpError(400, SpError.NameClash, "A file or folder with the name " + path.Substring(m.ServerRelativeUrl.Length + 1) + " already exists.");
             var existing = m.ItemByUrl(l, path);
             if (existing != null) throw Clash(existing);
             string dir = path.Substring(0, path.LastIndexOf('/')), name = path.Substring(path.LastIndexOf('/') + 1);
@@ -907,40 +749,18 @@ namespace SharePointServer
             return EntryResp(en.Folder(l, it), 201);
         }
 
-        private Resp GetItems(Req r, ListData l)
-        {
-            var body = r.Json();
-            var q = body["query"] as JObject ?? body;
-            var items = Caml.Run(m, l, r.UserId, (string)q["ViewXml"], (string)q["FolderServerRelativeUrl"]);
-            var expand = r.Expand();
-            return FeedResp(Entities.ListPath(l) + "/Items", items.Select(x => en.Item(l, x, expand)));
-        }
-
         private Resp PostQuery(Req r)
         {
             Allow(r, "POST");
-            var body = r.Json();
-            var q = body["request"] as JObject ?? body;
-            var refiners = q["RefinementFilters"] is JObject o ? o["results"] : q["RefinementFilters"];
-            var list = (refiners as JArray)?.Select(x => x.ToString()) ?? Enumerable.Empty<string>();
-            return JsonResp(search.Run("postquery", (string)q["Querytext"], (string)q["QueryTemplate"],
-                (int?)q["StartRow"] ?? 0, (int?)q["RowLimit"] ?? 10, list));
-        }
-
-        private Resp GetQuery(Req r)
-        {
-            Allow(r, "GET");
-            Func<string, string> arg = k => r.Query.TryGetValue(k, out string v) ? Literal(v) : null;
-            int.TryParse(arg("startrow"), out int start);
-            if (!int.TryParse(arg("rowlimit"), out int limit)) limit = 10;
-            var refiners = arg("refinementfilters");
-            return JsonResp(search.Run("query", arg("querytext"), arg("querytemplate"), start, limit,
-                refiners == null ? EmptyArgs : new[] { refiners }));
+            var q = (JObject)r.Json()["request"];
+            var refiners = (q["RefinementFilters"]?["results"] as JArray)?.Select(x => x.ToString()) ?? Enumerable.Empty<string>();
+            return JsonResp(search.Run((string)q["Querytext"], (string)q["QueryTemplate"],
+                (int?)q["StartRow"] ?? 0, (int?)q["RowLimit"] ?? 10, refiners));
         }
 
         #endregion
 
-        #region pages and tokens
+        #region page and tokens
 
         private static readonly Dictionary<string, string> Mime = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -948,33 +768,11 @@ namespace SharePointServer
             {"png","image/png"},{"jpg","image/jpeg"},{"jpeg","image/jpeg"},{"gif","image/gif"},{"pdf","application/pdf"}
         };
 
-        private Resp Page(Req r, string rest)
-        {
-            Allow(r, "GET", "HEAD");
-            if (rest.Length == 0 || rest.Equals("default.aspx", StringComparison.OrdinalIgnoreCase))
-                return Html(m.Title, "<p>" + WebUtility.HtmlEncode(m.Description) + "</p>");
-            string path = r.Path.TrimEnd('/');
-            var l = m.ListOfPath(path);
-            if (l == null) throw FileMissing();
-            var it = m.ItemByUrl(l, path);
-            if (it != null && !it.IsFolder && l.IsLibrary)
-                return Bytes(it.Content, Mime.TryGetValue(it.Extension, out string mime) ? mime : "application/octet-stream");
-            var att = l.Items.SelectMany(x => x.Attachments.Select(a => new { x, a }))
-                .FirstOrDefault(p => Model.SamePath(Entities.AttachmentUrl(l, p.x, p.a), path));
-            if (att != null) return Bytes(att.a.Content, "application/octet-stream");
-            string leaf = path.Substring(path.LastIndexOf('/') + 1);
-            if ((leaf.Equals("DispForm.aspx", StringComparison.OrdinalIgnoreCase) || leaf.Equals("EditForm.aspx", StringComparison.OrdinalIgnoreCase))
-                && r.Query.TryGetValue("ID", out string id) && int.TryParse(id, out int n) && l.Item(n) != null)
-                return Html(l.Title + ": " + m.Text(l, l.Item(n), "Title"), string.Join(string.Empty, l.Fields.Where(f => !f.Flag("Hidden"))
-                    .Select(f => "<p><b>" + WebUtility.HtmlEncode(f.Title) + "</b>: " + WebUtility.HtmlEncode(m.Text(l, l.Item(n), f.Name)) + "</p>")));
-            if (m.FolderExists(l, path) || (leaf.EndsWith(".aspx", StringComparison.OrdinalIgnoreCase) && !leaf.Contains("Form.aspx")))
-                return Html(l.Title, "<p>" + WebUtility.HtmlEncode(l.Description) + "</p>");
-            throw FileMissing();
-        }
-
         private static Resp Html(string title, string body)
         {
-            return new Resp { ContentType = "text/html; charset=utf-8", Body = Encoding.UTF8.GetBytes(Entities.Html(title, body)) };
+            string page = "<!DOCTYPE html><html><head><title>" + WebUtility.HtmlEncode(title) + "</title></head><body><h1>"
+                + WebUtility.HtmlEncode(title) + "</h1>" + body + "</body></html>";
+            return new Resp { ContentType = "text/html; charset=utf-8", Body = Encoding.UTF8.GetBytes(page) };
         }
 
         /// <summary>The sign-in stand-in: the refresh-token grant of the OAuth2 v2.0 token endpoint.</summary>
@@ -984,45 +782,30 @@ namespace SharePointServer
                 new JProperty("error", error), new JProperty("error_description", text),
                 new JProperty("error_codes", new JArray(int.Parse(text.Substring(6, text.IndexOf(':') - 6), CultureInfo.InvariantCulture))),
                 new JProperty("timestamp", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ssZ", CultureInfo.InvariantCulture))), 400, "application/json; charset=utf-8");
-            if (r.HttpMethod != "POST") return fail("invalid_request", "AADSTS900561: The endpoint only accepts POST requests.");
-            if (!tenant.Equals(m.TenantId, StringComparison.OrdinalIgnoreCase) && !tenant.Equals("common", StringComparison.OrdinalIgnoreCase)
-                && !tenant.Equals("organizations", StringComparison.OrdinalIgnoreCase))
+            if (!tenant.Equals(m.TenantId, StringComparison.OrdinalIgnoreCase))
                 return fail("invalid_request", "AADSTS90002: Tenant '" + tenant + "' not found.");
-            var form = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var pair in Encoding.UTF8.GetString(r.Body).Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                int eq = pair.IndexOf('=');
-                if (eq > 0) form[Decode(pair.Substring(0, eq))] = Decode(pair.Substring(eq + 1));
-            }
-            form.TryGetValue("grant_type", out string grant);
-            if (grant != "refresh_token")
-                return fail("unsupported_grant_type", "AADSTS70003: The app requested an unsupported grant type '" + grant + "'.");
-            if (!form.TryGetValue("refresh_token", out string refresh) || refresh.Length == 0)
-                return fail("invalid_request", "AADSTS900144: The request body must contain the following parameter: 'refresh_token'.");
+            var form = Form(Encoding.UTF8.GetString(r.Body));
             if (!form.TryGetValue("client_id", out string client) || client.Length == 0)
                 return fail("invalid_request", "AADSTS900144: The request body must contain the following parameter: 'client_id'.");
-            {
-                // Dispatch runs under the data lock.
-                TokenData old;
-                old = m.RefreshTokens.FirstOrDefault(t => t.Token == refresh && !t.Used);
-                if (old == null)
-                    return fail("invalid_grant", "AADSTS70000: Provided grant is invalid or malformed. The refresh token is unknown or has already been used.");
-                old.Used = true;
-                var access = new TokenData { Token = "at." + Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N"), UserId = old.UserId, ExpiresOn = DateTime.UtcNow.AddSeconds(3600) };
-                var next = new TokenData { Token = "rt." + Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N"), UserId = old.UserId };
-                m.AccessTokens.Add(access);
-                m.RefreshTokens.Add(next);
-                form.TryGetValue("scope", out string scope);
-                var resp = JsonResp(new JObject(
-                    new JProperty("token_type", "Bearer"),
-                    new JProperty("scope", string.IsNullOrEmpty(scope) ? BaseUri.GetLeftPart(UriPartial.Authority) + "/.default" : scope),
-                    new JProperty("expires_in", 3600),
-                    new JProperty("ext_expires_in", 3600),
-                    new JProperty("access_token", access.Token),
-                    new JProperty("refresh_token", next.Token)), 200, "application/json; charset=utf-8");
-                resp.Headers["Cache-Control"] = "no-store, no-cache";
-                return resp;
-            }
+            form.TryGetValue("refresh_token", out string refresh);
+            var old = m.RefreshTokens.FirstOrDefault(t => t.Token == refresh && !t.Used);
+            if (old == null)
+                return fail("invalid_grant", "AADSTS70000: Provided grant is invalid or malformed. The refresh token is unknown or has already been used.");
+            old.Used = true;
+            var access = new TokenData { Token = "at." + Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N"), UserId = old.UserId, ExpiresOn = DateTime.UtcNow.AddSeconds(3600) };
+            var next = new TokenData { Token = "rt." + Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N"), UserId = old.UserId };
+            m.AccessTokens.Add(access);
+            m.RefreshTokens.Add(next);
+            form.TryGetValue("scope", out string scope);
+            var resp = JsonResp(new JObject(
+                new JProperty("token_type", "Bearer"),
+                new JProperty("scope", string.IsNullOrEmpty(scope) ? baseUri.GetLeftPart(UriPartial.Authority) + "/.default" : scope),
+                new JProperty("expires_in", 3600),
+                new JProperty("ext_expires_in", 3600),
+                new JProperty("access_token", access.Token),
+                new JProperty("refresh_token", next.Token)), 200, "application/json; charset=utf-8");
+            resp.Headers["Cache-Control"] = "no-store, no-cache";
+            return resp;
         }
 
         #endregion

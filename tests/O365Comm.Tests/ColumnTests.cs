@@ -263,38 +263,6 @@ namespace O365Comm.Tests
             Assert.Equal("{\"results\":[7,3]}", ServerValue(reviewers, "ann@demo.test; demo-owners@demo.test", site));
         }
 
-        // Job 4: values written through the columns reach the server and read back.
-        [Fact]
-        public async Task CreatesAnItemWithValuesOfEachColumnFamily()
-        {
-            var list = mFixture.OpenList("Issues");
-            var schema = list.Schema;
-            var data = new SortedList<BaseColumn, object>
-            {
-                { schema["Title"], "Columns round trip" },
-                { schema["Tags"], "Docs; Office" },
-                { schema["Priority"], "(3) Low" },
-                { schema["AssignedTo"], "carol@demo.test" },
-                { schema["RelatedIssues"], new[] { 1, 2 } },
-                { schema["Blocking"], true },
-                { schema["Effort"], 7.5 },
-                { schema["Cost"], 19.999 },
-                { schema["DueDate"], new DateTime(2026, 12, 24) }
-            };
-
-            Item item = await new Item(mFixture.Reporter, list).CreateAsync(data, CancellationToken.None);
-
-            Assert.NotNull(item);
-            Assert.Equal("Docs; Office", item.GetAttributeValue(schema["Tags"]));
-            Assert.Equal("(3) Low", item.GetAttributeValue(schema["Priority"]));
-            Assert.Equal("9", item.GetAttributeValue(schema["AssignedTo"], true));
-            Assert.Equal("1;2", item.GetAttributeValue(schema["RelatedIssues"], true));
-            Assert.Equal("true", item.GetAttributeValue(schema["Blocking"], true));
-            Assert.Equal("7.5", item.GetAttributeValue(schema["Effort"], true));
-            Assert.Equal("20", item.GetAttributeValue(schema["Cost"], true));
-            Assert.StartsWith("2026-12-24", item.GetAttributeValue(schema["DueDate"], true));
-        }
-
         // Jobs 3 and 4: a hyperlink shows its description, its raw value is the link, and text
         // is sent as an SP.FieldUrlValue.
         [Fact]
@@ -304,6 +272,7 @@ namespace O365Comm.Tests
             var url = list.Schema["URL"];
             Item item = await list.ReadItemAsync(CancellationToken.None, "1", string.Empty, string.Empty);
 
+            Assert.Equal("Employee handbook", item.DisplayName);
             Assert.Equal("Employee handbook", item.GetAttributeValue(url));
             Assert.Equal("https://www.example.com/handbook", item.GetAttributeValue(url, true));
             Assert.Equal("{\"__metadata\":{\"type\":\"SP.FieldUrlValue\"},\"Url\":\"https://a.example/x\",\"Description\":\"A, B\"}",

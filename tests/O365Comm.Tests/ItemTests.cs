@@ -75,17 +75,6 @@ namespace O365Comm.Tests
         }
 
         [Fact]
-        public async Task FormatsHyperlinksOnTheLinksList()
-        {
-            List list = mFixture.OpenList("Links");
-            Item item = await readAsync(list, "1");
-
-            Assert.Equal("Employee handbook", item.DisplayName);
-            Assert.Equal("Employee handbook", item.GetAttributeValue(list.Schema["URL"]));
-            Assert.Equal("https://www.example.com/handbook", item.GetAttributeValue(list.Schema["URL"], true));
-        }
-
-        [Fact]
         public async Task FillsCreatorModifierAndCheckOutInfo()
         {
             Item issue = await readAsync(mFixture.OpenList("Issues"), "1");
