@@ -29,7 +29,12 @@ namespace Example
     {
         private static int Main(string[] args)
         {
-            var siteUri = new Uri(args.Length > 0 ? args[0] : "http://127.0.0.1:8800/sites/demo/");
+            if (args.Length == 0)
+            {
+                Console.Error.WriteLine("Usage: Example.exe SITE-URL");
+                return 2;
+            }
+            var siteUri = new Uri(args[0]);
             try
             {
                 return RunAsync(siteUri, new ConsoleReporter(), CancellationToken.None).GetAwaiter().GetResult();
