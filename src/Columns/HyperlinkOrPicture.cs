@@ -58,7 +58,7 @@ namespace O365Comm.Columns
             string url;
             string description;
 
-            split(s.Trim(), out url, out description);
+            split(s, out url, out description);
 
             JObject value = new JObject(
                 new JProperty("__metadata", new JObject(new JProperty("type", cMetadataType))),
@@ -82,7 +82,7 @@ namespace O365Comm.Columns
             string url;
             string description;
 
-            split(theValue.Trim(), out url, out description);
+            split(theValue, out url, out description);
 
             if (_isPicture || string.IsNullOrEmpty(description))
             {
@@ -96,11 +96,12 @@ namespace O365Comm.Columns
 
         /// <summary>
         /// Splits "url, description", "description, url" (the url is the part that looks like
-        /// one) or "url".
+        /// one) or "url", each part trimmed; the text is split before it is trimmed, so a
+        /// separator at its end still separates.
         /// </summary>
         private static void split(string s, out string url, out string description)
         {
-            url = s;
+            url = s.Trim();
             description = string.Empty;
 
             int first = s.IndexOf(cSeparator, StringComparison.Ordinal);
@@ -110,19 +111,19 @@ namespace O365Comm.Columns
                 return;
             }
 
-            string head = s.Substring(0, first);
+            string head = s.Substring(0, first).Trim();
             int last = s.LastIndexOf(cSeparator, StringComparison.Ordinal);
-            string tail = s.Substring(last + cSeparator.Length);
+            string tail = s.Substring(last + cSeparator.Length).Trim();
 
             if (!looksLikeUrl(head) && looksLikeUrl(tail))
             {
                 url = tail;
-                description = s.Substring(0, last);
+                description = s.Substring(0, last).Trim();
             }
             else
             {
                 url = head;
-                description = s.Substring(first + cSeparator.Length);
+                description = s.Substring(first + cSeparator.Length).Trim();
             }
         }
 

@@ -73,8 +73,8 @@ namespace O365Comm.Connectors {
     private void buildUsingXmlNode(XmlNode node) { 
       buildUsingXmlAttributeCollection(node.Attributes);
       
-      // The predicate must be the very first child node; if whitespace or comments are preserved
-      // in the document, they would be taken here instead.
+      // The predicate is the first element child; Predicate(XmlNode) skips whitespace and
+      // comments before it.
       XmlNode predicateNode = node.FirstChild;
       mPredicate = new Predicate(predicateNode);
     }

@@ -66,8 +66,9 @@ namespace O365Comm.Connectors
         /// <returns>true if child thread is created, otherwise, false</returns>
         public bool Query(Query query)
         {
-            // mSuccess is reset before each run because only a failure in query_DoWork clears it.
+            // mSuccess and mCancelled are reset before each run because query_DoWork only sets them on failure or cancel.
             mSuccess = true;
+            mCancelled = false;
             return restQuery(query);
         }
 

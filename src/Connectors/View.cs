@@ -40,6 +40,7 @@ namespace O365Comm.Connectors
             : base(activityReporter, loginType, uri, id)
         {
             mListID = listID;
+            RestID = General.AppendUriPath(Uri, "_api/web/lists(guid'" + listID + "')/views(guid'" + id + "')").AbsoluteUri;
         }
 
         public View(Utilities.IActivityReporter activityReporter, BaseConnector container, XmlNode n)

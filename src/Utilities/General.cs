@@ -890,7 +890,8 @@ namespace O365Comm.Utilities
         internal static string CreateUriKey(this Uri uri)
         {
             var uriPort = !string.IsNullOrEmpty(uri.Port.ToString()) ? $":{uri.Port}" : "";
-            var uriKey = uri.Host.ToLowerInvariant() + uriPort + uri.AbsolutePath;
+            // SharePoint matches site paths ignoring case, as EqualsUriKey does.
+            var uriKey = (uri.Host + uriPort + uri.AbsolutePath).ToLowerInvariant();
 
             // Remove trailing slash.
             if (uriKey.EndsWith("/"))

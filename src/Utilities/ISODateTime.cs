@@ -132,12 +132,13 @@ namespace O365Comm.Utilities
 
 		public ISODateTime(string isodt)
 		{
-			// Only a null or empty string sets MinValue; any other text keeps the default local
-			// now.
+			// A null or empty string sets MinValue; a text with a zone is converted to local time.
 			if (isodt == null || isodt.Length == 0)
 			{
 				mDateTime = System.DateTime.MinValue;
+				return;
 			}
+			mDateTime = System.DateTime.Parse(isodt, System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 		public ISODateTime(System.DateTime dt)
@@ -271,19 +272,14 @@ namespace O365Comm.Utilities
 			return new Duration((p1.DateTime - p2).TotalHours);
 		}
 
-		/// <summary>
-		/// Changes p1 in place and returns that same object, so the left operand is altered too.
-		/// </summary>
 		public static ISODateTime operator -(ISODateTime p1, Duration p2)
 		{
-			p1.AddHours(-p2.Hours);
-			return p1;
+			return new ISODateTime(p1.DateTime.AddHours(-p2.Hours));
 		}
 
 		public static ISODateTime operator +(ISODateTime p1, Duration p2)
 		{
-			p1.AddHours(p2.Hours);
-			return p1;
+			return new ISODateTime(p1.DateTime.AddHours(p2.Hours));
 		}
 
 		/// <summary>

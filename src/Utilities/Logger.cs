@@ -174,7 +174,7 @@ namespace O365Comm.Utilities
 
         public static void LogXml(XmlNode xmlNode)
         {
-            writeToLog("<XmlNode Src=\"" + getRelevantStackTrace(c_stackDeepLevel) + "\"><![CDATA [" + Convert.ToBase64String(Encoding.Unicode.GetBytes(xmlNode.InnerXml)) + "]]></XmlNode>");
+            writeToLog("<XmlNode Src=\"" + getRelevantStackTrace(c_stackDeepLevel) + "\"><![CDATA[" + Convert.ToBase64String(Encoding.Unicode.GetBytes(xmlNode.InnerXml)) + "]]></XmlNode>");
         }
 
         public static void LogError(string message)

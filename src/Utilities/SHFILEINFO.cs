@@ -6,7 +6,7 @@ namespace O365Comm.Utilities
     /// <summary>
     /// Win32 SHFILEINFO, filled by SHGetFileInfo (see <see cref="OSImages"/>).
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
     public struct SHFILEINFO
     {
         public IntPtr hIcon;

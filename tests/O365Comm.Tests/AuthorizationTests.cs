@@ -67,7 +67,8 @@ namespace O365Comm.Tests
         {
             var site = mFixture.OpenSite();
             var provider = NewProvider("bob-valid-access-token", "2099-12-31T23:59:59Z", "bob-refresh-token-1");
-            AuthorizationsManager.AddTokenProvider(mFixture.SiteUri, provider, true);
+            // Added for the site's address with capitals in its path: it signs the lower-case address too.
+            AuthorizationsManager.AddTokenProvider(new Uri(mFixture.SiteUri.AbsoluteUri.Replace("/demo/", "/Demo/")), provider, true);
 
             string stored = StoredValue("TokenCache");
             Assert.False(string.IsNullOrEmpty(stored));

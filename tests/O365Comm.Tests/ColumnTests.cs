@@ -308,6 +308,7 @@ namespace O365Comm.Tests
             Assert.Equal(string.Empty, item.GetAttributeValue(Field("BadPhoto", "Thumbnail")));
             Assert.Equal("{\"fileName\":\"b.png\"}", item.GetAttributeValue(Field("Icon", "Thumbnail"), true));
             Assert.Equal("Intranet, home", item.GetAttributeValue(Field("Home", "URL")));
+            Assert.Equal("https://www.example.com/hh", Field("Home", "URL").GetFormattedValue("https://www.example.com/hh, "));
             Assert.Equal("https://intranet.example/logo.png",
                 item.GetAttributeValue(Field("Logo", "URL", "<d:DisplayFormat m:type=\"Edm.Int32\">1</d:DisplayFormat>")));
         }

@@ -17,12 +17,12 @@ namespace O365Comm.Tests
             Assert.Equal(-1.5, (start - end).Hours);
             Assert.Equal(-2.0, (start - new DateTime(2026, 3, 5, 11, 0, 0)).Hours);
 
-            // Adding and subtracting change the left operand itself and return it.
+            // Adding and subtracting give a new date and leave the operand as it was.
             ISODateTime later = start + length;
-            Assert.Same(start, later);
-            Assert.True(start == end);
-            Assert.Same(end, end - new Duration(0.25));
-            Assert.Equal(new DateTime(2026, 3, 5, 10, 15, 0), end.DateTime);
+            Assert.True(later == end);
+            Assert.Equal(1.5, (later - start).Hours);
+            Assert.Equal(new DateTime(2026, 3, 5, 10, 15, 0), (end - new Duration(0.25)).DateTime);
+            Assert.Equal(new DateTime(2026, 3, 5, 10, 30, 0), end.DateTime);
         }
 
         [Fact]
@@ -40,7 +40,8 @@ namespace O365Comm.Tests
 
             Assert.True(iso.IsValid);
             Assert.False(new ISODateTime(string.Empty).IsValid);
-            Assert.True(new ISODateTime("2020-01-01").IsValid);
+            Assert.Equal(new DateTime(2020, 1, 1), new ISODateTime("2020-01-01").DateTime);
+            Assert.Equal(new DateTime(2026, 3, 5, 10, 0, 0, DateTimeKind.Utc).ToLocalTime(), new ISODateTime("2026-03-05T10:00:00Z").DateTime);
             iso.IsValid = false;
             Assert.Equal(DateTime.MinValue, iso.DateTime);
         }

@@ -97,10 +97,7 @@ namespace O365Comm.Tests
         public void ReadsOneViewByItsRestId()
         {
             List list = mFixture.OpenList("Issues");
-            var view = new View(mFixture.Reporter, LoginTypes.Office365, mFixture.SiteUri, cActiveIssuesViewId, list.ID)
-            {
-                RestID = list.RestID + "/views(guid'" + cActiveIssuesViewId + "')"
-            };
+            var view = new View(mFixture.Reporter, LoginTypes.Office365, mFixture.SiteUri, cActiveIssuesViewId, list.ID);
             bool completed = false;
             view.ReadCompleted += sender => completed = true;
 
@@ -111,10 +108,7 @@ namespace O365Comm.Tests
             Assert.False(view.IsDefault);
             Assert.Contains("IssueStatus", view.Query);
 
-            var missing = new View(mFixture.Reporter, LoginTypes.Office365, mFixture.SiteUri, System.Guid.Empty.ToString(), list.ID)
-            {
-                RestID = list.RestID + "/views(guid'" + System.Guid.Empty + "')"
-            };
+            var missing = new View(mFixture.Reporter, LoginTypes.Office365, mFixture.SiteUri, System.Guid.Empty.ToString(), list.ID);
             Assert.False(missing.Read());
             Assert.False(missing.Success);
         }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Xml;
 using O365Comm.Utilities;
 using Xunit;
 
@@ -10,8 +11,6 @@ namespace O365Comm.Tests
     public class LoggerTests : IDisposable
     {
         private readonly string mFolder = Path.Combine(Path.GetTempPath(), "O365CommLog" + Guid.NewGuid().ToString("N"));
-
-        private string logFile => Path.Combine(mFolder, "MindManager Explorer for SharePoint", "logs", "O365Comm.log");
 
         public LoggerTests()
         {
@@ -52,13 +51,17 @@ namespace O365Comm.Tests
             Logger.LogError(uri, "bad at uri");
             Logger.LogException(new InvalidOperationException("outer", new Exception("inner")));
             Logger.LogException(uri, "text only");
+            var xml = new XmlDocument();
+            xml.LoadXml("<a><b>x</b></a>");
+            Logger.LogXml(xml.DocumentElement);
             Assert.True(Logger.ExitingMethod(true, "done"));
             Logger.Shutdown();
 
+            string logFile = Directory.GetFiles(mFolder, "O365Comm.log", SearchOption.AllDirectories).Single();
             Assert.Equal(logFile, Logger.Filename);
             Assert.False(Logger.Enable);
             string[] lines = File.ReadAllLines(logFile);
-            Assert.Equal(8, lines.Length);
+            Assert.Equal(9, lines.Length);
             Assert.StartsWith("<Message Src=\"", lines[0]);
             Assert.Equal("hello ]]> <there>", decode(lines[0]));
             Assert.Contains("<Uri>http://host/sites/demo/</Uri>", lines[1]);
@@ -67,14 +70,15 @@ namespace O365Comm.Tests
             Assert.EndsWith("<Uri>http://host/sites/demo/</Uri>bad at uri</ERROR>", lines[3]);
             Assert.EndsWith(">outer; inner</EXCEPTION>", lines[4]);
             Assert.EndsWith("<Uri>http://host/sites/demo/</Uri>text only</EXCEPTION>", lines[5]);
-            Assert.Equal("done", decode(lines[6]));
-            Assert.StartsWith("<ExitingMethod>", lines[7]);
+            Assert.Equal("<b>x</b>", decode(lines[6]));
+            Assert.Equal("done", decode(lines[7]));
+            Assert.StartsWith("<ExitingMethod>", lines[8]);
             // Every entry names the same frame, the one that called the Logger, whatever the
             // path through the Logger (ExitingMethod passes its message through LogMessage).
             string src = lines[0].Substring(14, lines[0].IndexOf('"', 14) - 14);
             Assert.NotEqual(string.Empty, src);
-            Assert.All(new[] { lines[1], lines[2], lines[3], lines[4], lines[5], lines[6] }, l => Assert.Contains("Src=\"" + src + "\"", l));
-            Assert.Equal("<ExitingMethod>" + src + "</ExitingMethod>", lines[7]);
+            Assert.All(lines.Skip(1).Take(7), l => Assert.Contains("Src=\"" + src + "\"", l));
+            Assert.Equal("<ExitingMethod>" + src + "</ExitingMethod>", lines[8]);
 
             // Writing after Shutdown reopens nothing, and a new run appends to the same file.
             Logger.LogError("after shutdown");
@@ -82,13 +86,15 @@ namespace O365Comm.Tests
             Logger.LogError("second run");
             Logger.Shutdown();
             Assert.Equal(new[] { "second run" },
-                File.ReadAllLines(logFile).Skip(8).Select(l => l.Substring(l.IndexOf("\">", StringComparison.Ordinal) + 2).Replace("</ERROR>", "")));
+                File.ReadAllLines(logFile).Skip(9).Select(l => l.Substring(l.IndexOf("\">", StringComparison.Ordinal) + 2).Replace("</ERROR>", "")));
         }
 
         [Fact]
         public void NothingIsWrittenWhenDisabledOrWithoutAFolder()
         {
             Logger.SetDataFolder(mFolder);
+            string logFile = Logger.Filename;
+            Assert.StartsWith(mFolder, logFile);
             Logger.Enable = false;
             Logger.LogError("off");
             Logger.LogMessage("off");

@@ -76,15 +76,19 @@ namespace O365Comm.Tests
             var search = new Search(mFixture.Reporter, LoginTypes.Office365, mFixture.SiteUri);
             using (var completed = new CountdownEvent(2))
             {
-                search.QueryCompleted += sender => completed.Signal();
+                O365CommSharePointCallback handler = sender => completed.Signal();
+                search.QueryCompleted += handler;
                 Assert.True(search.Query(Keywords("VPN")));
                 Assert.True(search.Query(Keywords("summary")));
                 Assert.True(completed.Wait(TimeSpan.FromSeconds(30)), "QueryCompleted was not raised for both runs.");
+                search.QueryCompleted -= handler;
             }
 
             Assert.True(search.Success);
             Assert.All(search.QueryResultItems, r => Assert.EndsWith("-summary.txt", r.Url));
             Assert.Equal(2, search.QueryResultItems.Count);
+            // The next run is not cancelled.
+            Assert.False(Run(search, Keywords("VPN")).Cancelled);
         }
 
         [Fact]
