@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Xml;
 
 using O365Comm.Connectors;
-using O365Comm.REST;
 
 namespace O365Comm.Columns
 {
@@ -20,17 +19,7 @@ namespace O365Comm.Columns
         public DateAndTime(XmlNode column)
             : base(column)
         {
-            string displayFormat = readProperty(cDisplayFormat);
-
-            if (displayFormat != null)
-            {
-                _dateOnly = (displayFormat == "0");
-            }
-            else
-            {
-                // Without d:DisplayFormat, the Format attribute of the field's SchemaXml tells.
-                _dateOnly = (IO.SelectSingleNode(readProperty("SchemaXml"), "//@Format")?.Value == "DateOnly");
-            }
+            _dateOnly = (readProperty(cDisplayFormat) == "0");
         }
 
         /// <summary>

@@ -36,12 +36,6 @@ namespace O365Comm.REST {
 
     private const String cContextInfoPath = "_api/contextinfo";
 
-    /// <summary>
-    /// The m:code of the OData error a server sends for a form digest it does not know or that
-    /// has expired ("The security validation for this page is invalid").
-    /// </summary>
-    private const String cInvalidDigestCode = "-2130575252";
-
     #endregion Constants
 
     #region Fields
@@ -161,7 +155,7 @@ namespace O365Comm.REST {
       }
 
       using (var reader = new StringReader(xml)) {
-        return LoadXml(XmlReader.Create(reader, CreateReaderSettings()));
+        return LoadXml(XmlReader.Create(reader));
       }
     }
 
@@ -172,25 +166,15 @@ namespace O365Comm.REST {
 
       // The reader takes the encoding from the byte order mark or the XML declaration.
       using (var stream = new MemoryStream(body, false)) {
-        return LoadXml(XmlReader.Create(stream, CreateReaderSettings()));
+        return LoadXml(XmlReader.Create(stream));
       }
-    }
-
-    /// <summary>
-    /// No DTD is processed and nothing is resolved: a reply can't make the client fetch anything.
-    /// </summary>
-    private static XmlReaderSettings CreateReaderSettings() {
-      return new XmlReaderSettings() {
-        DtdProcessing = DtdProcessing.Ignore,
-        XmlResolver = null
-      };
     }
 
     /// <returns>The document, or null when the text is not well-formed XML.</returns>
     private static XmlDocument LoadXml(XmlReader reader) {
       using (reader) {
         try {
-          var document = new XmlDocument() { XmlResolver = null };
+          var document = new XmlDocument();
           document.Load(reader);
           return document;
         } catch (XmlException) {
@@ -401,13 +385,12 @@ namespace O365Comm.REST {
     }
 
     /// <summary>
-    /// Sends a POST with the site's form digest. When the server refuses the digest (it expired
-    /// early, or was issued to another user), a new digest is fetched and the request sent once more.
+    /// Sends a POST with the site's form digest.
     /// </summary>
     private static async Task<Reply> SendWithDigestAsync(Authorization authorization, Uri siteUri, Func<HttpRequestMessage> createRequest, CancellationToken cancellationToken) {
-      var digest = await GetFormDigestAsync(authorization, siteUri, false, cancellationToken).ConfigureAwait(false);
+      var digest = await GetFormDigestAsync(authorization, siteUri, cancellationToken).ConfigureAwait(false);
 
-      Func<HttpRequestMessage> createDigestRequest = () => {
+      return await SendAsync(authorization, () => {
         var request = createRequest();
 
         if (digest != null) {
@@ -415,19 +398,7 @@ namespace O365Comm.REST {
         }
 
         return request;
-      };
-
-      var reply = await SendAsync(authorization, createDigestRequest, cancellationToken).ConfigureAwait(false);
-
-      if (reply.IsInvalidDigestError()) {
-        digest = await GetFormDigestAsync(authorization, siteUri, true, cancellationToken).ConfigureAwait(false);
-
-        if (digest != null) {
-          reply = await SendAsync(authorization, createDigestRequest, cancellationToken).ConfigureAwait(false);
-        }
-      }
-
-      return reply;
+      }, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -505,16 +476,16 @@ namespace O365Comm.REST {
     #region Methods - Form digest
 
     /// <summary>
-    /// The site's form digest: the cached one while it has not expired (unless renew), else a
-    /// new one from POST site/_api/contextinfo.
+    /// The site's form digest: the cached one while it has not expired, else a new one from
+    /// POST site/_api/contextinfo.
     /// </summary>
     /// <returns>The digest, or null when none could be got (logged); the POST then goes without
     /// one and the server's refusal comes back to the caller.</returns>
-    private static async Task<FormDigestValue> GetFormDigestAsync(Authorization authorization, Uri siteUri, Boolean renew, CancellationToken cancellationToken) {
+    private static async Task<FormDigestValue> GetFormDigestAsync(Authorization authorization, Uri siteUri, CancellationToken cancellationToken) {
       var key = siteUri.CreateUriKey();
       FormDigestValue digest;
 
-      if (!renew && sFormDigests.TryGetValue(key, out digest) && !digest.HasExpired) {
+      if (sFormDigests.TryGetValue(key, out digest) && !digest.HasExpired) {
         return digest;
       }
 
@@ -621,20 +592,6 @@ namespace O365Comm.REST {
       }
 
       /// <summary>
-      /// Whether the server refused the request's form digest: 403 with that OData error code
-      /// (Atom or verbose JSON).
-      /// </summary>
-      internal Boolean IsInvalidDigestError() {
-        if (StatusCode != HttpStatusCode.Forbidden) {
-          return false;
-        }
-
-        var error = GetErrorElement(Xml);
-        var code = error != null ? SelectSingleNode(error, "m:code")?.InnerText : ReadJsonError()?["code"]?.ToString();
-        return code != null && code.Trim().StartsWith(cInvalidDigestCode + ",", StringComparison.Ordinal);
-      }
-
-      /// <summary>
       /// The "error" object of a verbose JSON error body, else null.
       /// </summary>
       private JObject ReadJsonError() {
@@ -647,8 +604,8 @@ namespace O365Comm.REST {
     }
 
     /// <summary>
-    /// A caller's stream as binary request content, sent from the position it had at the start
-    /// each time (the digest retry sends it again), and left open: the caller owns it.
+    /// A caller's stream as binary request content, sent from the position it had at the start,
+    /// and left open: the caller owns it.
     /// </summary>
     private sealed class CallerStreamContent : HttpContent {
       private readonly Stream m_stream;

@@ -183,8 +183,8 @@ namespace SharePointServer
             });
         }
 
-        /// <summary>The contextinfo reply (SP.ContextWebInformation); url is both the site's and the web's.</summary>
-        public static byte[] ContextInfo(string digest, string url)
+        /// <summary>The contextinfo reply (SP.ContextWebInformation).</summary>
+        public static byte[] ContextInfo(string digest)
         {
             return Document(w =>
             {
@@ -196,10 +196,6 @@ namespace SharePointServer
                 w.WriteAttributeString("m", "type", NsM, "SP.ContextWebInformation");
                 WriteProp(w, new Prop { Name = "FormDigestTimeoutSeconds", Type = "Edm.Int32", Value = "1800" });
                 WriteProp(w, new Prop { Name = "FormDigestValue", Type = "Edm.String", Value = digest });
-                WriteProp(w, new Prop { Name = "LibraryVersion", Type = "Edm.String", Value = "16.0.0.0" });
-                WriteProp(w, new Prop { Name = "SiteFullUrl", Type = "Edm.String", Value = url });
-                WriteProp(w, new Prop { Name = "SupportedSchemaVersions", Type = "Collection(Edm.String)", Value = new List<string> { "14.0.0.0", "15.0.0.0" } });
-                WriteProp(w, new Prop { Name = "WebFullUrl", Type = "Edm.String", Value = url });
                 w.WriteEndElement();
             });
         }

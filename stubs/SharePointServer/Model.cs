@@ -17,8 +17,7 @@ namespace SharePointServer
     {
         public int Id;
         public string Title, Email, LoginName;
-        public bool IsSiteAdmin, IsGroup;
-        public string Description, OwnerTitle;
+        public bool IsGroup;
     }
 
     internal sealed class TokenData
@@ -31,7 +30,7 @@ namespace SharePointServer
 
     internal sealed class ContentTypeData
     {
-        public string Name, StringId, Description, Group;
+        public string Name, StringId;
     }
 
     internal sealed class ViewData
@@ -39,7 +38,7 @@ namespace SharePointServer
         public Guid Id;
         public string Title, ViewQuery, Url;
         public bool DefaultView;
-        public int RowLimit = 30, Scope;
+        public int Scope;
         public List<string> ViewFields = new List<string>();
     }
 
@@ -64,10 +63,10 @@ namespace SharePointServer
 
     internal sealed class ItemData
     {
-        public int Id, FSObjType, AuthorId, EditorId, Version = 1, Major = 1, Minor;
+        public int Id, FSObjType, AuthorId, EditorId, Version = 1;
         public int? CheckoutUserId;
         public Guid UniqueId;
-        public string Dir, Leaf, ContentType, CheckInComment = string.Empty;
+        public string Dir, Leaf, ContentType, PermMask = "0x7fffffffffffffff";
         public byte[] Content;
         public DateTime Created, Modified;
         public List<string> Attachments = new List<string>();
@@ -84,7 +83,7 @@ namespace SharePointServer
     internal sealed class ListData
     {
         public Guid Id, RootFolderId;
-        public string Title, Url, Description, EntityTypeName, ItemType;
+        public string Title, Url, ItemType;
         public int BaseTemplate, BaseType, NextId = 1;
         public DateTime Created;
         public List<FieldData> Fields = new List<FieldData>();
@@ -200,14 +199,13 @@ namespace SharePointServer
                 m.Users.Add(new UserData
                 {
                     Id = (int)u["id"], Title = (string)u["title"], Email = (string)u["email"] ?? string.Empty,
-                    LoginName = (string)u["loginName"], IsSiteAdmin = (bool?)u["isSiteAdmin"] ?? false
+                    LoginName = (string)u["loginName"]
                 });
             foreach (var g in (JArray)root["groups"])
                 m.Groups.Add(new UserData
                 {
                     Id = (int)g["id"], Title = (string)g["title"], Email = (string)g["email"] ?? string.Empty,
-                    LoginName = (string)g["title"], Description = (string)g["description"],
-                    OwnerTitle = (string)g["ownerTitle"], IsGroup = true
+                    LoginName = (string)g["title"], IsGroup = true
                 });
             foreach (var t in (JArray)root["tokens"]["access"])
                 m.AccessTokens.Add(new TokenData
@@ -232,10 +230,8 @@ namespace SharePointServer
                 Id = Guid.Parse((string)j["id"]),
                 Title = (string)j["title"],
                 Url = ((string)j["url"]).Trim('/'),
-                Description = (string)j["description"] ?? string.Empty,
                 BaseTemplate = (int)j["baseTemplate"],
                 BaseType = (int?)j["baseType"] ?? 0,
-                EntityTypeName = (string)j["entityTypeName"],
                 ItemType = (string)j["listItemEntityTypeFullName"],
                 Created = ParseDate((string)j["created"]) ?? Created,
             };
@@ -244,8 +240,7 @@ namespace SharePointServer
             foreach (var c in (JArray)j["contentTypes"])
                 l.ContentTypes.Add(new ContentTypeData
                 {
-                    Name = (string)c["name"], StringId = (string)c["id"],
-                    Description = (string)c["description"] ?? string.Empty, Group = (string)c["group"] ?? "List Content Types"
+                    Name = (string)c["name"], StringId = (string)c["id"]
                 });
             var fields = common.Concat(l.IsLibrary ? library : new JArray()).Concat((JArray)j["fields"]).Cast<JObject>();
             foreach (var f in fields)
@@ -263,7 +258,7 @@ namespace SharePointServer
                 {
                     Id = Guid.Parse((string)v["id"]), Title = (string)v["title"], Url = (string)v["url"],
                     DefaultView = (bool?)v["defaultView"] ?? false, ViewQuery = (string)v["viewQuery"] ?? string.Empty,
-                    RowLimit = (int?)v["rowLimit"] ?? 30, Scope = (int?)v["scope"] ?? 0,
+                    Scope = (int?)v["scope"] ?? 0,
                     ViewFields = ((JArray)v["viewFields"]).Select(x => x.ToString()).ToList()
                 });
             foreach (JObject i in (JArray)j["items"])
@@ -284,6 +279,7 @@ namespace SharePointServer
                 Created = ParseDate((string)j["Created"]) ?? l.Created,
                 ContentType = (string)j["ContentType"],
             };
+            if (j["PermMask"] != null) it.PermMask = (string)j["PermMask"];
             it.Modified = ParseDate((string)j["Modified"]) ?? it.Created;
             it.UniqueId = j["UniqueId"] != null ? Guid.Parse((string)j["UniqueId"]) : NameGuid("item:" + l.Id + ":" + it.Id);
             string folder = ((string)j["Folder"] ?? string.Empty).Trim('/');
@@ -299,7 +295,7 @@ namespace SharePointServer
             {
                 string name = p.Name;
                 if (Special.Contains(name) || name == "AuthorId" || name == "EditorId" || name == "CheckoutUserId"
-                    || name == "Folder" || name == "content" || name == "contentBase64" || name == "attachments")
+                    || name == "Folder" || name == "content" || name == "contentBase64" || name == "attachments" || name == "PermMask")
                     continue;
                 var f = l.Field(name);
                 if ((f == null || !f.IsPersonOrLookup) && name.EndsWith("Id"))

@@ -5,7 +5,6 @@
 // the Path refinement filters, and pages them by StartRow/RowLimit.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -17,9 +16,7 @@ namespace SharePointServer
     {
         private sealed class Doc
         {
-            public string Title, Path, Description, Extension, FileName, ContentType, Author, Body;
-            public int Size;
-            public DateTime Modified;
+            public string Title, Path, Description, Extension, FileName, Body;
         }
 
         private static readonly HashSet<string> TextExtensions = new HashSet<string> { "txt", "csv", "md", "xml", "json", "htm", "html" };
@@ -50,11 +47,7 @@ namespace SharePointServer
                         Description = note == null ? null : m.Text(l, it, note.Name),
                         Extension = l.IsLibrary ? it.Extension : null,
                         FileName = l.IsLibrary ? it.Leaf : string.Empty,
-                        ContentType = it.ContentType,
-                        Author = m.Principal(it.AuthorId)?.Title ?? string.Empty,
-                        Body = body.ToString(),
-                        Size = it.Content?.Length ?? 0,
-                        Modified = it.Modified
+                        Body = body.ToString()
                     };
                 }
         }
@@ -97,47 +90,25 @@ namespace SharePointServer
                 all = all.Where(d => prefixes.Any(p => d.Path.StartsWith(p, StringComparison.OrdinalIgnoreCase))).ToList();
             var page = all.Skip(startRow).Take(rowLimit).ToList();
             var rows = new JArray();
-            int rank = page.Count;
             foreach (var d in page)
             {
                 var cells = new JArray
                 {
-                    Cell("Rank", "Edm.Double", (rank--).ToString(CultureInfo.InvariantCulture)),
-                    Cell("DocId", "Edm.Int64", (all.IndexOf(d) + 1).ToString(CultureInfo.InvariantCulture)),
-                    Cell("Title", "Edm.String", d.Title),
-                    Cell("Author", "Edm.String", d.Author),
-                    Cell("Size", "Edm.Int64", d.Size.ToString(CultureInfo.InvariantCulture)),
-                    Cell("Path", "Edm.String", d.Path),
-                    Cell("Description", d.Description == null ? "Null" : "Edm.String", d.Description),
-                    Cell("Write", "Edm.DateTime", Model.Iso(d.Modified)),
-                    Cell("FileExtension", d.Extension == null ? "Null" : "Edm.String", d.Extension),
-                    Cell("ContentType", "Edm.String", d.ContentType),
-                    Cell("IsDocument", "Edm.Boolean", d.Extension != null ? "true" : "false"),
+                    Cell("Title", d.Title),
+                    Cell("Path", d.Path),
+                    Cell("Description", d.Description),
+                    Cell("FileExtension", d.Extension),
                 };
                 rows.Add(new JObject(Meta("SP.SimpleDataRow"), new JProperty("Cells", new JObject(new JProperty("results", cells)))));
             }
             var relevant = new JObject(
                 Meta("Microsoft.Office.Server.Search.REST.RelevantResults"),
-                new JProperty("GroupTemplateId", null), new JProperty("ItemTemplateId", null),
-                new JProperty("ResultTitle", null), new JProperty("ResultTitleUrl", null),
-                new JProperty("RowCount", page.Count),
-                new JProperty("Table", new JObject(Meta("SP.SimpleDataTable"), new JProperty("Rows", new JObject(new JProperty("results", rows))))),
-                new JProperty("TotalRows", all.Count),
-                new JProperty("TotalRowsIncludingDuplicates", all.Count));
+                new JProperty("Table", new JObject(Meta("SP.SimpleDataTable"), new JProperty("Rows", new JObject(new JProperty("results", rows))))));
             var result = new JObject(
                 Meta("Microsoft.Office.Server.Search.REST.SearchResult"),
-                new JProperty("ElapsedTime", 1),
                 new JProperty("PrimaryQueryResult", new JObject(
                     Meta("Microsoft.Office.Server.Search.REST.QueryResult"),
-                    new JProperty("QueryId", Guid.NewGuid().ToString()),
-                    new JProperty("QueryRuleId", Guid.Empty.ToString()),
-                    new JProperty("RefinementResults", null),
-                    new JProperty("RelevantResults", relevant),
-                    new JProperty("SpecialTermResults", null))),
-                new JProperty("Properties", new JObject(new JProperty("results", new JArray()))),
-                new JProperty("SecondaryQueryResults", new JObject(new JProperty("results", new JArray()))),
-                new JProperty("SpellingSuggestion", string.Empty),
-                new JProperty("TriggeredRules", new JObject(new JProperty("results", new JArray()))));
+                    new JProperty("RelevantResults", relevant))));
             return new JObject(new JProperty("d", new JObject(new JProperty("postquery", result))));
         }
 
@@ -146,9 +117,9 @@ namespace SharePointServer
             return new JProperty("__metadata", new JObject(new JProperty("type", type)));
         }
 
-        private static JObject Cell(string key, string type, string value)
+        private static JObject Cell(string key, string value)
         {
-            return new JObject(Meta("SP.KeyValue"), new JProperty("Key", key), new JProperty("Value", value), new JProperty("ValueType", type));
+            return new JObject(Meta("SP.KeyValue"), new JProperty("Key", key), new JProperty("Value", value));
         }
     }
 }

@@ -390,8 +390,7 @@ namespace SharePointServer
                     foreach (var old in m.Digests.Where(d => d.Value < now).Select(d => d.Key).ToList()) m.Digests.Remove(old);
                     m.Digests[hash] = now.AddSeconds(1800);
                     string value = hash + "," + now.ToString("dd MMM yyyy HH:mm:ss", CultureInfo.InvariantCulture) + " -0000";
-                    string url = SiteUri.ToString().TrimEnd('/');
-                    return new Resp { ContentType = "application/xml;charset=utf-8", Body = Atom.ContextInfo(value, url) };
+                    return new Resp { ContentType = "application/xml;charset=utf-8", Body = Atom.ContextInfo(value) };
                 case "search":
                     if (s.Count == 2 && s[1].Name == "postquery") return PostQuery(r);
                     break;
@@ -468,8 +467,6 @@ namespace SharePointServer
                     ViewData v;
                     if (seg.Args != null && last) v = l.Views.FirstOrDefault(x => x.Id.ToString() == Literal(seg.Args).ToLowerInvariant());
                     else if (last) { Allow(r, "GET"); return FeedResp(Entities.ListPath(l) + "/Views", l.Views.Select(x => en.View(l, x))); }
-                    else if (i + 2 == s.Count && s[i + 1].Name == "getbytitle")
-                        v = l.Views.FirstOrDefault(x => string.Equals(x.Title, Literal(s[i + 1].Args), StringComparison.OrdinalIgnoreCase));
                     else break;
                     Allow(r, "GET");
                     if (v == null) throw new SpError(404, SpError.Argument, "The specified view is invalid.");
@@ -520,8 +517,8 @@ namespace SharePointServer
         {
             if (i == s.Count)
             {
-                Allow(r, "GET", "DELETE");
-                return r.Method == "GET" ? EntryResp(en.File(l, it)) : Delete(r, l, it);
+                Allow(r, "DELETE");
+                return Delete(r, l, it);
             }
             var seg = s[i];
             if (i + 1 != s.Count) throw NotFound(r);
@@ -550,11 +547,8 @@ namespace SharePointServer
                     if (seg.Name == "undocheckout") { it.Version++; return Void("UndoCheckOut"); }
                     var args = Named(r, seg.Args);
                     args.TryGetValue("checkintype", out string type);
-                    args.TryGetValue("comment", out string comment);
-                    if (type == "0") it.Minor++;
-                    else if (type == "1" || string.IsNullOrEmpty(type)) { it.Major++; it.Minor = 0; }
-                    else if (type != "2") throw new SpError(400, SpError.BadRequest, "Invalid check-in type '" + type + "'.");
-                    it.CheckInComment = comment ?? string.Empty;
+                    if (!string.IsNullOrEmpty(type) && type != "0" && type != "1" && type != "2")
+                        throw new SpError(400, SpError.BadRequest, "Invalid check-in type '" + type + "'.");
                     Touch(it, r.UserId);
                     return Void("CheckIn");
             }

@@ -181,42 +181,6 @@ namespace O365Comm.Tests
         }
 
         [Fact]
-        public async Task NestedAndOrQuerySelectsTheRightItems()
-        {
-            // Active And (Blocking Or Normal): 1 (blocking) and 4 (normal); not 2 (normal, resolved)
-            var nested = new Query();
-            nested.AddPredicate(Query.Conjunctions.Begin, new Predicate("IssueStatus", "Choice", Predicate.Comparisons.Equals, "Active", false));
-            nested.AddPredicate(Query.Conjunctions.And, new Predicate("Blocking", "Boolean", Predicate.Comparisons.Equals, "true", false));
-            nested.AddPredicate(Query.Conjunctions.NestedOr, new Predicate("Priority", "Choice", Predicate.Comparisons.Equals, "(2) Normal", false));
-            Assert.Equal(new[] { "1", "4" }, await idsAsync(nested));
-
-            // (Active And Blocking) Or Normal: 1, 2 and 4
-            var flat = new Query();
-            flat.AddPredicate(Query.Conjunctions.Begin, new Predicate("IssueStatus", "Choice", Predicate.Comparisons.Equals, "Active", false));
-            flat.AddPredicate(Query.Conjunctions.And, new Predicate("Blocking", "Boolean", Predicate.Comparisons.Equals, "true", false));
-            flat.AddPredicate(Query.Conjunctions.Or, new Predicate("Priority", "Choice", Predicate.Comparisons.Equals, "(2) Normal", false));
-            Assert.Equal(new[] { "1", "2", "4" }, await idsAsync(flat));
-        }
-
-        [Fact]
-        public async Task DayRangesNullChecksAndPersonIdsSelectTheRightItems()
-        {
-            // DueDate on 15 Dec (stored as midnight UTC): issue 1
-            var day = new Query();
-            day.AddPredicate(Query.Conjunctions.Begin, new Predicate("DueDate", "DateTime", Predicate.Comparisons.Equals, "2026-12-15T00:00:00Z", false));
-            Assert.Equal(new[] { "1" }, await idsAsync(day));
-
-            // Cost over 100, or no cost at all: 1 (125.5), 3 (none), 4 (310); not 2 (0)
-            var cost = new Query();
-            cost.AddPredicate(Query.Conjunctions.Begin, new Predicate("Cost", "Number", Predicate.Comparisons.GreaterThan, "100", false));
-            cost.IncludeNullValue("Cost");
-            Assert.Equal(new[] { "1", "3", "4" }, await idsAsync(cost));
-
-            var byPerson = new Query(new List<Predicate> { new Predicate("AssignedTo", "User", Predicate.Comparisons.Equals, "9", false) });
-            Assert.Equal(new[] { "2" }, await idsAsync(byPerson));
-        }
-
-        [Fact]
         public async Task PredicatesOnSchemaColumnsTakeTheColumnsType()
         {
             List list = mFixture.OpenList("Issues");

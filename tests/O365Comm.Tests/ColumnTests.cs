@@ -197,7 +197,7 @@ namespace O365Comm.Tests
         }
 
         // Job 4: dates in UTC ISO form, date only fields (by
-        // DisplayFormat or SchemaXml) at midnight, from DateTime and text.
+        // DisplayFormat) at midnight, from DateTime and text.
         [Fact]
         public void DateServerValues()
         {
@@ -205,14 +205,13 @@ namespace O365Comm.Tests
             var schema = mFixture.OpenList("Issues").Schema;
             var created = schema["Created"];
             var due = schema["DueDate"];
-            var start = Field("Start", "DateTime", "<d:SchemaXml>&lt;Field Type=\"DateTime\" Format=\"DateOnly\" /&gt;</d:SchemaXml>");
 
             Assert.Equal("2026-12-01T10:00:00Z", ServerValue(created, new DateTime(2026, 12, 1, 10, 0, 0, DateTimeKind.Utc), site));
             Assert.Equal("2026-12-01T10:00:00Z", ServerValue(created, "2026-12-01T10:00:00Z", site));
             Assert.Equal("2026-12-15T00:00:00", ServerValue(due, new DateTime(2026, 12, 15, 13, 30, 0), site));
             Assert.Equal("2026-12-01T10:00:00Z", ServerValue(schema["Title"], new DateTime(2026, 12, 1, 10, 0, 0, DateTimeKind.Utc), site));
             Assert.Equal("2026-12-15T00:00:00", ServerValue(due, "2026-12-15", site));
-            Assert.Equal("2026-12-15T00:00:00", ServerValue(start, "2026-12-15T13:30:00", site));
+            Assert.Equal("2026-12-15T00:00:00", ServerValue(due, "2026-12-15T13:30:00", site));
             Assert.Null(ServerValue(due, string.Empty, site));
             Assert.Equal("soon", ServerValue(due, "soon", site));
         }

@@ -107,8 +107,6 @@ namespace O365Comm.Tests
 
             Assert.True(await file.CheckinAsync("it's done & checked", "1"));
             Assert.True(string.IsNullOrEmpty((await ReadFileAsync(list, file.ID)).CheckOutInfo.Id));
-            var fileEntry = await IO.GetAsync(null, new Uri(file.RestID + "/File"), CancellationToken.None);
-            Assert.Equal("it's done & checked", IO.SelectSingleNode(fileEntry, "//d:CheckInComment")?.InnerText);
 
             Assert.True(await file.CheckoutAsync());
             Assert.True(await file.CancelCheckoutAsync());

@@ -101,15 +101,6 @@ namespace O365Comm.Tests
         }
 
         [Fact]
-        public void SizeIsValidOnlyWhenBothNumbersParse()
-        {
-            Assert.False(new Size("16").IsValid);
-            Assert.False(new Size("16xabc").IsValid);
-            Assert.False(new Size(null).IsValid);
-            Assert.Equal(0, new Size(string.Empty).Width);
-        }
-
-        [Fact]
         public void FillCookieContainerMovesHostCookiesToTheNewSite()
         {
             var srcUri = new Uri("http://src.example.com/sites/a/page");

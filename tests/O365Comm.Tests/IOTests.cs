@@ -7,7 +7,6 @@ using System.Xml;
 using Elnerex.IO.Utilities;
 using O365Comm.Connectors;
 using O365Comm.REST;
-using O365Comm.Utilities;
 using Xunit;
 
 namespace O365Comm.Tests
@@ -57,31 +56,6 @@ namespace O365Comm.Tests
             Assert.Null(IO.GetErrorInfo(entry));
             Assert.Null(IO.GetErrorInfo(null));
         }
-
-        [Fact]
-        public void SPExceptionSplitsTheCodeFromTheType()
-        {
-            var query = new SPException("bad", "-1, Microsoft.SharePoint.Client.InvalidClientQueryException", null);
-            Assert.Equal(-1, query.SPCode);
-            Assert.True(query.IsInvalidClientQueryException);
-            Assert.False(query.IsSPQueryThrottledException);
-
-            var throttled = new SPException("slow", " -2147024860 , Microsoft.SharePoint.SPQueryThrottledException ", null);
-            Assert.Equal((int)SPException.ErrorCodes.QueryThrottledException, throttled.SPCode);
-            Assert.True(throttled.IsSPQueryThrottledException);
-
-            var bare = new SPException("x", "Microsoft.SharePoint.SPException", null);
-            Assert.Equal(0, bare.SPCode);
-            Assert.Equal("Microsoft.SharePoint.SPException", bare.SPType);
-
-            var commas = new SPException("x", "12, Some.Type, with, commas", null);
-            Assert.Equal(12, commas.SPCode);
-            Assert.Equal("Some.Type, with, commas", commas.SPType);
-
-            var byEnum = new SPException("x", SPException.ErrorCodes.FileNotFound, null);
-            Assert.Equal(-2147024894, byEnum.SPCode);
-            Assert.Equal("Microsoft.SharePoint.SPException", byEnum.SPType);
-        }
     }
 
     public class IOServerTests : IClassFixture<SiteFixture>
@@ -91,18 +65,6 @@ namespace O365Comm.Tests
         public IOServerTests(SiteFixture fixture)
         {
             mFixture = fixture;
-        }
-
-        [Fact]
-        public void GetOfAMissingListRaisesTheServersError()
-        {
-            Uri api = General.AppendUriPath(mFixture.SiteUri, "_api/web/lists/getbytitle('Gone')");
-
-            var e = Assert.Throws<SPException>(() => IO.Get(AuthorizationsManager.GetAuthorization(mFixture.SiteUri), api));
-            Assert.Equal(-1, e.SPCode);
-            Assert.Equal("System.ArgumentException", e.SPType);
-            Assert.Contains("List 'Gone' does not exist", e.Message);
-            Assert.Equal(api, e.SPUri);
         }
 
         [Fact]

@@ -104,6 +104,8 @@ namespace O365Comm.Tests
             Assert.True(first.HasPermission);
             Assert.True(first.CanOpen);
             Assert.True(first.CanEdit);
+            Assert.True(second.CanOpen);
+            Assert.False(second.CanEdit);
             Assert.Equal(new[] { "jam-log.txt" }, first.Attachments);
             Assert.Equal("jam-log.txt", first.GetAttributeValue(list.Schema["Attachments"]));
             Assert.Null(second.Attachments);

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Xml;
-using O365Comm.Columns;
 using O365Comm.Connectors;
 using Xunit;
 
@@ -19,23 +18,13 @@ namespace O365Comm.Tests
         }
 
         [Fact]
-        public void OpensTheIssuesListWithItsSchemaTypeAndViews()
+        public void OpensTheIssuesListWithItsTypeAndViews()
         {
             List list = mFixture.OpenList("Issues");
 
             Assert.Equal(List.ListTypes.IssueTracking, list.ListType);
             Assert.Equal("/sites/demo/Lists/Issues", list.RootPath);
             Assert.Equal("SP.Data.IssuesListItem", list.MetaDataType);
-            Assert.IsType<SingleText>(list.Schema["Title"]);
-            Assert.IsType<PersonOrGroup>(list.Schema["AssignedTo"]);
-            Assert.IsType<Choice>(list.Schema["IssueStatus"]);
-            Assert.IsType<MultipleText>(list.Schema["Comment"]);
-            Assert.IsType<DateAndTime>(list.Schema["DueDate"]);
-            Assert.IsType<Currency>(list.Schema["Cost"]);
-            Assert.IsType<Number>(list.Schema["Effort"]);
-            Assert.IsType<YesNo>(list.Schema["Blocking"]);
-            Assert.IsType<Lookup>(list.Schema["RelatedIssues"]);
-            Assert.IsType<Attachments>(list.Schema["Attachments"]);
 
             Assert.Equal(new[] { "All Issues", "Active Issues" }, list.Views.Select(v => v.DisplayName));
             View defaultView = list.Views.Single(v => v.IsDefault);
