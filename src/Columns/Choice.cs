@@ -56,13 +56,12 @@ namespace O365Comm.Columns
         public Choice(string name)
             : base(name, cDefaultType)
         {
+            Choices = new List<string>();
         }
 
         public Choice(XmlNode column)
             : base(column)
         {
-            // Only the node constructor creates Choices; with the name constructor it stays null
-            // and Contains throws.
             Choices = new List<string>();
 
             build();
@@ -119,7 +118,7 @@ namespace O365Comm.Columns
             string value;
 
             // Multi-value input is ';'-separated; e.g. "A; B;" becomes "{ 'results': ['A','B'] }".
-            // Quotes inside a choice are not escaped.
+            // Backslashes and quotes inside a choice are escaped.
             if (DisplayOption == DisplayOptions.Checkboxes)
             {
                 // FillInChoice type fields do not currently support multiple values.
@@ -141,7 +140,7 @@ namespace O365Comm.Columns
                                 choices += ",";
                             }
 
-                            choices += "'" + temp + "'";
+                            choices += "'" + temp.Replace("\\", "\\\\").Replace("'", "\\'") + "'";
                         }
                     }
 

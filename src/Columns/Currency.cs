@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 
 using O365Comm.Connectors;
@@ -62,9 +63,8 @@ namespace O365Comm.Columns
         {
             double result = 0;
 
-            // Parsing uses the current culture, which can differ from _sCultureInfo used for
-            // output.
-            if (double.TryParse(theValue, out result))
+            // Parsed with _sCultureInfo, the culture the server's numbers and the output use.
+            if (double.TryParse(theValue, NumberStyles.Float, _sCultureInfo, out result))
             {
                 return GetFormattedValue(result);
             }

@@ -1062,9 +1062,9 @@ namespace O365Comm.Connectors
         {
             var infoFields = GetUserInfoFields(UserInfoType.Checkout);
             // Reports true only if the id was removed and the name was removed from either list.
-            // The name removal is skipped when there was no id.
+            // The name removal is skipped when there was no id; with one, both lists lose it.
             var result = mKeyValuePairs.Remove(infoFields.Id);
-            return result && ( mKeyValuePairs.Remove(infoFields.Name) ||
+            return result && ( mKeyValuePairs.Remove(infoFields.Name) |
                                mKeyValueAsTextPairs.Remove(infoFields.Name));
         }
 

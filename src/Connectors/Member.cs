@@ -117,9 +117,8 @@ namespace O365Comm.Connectors
                         }
                         else
                         {
-                            // node is always null on this branch, so the fixed message is the one
-                            // that normally gets logged.
-                            Logger.LogError(api, IO.GetErrorInfo(node) ?? "Get current user operation failed.");
+                            // The server's error, when the reply holds one, else a fixed message.
+                            Logger.LogError(api, IO.GetErrorInfo(document) ?? "Get current user operation failed.");
                         }
                     }
                 }

@@ -205,10 +205,14 @@ namespace O365Comm.Connectors {
                     return ContentTypes.Task;
                 case cContentTypeProjectTask:
                     return ContentTypes.ProjectTask;
+                case cContentTypeProjectMilestone:
+                    return ContentTypes.ProjectMilestone;
                 case cContentTypeImage:
                     return ContentTypes.Image;
                 case cContentTypeIssue:
                     return ContentTypes.Issue;
+                case cContentTypeProjectIssue:
+                    return ContentTypes.ProjectIssue;
                 case cContentTypeEvent:
                     return ContentTypes.Event;
                 case cContentTypeAnnouncement:
@@ -458,17 +462,20 @@ namespace O365Comm.Connectors {
                     // condition only; later conditions on the same column are not checked.
                     nvPredicate = new Predicate( c.Predicate.Name, c.Predicate.Type, Predicate.Comparisons.IsNull, string.Empty, false );
                     // The index is moved past the matching condition so the null check lands
-                    // directly after it and can be grouped with it as a NestedOr. If no condition
-                    // matches, the loop ends with the index equal to Count and the new condition
-                    // is appended.
+                    // directly after it and can be grouped with it as a NestedOr. A match on the
+                    // last condition leaves the index equal to Count, and the new condition is
+                    // appended.
                     i++; // Insert it after the current predicate
                     break;
                 }
             }
 
+            // With no condition on the column there is no type to copy, so nothing is added.
+            if( nvPredicate == null ) {
+                return;
+            }
+
             if ( i >= mConditions.Count) {
-                // If nothing matched, nvPredicate is still null here and a condition is appended
-                // with a null predicate.
                 mConditions.Add( new Condition( Conjunctions.NestedOr, nvPredicate ) ); // Insert it at the end
             } else {
                 mConditions.Insert(i, new Condition(Conjunctions.NestedOr, nvPredicate) ); // Insert it in the middle
@@ -829,8 +836,8 @@ namespace O365Comm.Connectors {
             var buf = new StringBuilder();
             if( Keywords != null && Keywords.Length > 0 ) {
                 // Double quotes are removed from the keywords and the result is wrapped in single
-                // quotes.
-                string search = Keywords.Replace( "\"", string.Empty ).Trim();
+                // quotes, with single quotes inside doubled.
+                string search = Keywords.Replace( "\"", string.Empty ).Trim().Replace( "'", "''" );
                 buf.Append( "querytext='" + search + "'" );
             }
             foreach( var predicate in Predicates ) {
@@ -839,18 +846,18 @@ namespace O365Comm.Connectors {
                         buf.Append( "&" );
                     }
                     if( predicate.Comparison == Predicate.Comparisons.BeginsWith ) {
-                        buf.Append( "querytemplate='{searchterms} title:\"" + predicate.Value + "*\"'" );
+                        buf.Append( "querytemplate='{searchterms} title:\"" + predicate.Value.Replace( "'", "''" ) + "*\"'" );
                         // Only the first Title predicate is used, and the loop stops once it has
                         // been written.
                         break;
                     } else if( predicate.Comparison == Predicate.Comparisons.Like ) {
-                        buf.Append( "querytemplate='{searchterms} title:\"*" + predicate.Value + "*\"'" );
+                        buf.Append( "querytemplate='{searchterms} title:\"*" + predicate.Value.Replace( "'", "''" ) + "*\"'" );
                         break;
                     } else if( predicate.Comparison == Predicate.Comparisons.NotEquals ) {
-                        buf.Append( "querytemplate='{searchterms} title<>\"" + predicate.Value + "\"'" );
+                        buf.Append( "querytemplate='{searchterms} title<>\"" + predicate.Value.Replace( "'", "''" ) + "\"'" );
                         break;
                     } else {
-                        buf.Append( "querytemplate='{searchterms} title=\"" + predicate.Value + "\"'" );
+                        buf.Append( "querytemplate='{searchterms} title=\"" + predicate.Value.Replace( "'", "''" ) + "\"'" );
                         break;
                     }
                 }

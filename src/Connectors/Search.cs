@@ -263,11 +263,10 @@ namespace O365Comm.Connectors
         protected List<QueryResultItem> parseRESTQueryResult(Dictionary<string, object> d, System.ComponentModel.BackgroundWorker worker = null)
         {
             List<QueryResultItem> resultItems = new List<QueryResultItem>();
-            // Any status other than OK gives an empty list, which also ends the paging loop
-            // because 0 is less than cRowLimit.
+            // Any status other than OK fails the run: query_DoWork logs it and clears mSuccess.
             if ((d["StatusCode"] as string) != System.Net.HttpStatusCode.OK.ToString())
             {
-                return resultItems;
+                throw new System.Net.Http.HttpRequestException("The search post answered " + d["StatusCode"] + ".");
             }
             JObject jo = d["json"] as JObject;
             // This path follows the verbose JSON layout of the postquery response. A missing node

@@ -251,8 +251,9 @@ namespace O365Comm.Connectors
 
                 doc.LoadXml("<ListViewXml>" + xml + "</ListViewXml>");
 
-                // If no ViewFields element exists, viewFields is null and the foreach throws.
+                // A view without a ViewFields element has no fields.
                 XmlNode viewFields = doc.SelectSingleNode("//ViewFields");
+                if (viewFields == null) yield break;
 
                 foreach (XmlNode field in viewFields)
                 {

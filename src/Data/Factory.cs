@@ -18,9 +18,9 @@ namespace O365Comm.Data
 			// The indexer on KeyValuePairs is used directly, so a row without a ContentType entry
 			// fails here instead of returning null.
 			var contentType = item.KeyValuePairs["ContentType"];
-			// Only rows matching this content type become TaskData; any other type gives null, so
-			// callers must test for null.
-			if( contentType == "ContentType")
+			// Only Task rows become TaskData; any other type gives null, so callers must test for
+			// null.
+			if( contentType == Query.cContentTypeTask)
 				return new TaskData(item);
 			return null;
 		}

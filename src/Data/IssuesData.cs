@@ -33,8 +33,8 @@ namespace O365Comm.Data {
 			}
 		}
 
-		/// <summary>Issues store the description in the 'Comment' column</summary>
-		public override string RawDescription => mSPItem.GetAttributeValue(cDescription, true);
+		/// <summary>Issues store the description in the list's description column, else 'Comment'</summary>
+		public override string RawDescription => mSPItem.GetAttributeValue(mSPItem.ContainingList?.DescriptionColumnName ?? cDescription, true);
 
 		/// <summary>TaskStatus column is 'IssueStatus' for issues</summary>
 		public override List<string> Statuses {

@@ -210,9 +210,8 @@ namespace O365Comm.Utilities
 
 		public string ToZuluString()
 		{
-			// Adds "Z" without converting, so the result is only true UTC when the stored value
-			// already is UTC.
-			return mDateTime.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'");
+			// A local or unspecified value is read as local time and converted to UTC.
+			return mDateTime.ToUniversalTime().ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'");
 		}
 
 		public string ToSharePointZuluString()

@@ -22,6 +22,9 @@ namespace O365Comm.Utilities
                                             ref SHFILEINFO psfi,
                                             uint cbSizeFileInfo,
                                             uint uFlags);
+
+        [DllImport("user32.dll")]
+        public static extern bool DestroyIcon(IntPtr hIcon);
     }
 #pragma warning restore 649
 
@@ -52,9 +55,11 @@ namespace O365Comm.Utilities
                     File.Create(tempFile).Dispose();
                     SHFILEINFO shinfo = new SHFILEINFO();
                     Win32.SHGetFileInfo(tempFile, 0, ref shinfo, (uint)Marshal.SizeOf(shinfo), Win32.SHGFI_ICON | Win32.SHGFI_SMALLICON);
-                    // Icon.FromHandle does not take ownership of the handle, so the native icon
-                    // stays alive after this Icon is disposed.
-                    return Icon.FromHandle(shinfo.hIcon);
+                    // Icon.FromHandle does not take ownership of the handle, so a copy is
+                    // returned and the native icon destroyed.
+                    Icon icon = (Icon)Icon.FromHandle(shinfo.hIcon).Clone();
+                    Win32.DestroyIcon(shinfo.hIcon);
+                    return icon;
                 }
                 else
                 {
@@ -71,7 +76,9 @@ namespace O365Comm.Utilities
             // The directory attribute tells the shell what kind of item folderPath is, for the
             // icon lookup.
             Win32.SHGetFileInfo(folderPath, conFILE_ATTRIBUTE_DIRECTORY, ref shinfo, (uint)Marshal.SizeOf(shinfo), Win32.SHGFI_ICON | Win32.SHGFI_SMALLICON);
-            return Icon.FromHandle(shinfo.hIcon);
+            Icon icon = (Icon)Icon.FromHandle(shinfo.hIcon).Clone();
+            Win32.DestroyIcon(shinfo.hIcon);
+            return icon;
 
         }
     }

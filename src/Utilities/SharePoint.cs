@@ -101,11 +101,11 @@ namespace O365Comm.Utilities
                     // RootFolder must be absolute, so "Docs/Sub" becomes "/Docs/Sub".
                     path = "/" + path;
                 }
+                // Encoded but for its slashes, so characters such as '&', '#' or '+' stay in the value.
+                path = Uri.EscapeDataString(path).Replace("%2F", "/");
                 
                 if (!isFolder)
                 {
-                    // The path is appended as given, not URL-encoded, so characters such as spaces
-                    // or '&' pass through into the query string.
                     uploadUri = new Uri(containerUri.ToString() + "?RootFolder=" + path);
                 }
                 else

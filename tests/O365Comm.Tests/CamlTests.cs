@@ -61,6 +61,10 @@ namespace O365Comm.Tests
                 + "<Or><Lt><FieldRef Name=\"Effort\" /><Value Type=\"Number\">3</Value></Lt>"
                 + "<IsNull><FieldRef Name=\"Effort\" /></IsNull></Or>"
                 + "</And>" + cActive + "</And></Where>", query.ToInnerCaml(false));
+
+            // A column without a condition gets no null check.
+            query.IncludeNullValue("Priority");
+            Assert.Equal(4, query.Conditions.Count);
         }
 
         [Fact]

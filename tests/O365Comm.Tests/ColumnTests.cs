@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
+using Newtonsoft.Json.Linq;
 using O365Comm.Columns;
 using O365Comm.Connectors;
 using Xunit;
@@ -108,6 +109,12 @@ namespace O365Comm.Tests
             Assert.Equal(5, tags.Choices.Count);
             Assert.True(category.AllowFillIn);
             Assert.Equal(Choice.DisplayOptions.DropDownMenu, status.DisplayOption);
+
+            // A choice column made by name has no choices: any value is a fill-in.
+            var byName = new Choice("Tags");
+            Assert.Equal("Other", byName.GetFormattedValue("Other"));
+            byName.OverrideAllowFillIn("Other");
+            Assert.True(byName.AllowFillIn);
         }
 
         // Job 2: minimum and maximum of number fields; SharePoint's "no limit" values are inactive.
@@ -169,6 +176,8 @@ namespace O365Comm.Tests
             Assert.Null(ServerValue(schema["Priority"], string.Empty, site));
             Assert.Equal("{ 'results': ['Hardware','Docs'] }", ServerValue(schema["Tags"], "Hardware; Docs;", site));
             Assert.Equal("{ 'results': [] }", ServerValue(schema["Tags"], string.Empty, site));
+            Assert.Equal(new[] { "Bob's", "C:\\Docs" },
+                JObject.Parse(ServerValue(schema["Tags"], "Bob's; C:\\Docs", site))["results"].Select(t => (string)t));
         }
 
         // Job 4: numbers (currency, number, yes/no) as invariant text, whatever the current culture.
@@ -333,6 +342,7 @@ namespace O365Comm.Tests
                 Assert.Equal(12.35, Currency.SPNumberToCurrency("12.345678"));
                 Assert.Equal(0, Currency.SPNumberToCurrency(string.Empty));
                 Assert.Equal("19.99", Currency.CurrencyToSPNumber(19.994));
+                Assert.Equal("12.35", new Currency("Cost").GetFormattedValue("12.345678"));
             });
         }
 

@@ -41,8 +41,13 @@ namespace O365Comm.Tests
         public async Task EditsALinkDescriptionInTheListsOwnColumn()
         {
             var list = mFixture.OpenList("Links");
-            var data = new HyperlinksData(await list.ReadItemAsync(CancellationToken.None, "2", string.Empty, string.Empty));
+            var link = await list.ReadItemAsync(CancellationToken.None, "2", string.Empty, string.Empty);
+            var data = new HyperlinksData(link);
             Assert.Equal("Outages and maintenance windows.", data.Description);
+            // Issue data reads the same column that it fetches and writes.
+            var issueData = new IssuesData(link);
+            Assert.Equal("Outages and maintenance windows.", issueData.Description);
+            Assert.False(issueData.DescriptionModified);
 
             data.Description = "Planned maintenance only.";
             Assert.NotNull(await data.WriteAsync(CancellationToken.None));

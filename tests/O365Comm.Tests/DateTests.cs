@@ -33,7 +33,7 @@ namespace O365Comm.Tests
 
             Assert.Equal("2026-07-01T14:05:09" + ISODateTime.GetTimeZone(dt), iso.ToString());
             Assert.Equal("2026-07-01T00:00:00" + ISODateTime.GetTimeZone(dt), iso.ToDateOnlyString());
-            Assert.Equal("2026-07-01T14:05:09Z", iso.ToZuluString());
+            Assert.Equal(dt.ToUniversalTime().ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'Z'"), iso.ToZuluString());
             Assert.Equal("2026-07-01 14:05:09", iso.ToSharePointZuluString());
             TimeSpan offset = TimeZone.CurrentTimeZone.GetUtcOffset(dt);
             Assert.Equal(offset == TimeSpan.Zero, ISODateTime.GetTimeZone(dt) == "Z");

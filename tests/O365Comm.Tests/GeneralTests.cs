@@ -133,6 +133,7 @@ namespace O365Comm.Tests
             Assert.Equal("http://host/sites/demo/Lists/Docs?Type=1", SharePoint.BuildCreateUri(list, null, true).ToString());
             Assert.Equal("http://host/sites/demo/Lists/Docs?RootFolder=/Docs/Sub", SharePoint.BuildCreateUri(list, "Docs/Sub", false).ToString());
             Assert.Equal("http://host/sites/demo/Lists/Docs?RootFolder=/Sub&Type=1", SharePoint.BuildCreateUri(list, "/Sub", true).ToString());
+            Assert.Equal("http://host/sites/demo/Lists/Docs?RootFolder=/R%26D/%231%2B2", SharePoint.BuildCreateUri(list, "R&D/#1+2", false).AbsoluteUri);
         }
 
         [Fact]

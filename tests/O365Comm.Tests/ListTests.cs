@@ -80,6 +80,13 @@ namespace O365Comm.Tests
             Assert.Equal(new[] { "Title", "Priority" }, view.VisibleFieldNames);
             Assert.Equal("<FieldRef Name=\"Title\" /><FieldRef Name=\"Priority\" />", view.Fields);
             Assert.Equal(new[] { "Title", "Priority" }, view.FieldSwitches.Select(s => s.SPName));
+
+            // A view without ViewFields has no fields.
+            document.LoadXml(document.OuterXml.Replace("&lt;ViewFields&gt;&lt;FieldRef Name=\"Title\" /&gt;&lt;FieldRef Name=\"Removed\" /&gt;"
+                + "&lt;FieldRef Name=\"Priority\" /&gt;&lt;/ViewFields&gt;", string.Empty));
+            var noFields = new View(mFixture.Reporter, list, document.DocumentElement);
+            Assert.Empty(noFields.FieldNames);
+            Assert.Empty(noFields.FieldSwitches);
         }
 
         [Fact]

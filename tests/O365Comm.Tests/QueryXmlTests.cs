@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
@@ -50,6 +51,13 @@ namespace O365Comm.Tests
             Assert.Equal(new[] { Query.Conjunctions.Begin, Query.Conjunctions.And, Query.Conjunctions.Or, Query.Conjunctions.NestedOr },
                 loaded.Conditions.Select(c => c.Conjunction).ToArray());
             Assert.Equal("a<b & \"c\"", loaded.Predicates[0].Value);
+
+            // Every content type with a name reads back from it.
+            foreach (Query.ContentTypes type in Enum.GetValues(typeof(Query.ContentTypes)))
+            {
+                string name = Query.GetContentTypeString(type);
+                Assert.Equal(name.Length == 0 ? Query.ContentTypes.Unknown : type, Query.GetContentType(name));
+            }
         }
 
         [Fact]

@@ -103,6 +103,12 @@ namespace O365Comm.Tests
             Assert.False(search.Success);
             Assert.Null(search.QueryResultItems);
 
+            // A site the server does not have: the post answers 404.
+            search.Uri = new Uri(mFixture.SiteUri, "/sites/nosuch/");
+            Run(search, Keywords("VPN"));
+            Assert.False(search.Success);
+            Assert.Null(search.QueryResultItems);
+
             search.Uri = mFixture.SiteUri;
             Run(search, Keywords("VPN"));
             Assert.True(search.Success);

@@ -77,6 +77,12 @@ namespace O365Comm.Tests
             two.AddPredicate(Query.Conjunctions.Begin, new Predicate("Title", "Text", Predicate.Comparisons.Equals, "x", false));
             two.AddPredicate(Query.Conjunctions.Or, new Predicate("Title", "Text", Predicate.Comparisons.Equals, "y", false));
             Assert.Equal("querytemplate='{searchterms} title=\"x\"'", two.ToRESTQueryText());
+
+            // Single quotes inside the quoted texts are doubled.
+            var quoted = new Query();
+            quoted.AddKeywords("it's");
+            quoted.AddPredicate(Query.Conjunctions.Begin, new Predicate("Title", "Text", Predicate.Comparisons.BeginsWith, "O'Brien", false));
+            Assert.Equal("querytext='it''s'&querytemplate='{searchterms} title:\"O''Brien*\"'", quoted.ToRESTQueryText());
         }
 
         [Fact]
