@@ -129,18 +129,18 @@ namespace O365Comm.Columns
 
                     string[] tokens = s.Split(';');
 
-                    foreach (var value1 in tokens)
+                    foreach (var token in tokens)
                     {
-                        string temp = value1.Trim();
+                        string choice = token.Trim();
 
-                        if (!string.IsNullOrEmpty(temp))
+                        if (!string.IsNullOrEmpty(choice))
                         {
                             if (choices.Length > 0)
                             {
                                 choices += ",";
                             }
 
-                            choices += "'" + temp.Replace("\\", "\\\\").Replace("'", "\\'") + "'";
+                            choices += "'" + choice.Replace("\\", "\\\\").Replace("'", "\\'") + "'";
                         }
                     }
 

@@ -203,10 +203,10 @@ namespace O365Comm.Connectors
 				{
 					Query = query
 				};
-				var itemos = await list.ReadItemsAsync(cancellationToken, requestParams).ConfigureAwait(false);
+				var items = await list.ReadItemsAsync(cancellationToken, requestParams).ConfigureAwait(false);
 				// The query result is checked again by exact file reference, so the answer never
 				// rests on the query filter alone.
-				found = List.FindItemByFileReference(itemos, path) != null;
+				found = List.FindItemByFileReference(items, path) != null;
 			}
 			catch (OperationCanceledException)
 			{

@@ -303,16 +303,16 @@ namespace O365Comm.Connectors
                 return;
             }
 
-            var propsNode = ".//d:";
-            var content2PropertyPath = "./atom:content/m:properties/d:";
-            var inlinePropsNode = ".//m:inline/atom:entry/atom:content/m:properties/d:";
+            var propsPath = ".//d:";
+            var contentPropertiesPath = "./atom:content/m:properties/d:";
+            var inlinePropsPath = ".//m:inline/atom:entry/atom:content/m:properties/d:";
 
-            mFilename = findValue(propsNode + cFileLeafRef);
+            mFilename = findValue(propsPath + cFileLeafRef);
             if (string.IsNullOrEmpty(mFilename))
-                mFilename = findValue(inlinePropsNode + cFileLeafRef);
-            mFileReference = findValue(propsNode + cFileRef);
+                mFilename = findValue(inlinePropsPath + cFileLeafRef);
+            mFileReference = findValue(propsPath + cFileRef);
             if (string.IsNullOrEmpty(mFileReference))
-                mFileReference = findValue(inlinePropsNode + cFileRef);
+                mFileReference = findValue(inlinePropsPath + cFileRef);
             // The server-relative URL and the display name are filled from the file fields only
             // when the base build left them empty.
             if (string.IsNullOrEmpty(mServerRelativeUrl))
@@ -322,11 +322,11 @@ namespace O365Comm.Connectors
 
             // An FSObjType of "1" marks an item that can hold sub-items; any other value,
             // including a missing one, means a plain file or item.
-            mCanContainSubItems = findValue(propsNode + cFSObjType) == "1";
+            mCanContainSubItems = findValue(propsPath + cFSObjType) == "1";
 
-            var permMask = findValue(propsNode + cPermissionMask);
+            var permMask = findValue(propsPath + cPermissionMask);
             if (string.IsNullOrEmpty(permMask))
-                permMask = findValue(inlinePropsNode + cPermissionMask);
+                permMask = findValue(inlinePropsPath + cPermissionMask);
             PermissionMask = ParsePermission(permMask);
 
             // The raw pairs are parsed before the hyperlink and content type handling below,
@@ -344,7 +344,7 @@ namespace O365Comm.Connectors
             // replaced by the link alone plus its child nodes, for later formatting.
             if (ContainingList != null && ContainingList.ListType == List.ListTypes.Hyperlinks)
             {
-                var urlNode = REST.IO.SelectSingleNode(_xmlNode, content2PropertyPath + "URL");
+                var urlNode = REST.IO.SelectSingleNode(_xmlNode, contentPropertiesPath + "URL");
                 if (urlNode != null)
                 {
                     var urlValue = REST.IO.SelectSingleNode(urlNode, "d:Url");
@@ -367,9 +367,9 @@ namespace O365Comm.Connectors
             if (!mKeyValuePairs.ContainsKey(cContentType))
             {
                 var contentTypeInlineProps = ".//atom:link[@title='ContentType']/m:inline/atom:entry/atom:content/m:properties/d:";
-                var ctIdNode = REST.IO.SelectSingleNode(_xmlNode, contentTypeInlineProps + cName);
-                if (ctIdNode != null)
-                    mKeyValuePairs[cContentType] = new ColumnData(ctIdNode.InnerText, null);
+                var ctNameNode = REST.IO.SelectSingleNode(_xmlNode, contentTypeInlineProps + cName);
+                if (ctNameNode != null)
+                    mKeyValuePairs[cContentType] = new ColumnData(ctNameNode.InnerText, null);
             }
 
             Logger.ExitingMethod();
@@ -993,11 +993,11 @@ namespace O365Comm.Connectors
                 }
                 bool hasData = false;
                 var jObject = new JObject();
-                foreach (var item1 in data)
+                foreach (var pair in data)
                 {
-                    if (ContainingList != null && ContainingList.SchemaContainsColumn(item1.Key.Name, true))
+                    if (ContainingList != null && ContainingList.SchemaContainsColumn(pair.Key.Name, true))
                     {
-                        if (addJsonColumn(jObject, item1.Key, item1.Value))
+                        if (addJsonColumn(jObject, pair.Key, pair.Value))
                             hasData = true;
                     }
                 }

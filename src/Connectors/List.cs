@@ -235,10 +235,10 @@ namespace O365Comm.Connectors
         /// an item's ContentTypeId), or of the nearest list content type it derives from (the
         /// longest StringId that starts it). Empty when unknown.
         /// </summary>
-        public string GetContentType(string ids)
+        public string GetContentType(string contentTypeId)
         {
             return mContentTypes
-                .Where(contentType => ids.StartsWith(contentType.Key, StringComparison.OrdinalIgnoreCase))
+                .Where(contentType => contentTypeId.StartsWith(contentType.Key, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(contentType => contentType.Key.Length)
                 .Select(contentType => contentType.Value)
                 .FirstOrDefault() ?? string.Empty;

@@ -40,8 +40,8 @@ namespace O365Comm.Connectors
         public const string cSystemAdministrator = "administrator";
         public const string cSrchCtrl = "srchcrl";
 
-        /// url segment for server url
-        private const string cServerURLSegment = "_layouts/userdisp.aspx?ID=";
+        /// url segment of the user display page
+        private const string cUserDisplayPageSegment = "_layouts/userdisp.aspx?ID=";
 
         private string mAccountName = "";
         private string mLoginName = "";
@@ -295,7 +295,7 @@ namespace O365Comm.Connectors
                 {
                     // Plain string concatenation, so mUri must end in '/' for the segment to land
                     // after the site path.
-                    return new Uri(mUri.ToString() + cServerURLSegment + mID);
+                    return new Uri(mUri.ToString() + cUserDisplayPageSegment + mID);
                 }
 
                 return null;

@@ -345,8 +345,8 @@ namespace O365Comm.Connectors {
             if( anode != null ) {
                 // Unparseable attribute values leave the current value or default in place instead
                 // of failing the load.
-                if( bool.TryParse( anode.Value, out bool yes ) ) {
-                    SearchSiteOnly = yes;
+                if( bool.TryParse( anode.Value, out bool searchSiteOnly ) ) {
+                    SearchSiteOnly = searchSiteOnly;
                 }
             }
             anode = attributes.GetNamedItem( cRowLimit );
@@ -781,8 +781,8 @@ namespace O365Comm.Connectors {
             // When a Title condition exists without a Filename one, an Or condition on Filename
             // with the last Title value is added, so a match on either field counts.
             if( hasTitle && !hasFilename ) {
-                var filenamep = new Predicate( cFilename, "Text", Predicate.Comparisons.Equals, titleValue, false );
-                AddPredicate( Conjunctions.Or, filenamep );
+                var filenamePredicate = new Predicate( cFilename, "Text", Predicate.Comparisons.Equals, titleValue, false );
+                AddPredicate( Conjunctions.Or, filenamePredicate );
             }
         }
 

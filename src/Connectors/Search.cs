@@ -186,7 +186,7 @@ namespace O365Comm.Connectors
                     // read.
                     QueryResultItems = null;
                     int startRow = 0;
-                    int cl = 0;
+                    int pageRowCount = 0;
                     // Pages are fetched until one comes back short of cRowLimit. For example, 250
                     // hits take three posts at startRow 0, 100 and 200, returning 100, 100 and 50
                     // rows. Exactly 200 hits need a third post that returns 0 rows.
@@ -207,8 +207,8 @@ namespace O365Comm.Connectors
                         // the partial page instead of merging it.
                         backgroundWorkerCancellationSource.Token.ThrowIfCancellationRequested();
                         results.ForEach(item => allItems.Add(item));
-                        cl = (results != null) ? results.Count() : 0;
-                    } while (cl == cRowLimit);
+                        pageRowCount = (results != null) ? results.Count() : 0;
+                    } while (pageRowCount == cRowLimit);
 
                     backgroundWorkerCancellationSource.Cancel();
                     QueryResultItems = allItems.ToList();
@@ -260,15 +260,15 @@ namespace O365Comm.Connectors
         #endregion
 
         #region Parsing query results
-        protected List<QueryResultItem> parseRESTQueryResult(Dictionary<string, object> d, System.ComponentModel.BackgroundWorker worker = null)
+        protected List<QueryResultItem> parseRESTQueryResult(Dictionary<string, object> reply, System.ComponentModel.BackgroundWorker worker = null)
         {
             List<QueryResultItem> resultItems = new List<QueryResultItem>();
             // Any status other than OK fails the run: query_DoWork logs it and clears mSuccess.
-            if ((d["StatusCode"] as string) != System.Net.HttpStatusCode.OK.ToString())
+            if ((reply["StatusCode"] as string) != System.Net.HttpStatusCode.OK.ToString())
             {
-                throw new System.Net.Http.HttpRequestException("The search post answered " + d["StatusCode"] + ".");
+                throw new System.Net.Http.HttpRequestException("The search post answered " + reply["StatusCode"] + ".");
             }
-            JObject jo = d["json"] as JObject;
+            JObject jo = reply["json"] as JObject;
             // This path follows the verbose JSON layout of the postquery response. A missing node
             // throws here, and query_DoWork logs the exception.
             foreach (var jResult in jo["d"]["postquery"]["PrimaryQueryResult"]["RelevantResults"]["Table"]["Rows"]["results"])

@@ -282,12 +282,12 @@ namespace O365Comm.Connectors
                 {
                     // Copies each list switch so setting InView does not alter the list's own
                     // switch.
-                    Utilities.FieldSwitch add = new Utilities.FieldSwitch(listFieldSwitch.TDName, listFieldSwitch.SPName, listFieldSwitch.DisplayName, listFieldSwitch.ToService, listFieldSwitch.FromService, listFieldSwitch.LCID)
+                    Utilities.FieldSwitch viewFieldSwitch = new Utilities.FieldSwitch(listFieldSwitch.TDName, listFieldSwitch.SPName, listFieldSwitch.DisplayName, listFieldSwitch.ToService, listFieldSwitch.FromService, listFieldSwitch.LCID)
                     {
                         InView = true,
                     };
 
-                    fieldSwitches.Add(add);
+                    fieldSwitches.Add(viewFieldSwitch);
                 }
             }
 

@@ -86,10 +86,10 @@ namespace O365Comm.Data {
 			string filePath = GetFileReference(item);
 			// FileRef is server relative, so "/sites/a/Docs/report.docx" yields "report.docx"
 			// here.
-			int startIndex = filePath.LastIndexOf("/");
+			int lastSlash = filePath.LastIndexOf("/");
 			// if not found include everything
-			if(startIndex != -1) {
-				return filePath.Substring(startIndex + 1);
+			if(lastSlash != -1) {
+				return filePath.Substring(lastSlash + 1);
 			} else {
 				return filePath;
 			}
@@ -110,10 +110,10 @@ namespace O365Comm.Data {
 			string filePath = GetFileReference(item);
 			// A slash at index 0 is not cut, so "/report.docx" is returned whole rather than
 			// becoming an empty folder; "/sites/a/Docs/x.docx" gives "/sites/a/Docs".
-			int startIndex = filePath.LastIndexOf('/');
+			int lastSlash = filePath.LastIndexOf('/');
 			// if not found include everything
-			if(startIndex > 0) {
-				filePath = filePath.Substring(0, startIndex);
+			if(lastSlash > 0) {
+				filePath = filePath.Substring(0, lastSlash);
 			}
 			return filePath;
 		}

@@ -21,10 +21,10 @@ namespace O365Comm.Data {
 		public const string cFileType = "File_x0020_Type";
 		public const string cImageCreateDate = "ImageCreateDate";
 		/// <summary>
-		/// Despite the name these are the picture library columns; they are appended after the base
+		/// The picture library columns; they are appended after the base
 		/// columns, and cBaseName may already be among them.
 		/// </summary>
-		private readonly string[] cBaseIssueColumns = new string[] { cBaseName, cDescription, cFileType, cImageCreateDate };
+		private readonly string[] cBaseImagingColumns = new string[] { cBaseName, cDescription, cFileType, cImageCreateDate };
 
 
 		/// <inheritdoc/>
@@ -32,8 +32,8 @@ namespace O365Comm.Data {
 			get {
 				List<string> retVal = base.RequiredColumnNames;
 
-				// now add the base issue names
-				foreach(string s in cBaseIssueColumns) {
+				// now add the picture library names
+				foreach(string s in cBaseImagingColumns) {
 					retVal.Add(s);
 				}
 

@@ -83,7 +83,7 @@ namespace O365Comm.Data {
 
 			// Columns absent from the schema are skipped silently, so a changed value for them is
 			// not written.
-			System.Action<string, string> helperFunc = (string columnName, string columnData) => {
+			System.Action<string, string> addIfInSchema = (string columnName, string columnData) => {
 				if(mSPItem.Schema.TryGetValue(columnName, out BaseColumn column)) {
 					data.Add(column, columnData);
 				}
@@ -93,15 +93,15 @@ namespace O365Comm.Data {
 				// The same description column chosen in RequiredColumnNames is written to, keeping
 				// read and write consistent.
 				string descCol = mSPItem.ContainingList?.DescriptionColumnName ?? cDescription;
-				helperFunc(descCol, Description);
+				addIfInSchema(descCol, Description);
 			}
 
 			if(StatusModified) {
-				helperFunc(cStatus, Status);
+				addIfInSchema(cStatus, Status);
 			}
 
 			if(CategoryModified) {
-				helperFunc(cCategory, Category);
+				addIfInSchema(cCategory, Category);
 			}
 
 			return data;

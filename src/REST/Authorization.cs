@@ -69,15 +69,15 @@ namespace O365Comm.REST {
     /// </summary>
     public String GraphAccessToken {
       get {
-        var accessToken = String.Empty;
+        var graphAccessToken = String.Empty;
 
         // Also gated on the manager-wide MsGraph switch; with it off this is empty even when the
         // provider holds a Graph token.
         if (Method == EmjAuthorizationMethod.AccessToken && AccessTokenProvider is MSALTokenProvider && AuthorizationsManager.IsUseMsGraph()) {
-          accessToken = (AccessTokenProvider as MSALTokenProvider).GraphAccessToken;
+          graphAccessToken = (AccessTokenProvider as MSALTokenProvider).GraphAccessToken;
         }
 
-        return accessToken;
+        return graphAccessToken;
       }
     }
 

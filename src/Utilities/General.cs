@@ -264,8 +264,8 @@ namespace O365Comm.Utilities
             // may hold either.
             if (dpos != -1) absolutePath = absolutePath.Substring(0, dpos);
 
-            string shareddocuments1 = "shared documents/";
-            dpos = absolutePath.IndexOf(shareddocuments1);
+            string shareddocumentsUnescaped = "shared documents/";
+            dpos = absolutePath.IndexOf(shareddocumentsUnescaped);
             if (dpos != -1) absolutePath = absolutePath.Substring(0, dpos);
 
             // Rebuilding from scheme, host, port and path drops any query and fragment.
@@ -621,10 +621,10 @@ namespace O365Comm.Utilities
 
                 foreach (string choice in splitResult)
                 {
-                    var splitResult2 = choice.Split(',').Select(c => c?.Trim())
+                    var subChoices = choice.Split(',').Select(c => c?.Trim())
                                         .Where(c => !string.IsNullOrEmpty(c));
 
-                    var res = splitResult2.Distinct();
+                    var res = subChoices.Distinct();
                     rCategory = rCategory.Concat(res).Distinct().ToArray();
                 }
             }
@@ -776,13 +776,13 @@ namespace O365Comm.Utilities
         /// </summary>
         public static Uri GetAuthorizationUrl(HttpResponseHeaders headers)
         {
-            if (!headers.TryGetValues(cHeader_X_FORMS_BASED_AUTH_REQUIRED, out var AuthRequred))
+            if (!headers.TryGetValues(cHeader_X_FORMS_BASED_AUTH_REQUIRED, out var authRequired))
             {
                 return null;
             }
             else
             {
-                return new Uri(AuthRequred.FirstOrDefault());
+                return new Uri(authRequired.FirstOrDefault());
                
             }
         }
@@ -800,13 +800,13 @@ namespace O365Comm.Utilities
 
         public static Uri GetAuthorizationReturnUrl(HttpResponseHeaders headers)
         {
-            if (!headers.TryGetValues(cHeader_X_FORMS_BASED_AUTH_RETURN_URL, out var RetrunURL))
+            if (!headers.TryGetValues(cHeader_X_FORMS_BASED_AUTH_RETURN_URL, out var returnUrl))
             {
                 return null;
             }
             else
             {
-                return new Uri(RetrunURL.FirstOrDefault());
+                return new Uri(returnUrl.FirstOrDefault());
             }
 
 
@@ -829,13 +829,13 @@ namespace O365Comm.Utilities
         /// </summary>
         public static Size GetDimensions(HttpResponseHeaders headers)
         {
-            if (!headers.TryGetValues(cHeader_X_FORMS_BASED_AUTH_DIALOG_SIZE, out var AuthSize))
+            if (!headers.TryGetValues(cHeader_X_FORMS_BASED_AUTH_DIALOG_SIZE, out var authSize))
             {
                 return null;
             }
             else
             {
-                return new Size(AuthSize.FirstOrDefault());
+                return new Size(authSize.FirstOrDefault());
             }
         }
 
@@ -863,8 +863,8 @@ namespace O365Comm.Utilities
         {
             bool filled = false;
 
-            var newCookies = srcContainer.GetCookies(srcUri).Cast<Cookie>();
-            foreach (var oldCookie in newCookies)
+            var oldCookies = srcContainer.GetCookies(srcUri).Cast<Cookie>();
+            foreach (var oldCookie in oldCookies)
             {
                 var domainIsSameAsRequestUri = srcUri.Host.Equals(oldCookie.Domain, StringComparison.OrdinalIgnoreCase);
 

@@ -213,12 +213,12 @@ namespace O365Comm.Utilities
         internal static string GetExceptionMessage(Exception ex)
         {
             var msg = ex.Message;
-            Exception ex1 = ex.InnerException;
+            Exception inner = ex.InnerException;
 
-            while (ex1 != null)
+            while (inner != null)
             {
-                msg += "; " + ex1.Message;
-                ex1 = ex1.InnerException;
+                msg += "; " + inner.Message;
+                inner = inner.InnerException;
             }
 
             return msg;

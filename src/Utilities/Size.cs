@@ -35,9 +35,9 @@ namespace O365Comm.Utilities
                 {
                     // "16x16" splits to {"16","16"}; a missing part or non-number throws and is
                     // caught below.
-                    String[] size = dimensions.Split('x');
-                    Width = int.Parse(size[0]);
-                    Height = int.Parse(size[1]);
+                    String[] parts = dimensions.Split('x');
+                    Width = int.Parse(parts[0]);
+                    Height = int.Parse(parts[1]);
                     // Set last, so IsValid is true only when both numbers parsed.
                     IsValid = true;
                 }

@@ -87,20 +87,20 @@ namespace O365Comm.Utilities
                     inCredBuffer = IntPtr.Zero;
                 }
 
-                uint dialogResult = WinApi.SspiPromptForCredentials(credentialsKey, ref info, 0, packageName, inCredBuffer, out outCredBuffer, ref saveChecked, flags);
+                uint promptStatus = WinApi.SspiPromptForCredentials(credentialsKey, ref info, 0, packageName, inCredBuffer, out outCredBuffer, ref saveChecked, flags);
 
-                if (dialogResult == WinApi.CredUnPackErrors.ERROR_SUCCESS)
+                if (promptStatus == WinApi.CredUnPackErrors.ERROR_SUCCESS)
                 {
                     // Get the outbuffer fields
-                    IntPtr authIdPtr = IntPtr.Zero;
+                    IntPtr userNamePtr = IntPtr.Zero;
                     IntPtr domainPtr = IntPtr.Zero;
                     IntPtr passwordPtr = IntPtr.Zero;
 
                     // The strings come from the buffer returned by the prompt; nonzero status
                     // leaves the result as Abort.
-                    if (WinApi.SspiEncodeAuthIdentityAsStrings(outCredBuffer, out authIdPtr, out domainPtr, out passwordPtr) == 0)
+                    if (WinApi.SspiEncodeAuthIdentityAsStrings(outCredBuffer, out userNamePtr, out domainPtr, out passwordPtr) == 0)
                     {
-                        Name = Marshal.PtrToStringUni(authIdPtr);
+                        Name = Marshal.PtrToStringUni(userNamePtr);
                         Domain = Marshal.PtrToStringUni(domainPtr);
                         Password = Marshal.PtrToStringUni(passwordPtr);
                         // The checkbox value is reported to the caller only; storing the
@@ -110,7 +110,7 @@ namespace O365Comm.Utilities
                         result = DialogResult.OK;
                     }
                 }
-                else if (dialogResult == WinApi.CredUnPackErrors.ERROR_CANCELLED)
+                else if (promptStatus == WinApi.CredUnPackErrors.ERROR_CANCELLED)
                 {
                     result = DialogResult.Cancel;
                 }
@@ -288,8 +288,8 @@ namespace O365Comm.Utilities
                         var packages = new List<WinApi.SecPkgInfo>();
                         for (int i = 0; i < count; ++i)
                         {
-                            var item = IntPtr.Add(packagesArray, Marshal.SizeOf<WinApi.SecPkgInfo>() * i);
-                            packages.Add(Marshal.PtrToStructure<WinApi.SecPkgInfo>(item));
+                            var entryPtr = IntPtr.Add(packagesArray, Marshal.SizeOf<WinApi.SecPkgInfo>() * i);
+                            packages.Add(Marshal.PtrToStructure<WinApi.SecPkgInfo>(entryPtr));
                         }
 
                         foreach (var name in requestedNames)
