@@ -39,7 +39,7 @@ namespace O365Comm.Columns
         public double GetValue(string s)
         {
             // Rounds to two decimals via the shared SharePoint number conversion.
-            return (Double)SPNumberToDouble(s, 2);
+            return SPNumberToDouble(s, 2);
         }
 
         public string Format { get; set; }

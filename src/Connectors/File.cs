@@ -22,7 +22,7 @@ namespace O365Comm.Connectors
 		/// SharePoint error code for a file that already exists at the target URL; CreateAsync
 		/// rethrows it without logging, so callers can treat a name clash as an expected outcome.
 		/// </summary>
-		private const int cFileAlreadyExistsCode = -2130575257;
+		private const int cFileAlreadyExistsCode = (int)SPException.ErrorCodes.NameAlreadyExists;
 		#endregion
 
 		#region Public Constructor - Overloaded

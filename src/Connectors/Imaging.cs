@@ -95,10 +95,9 @@ namespace O365Comm.Connectors
 							result = false;
 							continue;
 						}
-						var ret = await DownloadAsync(listUri, dir, item.SubItems, cancellationToken).ConfigureAwait(false);
 						// One failed subtree makes the whole result false, but the remaining items
 						// are still processed.
-						result &= ret;
+						result &= await DownloadAsync(listUri, dir, item.SubItems, cancellationToken).ConfigureAwait(false);
 					}
 				}
 			}

@@ -396,7 +396,7 @@ namespace O365Comm.Connectors {
             foreach( Condition cond in mConditions ) {
                 // Matching is by reference, not by value, so an equal but separate Predicate
                 // instance is not removed. Only the first matching condition is removed.
-                if( (object)cond.Predicate == (object)predicate ) {
+                if( cond.Predicate == predicate ) {
                     c = cond;
                     break;
                 }

@@ -438,14 +438,14 @@ namespace O365Comm.REST {
         }
 
         // If we didn't find a key, it may be that the caller expects us to create one
-        if (String.IsNullOrEmpty(key) & createIfNew) {
+        if (String.IsNullOrEmpty(key) && createIfNew) {
           var i = 0;
           var newKey = String.Empty;
 
           do {
             // Takes the lowest free index: with TokenProvider0 and TokenProvider2 present, the
             // loop returns TokenProvider1.
-            newKey = $"{String.Concat(cProviderKeyPrefix)}{i++ }";
+            newKey = $"{cProviderKeyPrefix}{i++ }";
           } while (keys.Any(name => name.Equals(newKey, StringComparison.OrdinalIgnoreCase)));
 
           // Create the provider...

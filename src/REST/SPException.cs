@@ -34,7 +34,7 @@ namespace O365Comm.REST
                     int value;
                     // A code that does not parse as an invariant-culture integer leaves SPCode at
                     // 0 rather than throwing, so callers cannot tell a bad code from a zero code.
-                    _ = int.TryParse(codeList[0], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out value);
+                    int.TryParse(codeList[0], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out value);
                     this.SPCode = value;
                     this.SPType = codeList[1].Trim();
                 }

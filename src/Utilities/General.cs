@@ -624,8 +624,7 @@ namespace O365Comm.Utilities
                     var subChoices = choice.Split(',').Select(c => c?.Trim())
                                         .Where(c => !string.IsNullOrEmpty(c));
 
-                    var res = subChoices.Distinct();
-                    rCategory = rCategory.Concat(res).Distinct().ToArray();
+                    rCategory = rCategory.Concat(subChoices.Distinct()).Distinct().ToArray();
                 }
             }
 
