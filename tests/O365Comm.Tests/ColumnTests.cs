@@ -62,7 +62,7 @@ namespace O365Comm.Tests
             }
         }
 
-        // Job 2: each field the server returns becomes its column type.
+        // Each field the server returns becomes its column type.
         [Fact]
         public void ListFieldsBecomeTheirColumnTypes()
         {
@@ -90,7 +90,7 @@ namespace O365Comm.Tests
             Assert.IsType<Integer>(mFixture.OpenList("Pictures").Schema["ImageWidth"]);
         }
 
-        // Job 2: a choice field's choices, display option and fill-in setting.
+        // A choice field's choices, display option and fill-in setting.
         [Fact]
         public void ChoiceFieldsKeepChoicesDisplayOptionAndFillIn()
         {
@@ -117,7 +117,7 @@ namespace O365Comm.Tests
             Assert.True(byName.AllowFillIn);
         }
 
-        // Job 2: minimum and maximum of number fields; SharePoint's "no limit" values are inactive.
+        // Minimum and maximum of number fields; SharePoint's "no limit" values are inactive.
         [Fact]
         public void NumberFieldsKeepTheirLimits()
         {
@@ -144,7 +144,7 @@ namespace O365Comm.Tests
             Assert.Equal(12, limited.MaximumValue);
         }
 
-        // Job 2: the result type of a computed or calculated field (ResultType, else OutputType)
+        // The result type of a computed or calculated field (ResultType, else OutputType)
         // and the format from its SchemaXml.
         [Fact]
         public void ComputedFieldsKnowTheirResultType()
@@ -164,7 +164,7 @@ namespace O365Comm.Tests
             Assert.Equal("DateTime", due.ResultType);
         }
 
-        // Job 4: choice values in SharePoint's form (first token for a single choice, results for
+        // Choice values in SharePoint's form (first token for a single choice, results for
         // a multi choice).
         [Fact]
         public void ChoiceServerValues()
@@ -180,7 +180,7 @@ namespace O365Comm.Tests
                 JObject.Parse(ServerValue(schema["Tags"], "Bob's; C:\\Docs", site))["results"].Select(t => (string)t));
         }
 
-        // Job 4: numbers (currency, number, yes/no) as invariant text, whatever the current culture.
+        // Numbers (currency, number, yes/no) as invariant text, whatever the current culture.
         [Fact]
         public void NumberAndYesNoServerValues()
         {
@@ -205,7 +205,7 @@ namespace O365Comm.Tests
             Assert.Equal("maybe", ServerValue(blocking, "maybe", site));
         }
 
-        // Job 4: dates in UTC ISO form, date only fields (by
+        // Dates in UTC ISO form, date only fields (by
         // DisplayFormat) at midnight, from DateTime and text.
         [Fact]
         public void DateServerValues()
@@ -225,7 +225,7 @@ namespace O365Comm.Tests
             Assert.Equal("soon", ServerValue(due, "soon", site));
         }
 
-        // Job 4: lookup values as ids ({"results":[..]} for a multi lookup) under the "Id" name.
+        // Lookup values as ids ({"results":[..]} for a multi lookup) under the "Id" name.
         [Fact]
         public void LookupServerValuesAndNames()
         {
@@ -251,7 +251,7 @@ namespace O365Comm.Tests
             Assert.Equal("-1;#Oslo|4b5e6f70-0000-4000-8000-000000000001", ServerValue(region, "-1;#Oslo|4b5e6f70-0000-4000-8000-000000000001", site));
         }
 
-        // Job 4: person values as member ids; logins and e-mail addresses resolved through the
+        // Person values as member ids; logins and e-mail addresses resolved through the
         // site's members (and groups when the field allows them).
         [Fact]
         public void PersonServerValuesResolveMembers()
@@ -271,7 +271,7 @@ namespace O365Comm.Tests
             Assert.Equal("{\"results\":[7,3]}", ServerValue(reviewers, "ann@demo.test; demo-owners@demo.test", site));
         }
 
-        // Jobs 3 and 4: a hyperlink shows its description, its raw value is the link, and text
+        // A hyperlink shows its description, its raw value is the link, and text
         // is sent as an SP.FieldUrlValue.
         [Fact]
         public async Task HyperlinkOfALinksItem()
@@ -290,7 +290,7 @@ namespace O365Comm.Tests
             Assert.Null(ServerValue(url, string.Empty, null));
         }
 
-        // Job 3: location and thumbnail values (JSON text) and hyperlink or picture values
+        // Location and thumbnail values (JSON text) and hyperlink or picture values
         // ("description, url" when there is no text value) formatted for display.
         [Fact]
         public void FormatsLocationThumbnailAndHyperlinkValues()
