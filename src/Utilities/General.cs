@@ -120,7 +120,7 @@ namespace O365Comm.Utilities
                 return spSite;
             }
 
-            // Check Online SP host name else check using http HttpRequestHeader.OIDC;
+            // Check Online SP host name else check the MicrosoftSharePointTeamServices response header;
             spSite = IsSharepointOnlineUri(uri);
 
             if (spSite)
@@ -195,7 +195,7 @@ namespace O365Comm.Utilities
                 if (!m_sitesRequestsResults.TryGetValue(uriKey, out spSite))
                 {
 
-                    // Check Online SP host name else check using http HttpRequestHeader.OIDC;
+                    // Check Online SP host name else check the MicrosoftSharePointTeamServices response header;
                     spSite = IsSharepointOnlineUri(uri);
 
                     if (spSite)
