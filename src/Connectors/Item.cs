@@ -304,7 +304,6 @@ namespace O365Comm.Connectors
             }
 
             var propsPath = ".//d:";
-            var contentPropertiesPath = "./atom:content/m:properties/d:";
             var inlinePropsPath = ".//m:inline/atom:entry/atom:content/m:properties/d:";
 
             mFilename = findValue(propsPath + cFileLeafRef);
@@ -344,7 +343,7 @@ namespace O365Comm.Connectors
             // replaced by the link alone plus its child nodes, for later formatting.
             if (ContainingList != null && ContainingList.ListType == List.ListTypes.Hyperlinks)
             {
-                var urlNode = REST.IO.SelectSingleNode(_xmlNode, contentPropertiesPath + "URL");
+                var urlNode = REST.IO.SelectSingleNode(_xmlNode, cEntryPropertiesPath + "URL");
                 if (urlNode != null)
                 {
                     var urlValue = REST.IO.SelectSingleNode(urlNode, "d:Url");

@@ -624,7 +624,7 @@ namespace O365Comm.Utilities
                     var subChoices = choice.Split(',').Select(c => c?.Trim())
                                         .Where(c => !string.IsNullOrEmpty(c));
 
-                    rCategory = rCategory.Concat(subChoices.Distinct()).Distinct().ToArray();
+                    rCategory = rCategory.Concat(subChoices).Distinct().ToArray();
                 }
             }
 
